@@ -1,0 +1,5 @@
+public interface IBattleComponent
+{
+    void Init();
+    void PreInit();
+}
