@@ -1046,7 +1046,7 @@ public class BattleManager : MonoBehaviour, IBattleComponent {
 			if (!(PlayerController._instance != null && ms.gameSettings.fogOfWar &&
 				!PlayerController._instance.visibleTiles.Contains(new HexCoordinates(em.battleEntity.gridX, em.battleEntity.gridZ)))) {
 				// make tiles that got cast upon by the mini event appear up to the point the animation does the effect
-				adjustment.AddTileHighlights(CastTiles());
+				adjustment.AddTileHighlights(CastTiles(), true);
 			}
 
 			adjustment.PostAdjustmentAnimate(em);
@@ -1068,7 +1068,7 @@ public class BattleManager : MonoBehaviour, IBattleComponent {
 					aomTyped.updateParticleSystem.Pause();
 				}
 				if (adjustment is DissipateAdjustment) {
-					adjustment.AddTileHighlights(CastTiles());
+					adjustment.AddTileHighlights(CastTiles(), true);
 					DestroyImmediate(obj);
 					battleObjects.Remove(adjPair.Key);
 				}

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using System;
 using UnityEngine;
-using Unity.Linq;
 using System.Linq;
 
 /// <summary>

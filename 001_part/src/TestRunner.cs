@@ -1,4 +1,3 @@
-using Salt.GameEvents;
 using System;
 using System.IO;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using GameCommons;
-using UnitySerializer.Client;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;

@@ -1,4 +1,3 @@
-using GCNetwork;
 using System;
 using System.IO;
 using System.Linq;
@@ -7,9 +6,7 @@ using System.Net.Sockets;
 using UnityEngine;
 using System.Collections.Concurrent;
 using Ionic.Zip;
-using UnitySerializer;
 using System.IO.Compression;
-using Salt;
 
 public abstract class TyrantClient<I, O> : MonoBehaviour
     where I : TyrantMessage, new()

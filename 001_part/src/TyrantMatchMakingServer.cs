@@ -2,16 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Network_Enums;
-using Network_Functions;
-using Network_Legacy;
 using UnityEngine;
 using System.Net.Sockets;
 using UnityEngine.Events;
 using GameCommons;
-using Network_ObjectContainers;
-using Project_Globals;
-using UnitySerializerComponents;
 
 public class TyrantMatchMakingServer : TyrantServer<LobbyMessage,LobbyMessage>
 {

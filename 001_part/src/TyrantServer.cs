@@ -1,17 +1,13 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Network_Enums;
-using Network_Legacy;
 using UnityEngine;
 using System.Net.Sockets;
 using System;
 using GameCommons;
 using System.Collections.Concurrent;
 using System.Net;
-using Network_Functions;
 using System.IO;
-using UnitySerializerComponents;
 
 
 public abstract class TyrantServer<I,O>: MonoBehaviour

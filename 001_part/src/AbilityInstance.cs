@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Xml.Serialization;
+
+/// <summary>
+/// One of a unit's abilities in a battle: its meta, cooldown, ranges, channel and the flags of the
+/// current cast. The owner (parent) is not carried by XML: BattleUnitSerializable.setAbilitiesParent
+/// sets it again.
+/// </summary>
+[Serializable]
+public class AbilityInstance : TyrantSerializable
+{
+	public AbilityUtility.AbilityEnum id;
+	/// <summary>The slot, 1 to 4 for the abilities and 5 for the ultimate.</summary>
+	public int abilityPos;
+	public int remainingCooldown;
+	public int minRange;
+	public int maxRange;
+	/// <summary>Tiles a movement ability covers per turn; 0 for other abilities.</summary>
+	public int tilesPerTurn;
+	public AnimationType animationType;
+	/// <summary>Set by a cast whose animation is still to be played.</summary>
+	public bool animateMe;
+	public bool releasingChannelThisCast;
+	public bool fizzlingChannelThisCast;
+	public bool continuingChannelThisCast;
+	public bool recastingThisCast;
+	/// <summary>The turn the running channel began (with channelMove).</summary>
+	public int channelTurn;
+	/// <summary>The move being channelled; null when not channelling.</summary>
+	public Move channelMove;
+
+	[XmlIgnore]
+	public BattleUnitSerializable parent;
+
+	AbilityMeta meta;
+
+	/// <summary>The ability's meta, from the abilities table by id unless set.</summary>
+	[XmlIgnore]
+	public AbilityMeta am
+	{
+		get
+		{
+			if (meta == null && AbilitiesMeta.instance != null)
+			{
+				AbilitiesMeta.instance.abilityMap.TryGetValue(id, out meta);
+			}
+			return meta;
+		}
+		set { meta = value; }
+	}
+
+	/// <summary>The running channel: the turn it began and the move channelled; null when not channelling.</summary>
+	[XmlIgnore]
+	public Tuple<int, Move> channel
+	{
+		get { return channelMove == null ? null : Tuple.Create(channelTurn, channelMove); }
+		set
+		{
+			channelTurn = value == null ? 0 : value.Item1;
+			channelMove = value == null ? null : value.Item2;
+		}
+	}
+
+	/// <summary>True when the channel may be cast again this turn.</summary>
+	public bool CanRecast()
+	{
+		throw new NotImplementedException("issue 6: whether a channelled ability can be recast");
+	}
+
+	/// <summary>
+	/// What would happen if the owner made this move with this ability: the state after it and its
+	/// mini events, computed on a copy (bs is left as it is). With visibleTiles, what the player
+	/// cannot see is left out; null means no filter.
+	/// </summary>
+	public Tuple<BattleSerializable, List<MiniEvent>> WhatWillHappen(Move move, BattleSerializable bs, ICollection<HexCoordinates> visibleTiles)
+	{
+		throw new NotImplementedException("issue 6: the look-ahead of an ability");
+	}
+}

@@ -1,0 +1,4 @@
+/// <summary>The entity dies.</summary>
+public class DeathAdjustment : TierThreeAdjustment
+{
+}

@@ -1,0 +1,4 @@
+/// <summary>A map object goes away (its dissipation particles play).</summary>
+public class DissipateAdjustment : TierOneAdjustment
+{
+}

@@ -1,0 +1,5 @@
+/// <summary>An effect put on the entity (parent).</summary>
+public class EffectAdjustment : TierTwoAdjustment
+{
+	public Effect effect;
+}

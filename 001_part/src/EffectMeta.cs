@@ -1,0 +1,10 @@
+using System;
+
+/// <summary>The data of one effect, read from the effects table.</summary>
+[Serializable]
+public class EffectMeta : TooltipMeta
+{
+	public EffectUtility.EffectEnum effectType;
+	/// <summary>Resources path of the particle played where the effect lands.</summary>
+	public string adjustmentParticlePath;
+}

@@ -1,0 +1,4 @@
+/// <summary>A map object acts or changes (its update particles play).</summary>
+public class ObjectUpdateAdjustment : TierOneAdjustment
+{
+}

@@ -1,0 +1,74 @@
+using UnityEngine;
+
+/// <summary>A dotted step marker on the ground between the centres of two tiles.</summary>
+[RequireComponent(typeof(MeshFilter), typeof(MeshRenderer))]
+public class PathDots : MonoBehaviour
+{
+    public const int dotCount = 3;
+    public const float dotRadius = 0.09f;
+
+    public HexCoordinates a;
+    public HexCoordinates b;
+    public Color color = Color.white;
+
+    private Mesh mesh;
+    private readonly MeshBuilder builder = new MeshBuilder();
+
+    /// <summary>Makes a new game object under <paramref name="parent"/> carrying dots between two tiles.</summary>
+    public static PathDots Create(Transform parent, string name, HexCoordinates a, HexCoordinates b, Color color)
+    {
+        var node = new GameObject(name);
+        node.transform.SetParent(parent, false);
+        node.transform.position = Vector3.zero;
+        node.transform.rotation = Quaternion.identity;
+        PathDots dots = node.AddComponent<PathDots>();
+        dots.a = a;
+        dots.b = b;
+        dots.color = color;
+        dots.Rebuild();
+        return dots;
+    }
+
+    private void Awake()
+    {
+        mesh = new Mesh();
+        mesh.name = "Path Dots";
+        GetComponent<MeshFilter>().sharedMesh = mesh;
+        MeshRenderer meshRenderer = GetComponent<MeshRenderer>();
+        meshRenderer.sharedMaterial = TileHighlights.OverlayMaterial();
+        meshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+        meshRenderer.receiveShadows = false;
+    }
+
+    private void OnDestroy()
+    {
+        if (mesh != null) Destroy(mesh);
+    }
+
+    /// <summary>The dots: small hexagons evenly spaced strictly between the two centres.</summary>
+    public void Rebuild()
+    {
+        builder.Clear();
+        if (a != null && b != null)
+        {
+            Vector3 from = HexCoordinates.ToWorldPosition(a);
+            Vector3 to = HexCoordinates.ToWorldPosition(b);
+            for (int dot = 1; dot <= dotCount; dot++)
+            {
+                Vector3 centre = PathArrow.OnGround(Vector3.Lerp(from, to, (float)dot / (dotCount + 1)));
+                int middle = builder.AddVertex(centre, color);
+                for (int corner = 0; corner < 6; corner++)
+                {
+                    Vector2 offset = HexTerrain.Corner(corner) * dotRadius;
+                    builder.AddVertex(centre + new Vector3(offset.x, 0, offset.y), color);
+                }
+                // Corners run clockwise from above, so each fan triangle faces up.
+                for (int corner = 0; corner < 6; corner++)
+                {
+                    builder.AddTriangle(middle, middle + 1 + corner, middle + 1 + (corner + 1) % 6);
+                }
+            }
+        }
+        builder.ApplyTo(mesh);
+    }
+}

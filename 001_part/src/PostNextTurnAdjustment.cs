@@ -1,0 +1,4 @@
+/// <summary>A NextTurnAdjustment that also plays the ability's closing animation.</summary>
+public class PostNextTurnAdjustment : NextTurnAdjustment
+{
+}

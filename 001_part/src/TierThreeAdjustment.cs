@@ -1,0 +1,4 @@
+/// <summary>A death: shown last.</summary>
+public class TierThreeAdjustment : Adjustment
+{
+}

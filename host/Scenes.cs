@@ -1,0 +1,40 @@
+// The scenes that the game loads by name, built as Unity would load them: the objects that the code finds by
+// name, with their components.
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public static class Scenes
+{
+    public static void Register()
+    {
+        SceneManager.RegisterScene("SALTMasterRoom", MasterRoom);
+        SceneManager.RegisterScene("Server", Server);
+        SceneManager.RegisterScene("LobbyServer", LobbyServer);
+    }
+
+    static void MasterRoom()
+    {
+        new GameObject("Settings").AddComponent<MasterSettings>();
+    }
+
+    // The matchmaking and chat servers.
+    static void Server()
+    {
+        new GameObject("Settings").AddComponent<MasterServerSettings>();
+        GameObject servers = new GameObject("Servers");
+        servers.AddComponent<TyrantChatServer>();
+        servers.AddComponent<TyrantMatchMakingServer>();
+    }
+
+    // The game-and-lobby server that the matchmaking server starts: its matchmaking client starts before the manager.
+    static void LobbyServer()
+    {
+        GameObject settings = new GameObject("Settings");
+        settings.AddComponent<MasterSettings>();
+        settings.AddComponent<MasterServerSettings>();
+        GameObject lobby = new GameObject("LobbyServer");
+        lobby.AddComponent<TyrantMatchMakingLobbyClient>();
+        lobby.AddComponent<LobbyServerManager>();
+        lobby.AddComponent<TyrantGameAndLobbyServer>();
+    }
+}

@@ -1,0 +1,24 @@
+// Stand-in for Unity's Screen: the window size the cameras and layouts use; nothing is shown.
+namespace UnityEngine
+{
+    public static class Screen
+    {
+        public static int width { get; private set; } = 1920;
+        public static int height { get; private set; } = 1080;
+        public static bool fullScreen { get; set; }
+        public static bool lockCursor { get; set; }
+
+        public static void SetResolution(int width, int height, bool fullscreen)
+        {
+            Screen.width = width;
+            Screen.height = height;
+            fullScreen = fullscreen;
+        }
+
+        internal static void Reset()
+        {
+            SetResolution(1920, 1080, false);
+            lockCursor = false;
+        }
+    }
+}

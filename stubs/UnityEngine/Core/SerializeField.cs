@@ -1,0 +1,8 @@
+// Stand-in for Unity's SerializeField: a non-public field that Instantiate copies like a public one.
+using System;
+
+namespace UnityEngine
+{
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SerializeField : Attribute { }
+}

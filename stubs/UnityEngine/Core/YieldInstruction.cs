@@ -1,0 +1,5 @@
+// Stand-in for Unity's YieldInstruction: the base of what a coroutine can wait for.
+namespace UnityEngine
+{
+    public class YieldInstruction { }
+}

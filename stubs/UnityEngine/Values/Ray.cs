@@ -1,0 +1,15 @@
+// Stands in for Unity's UnityEngine.Ray.
+namespace UnityEngine
+{
+    public struct Ray
+    {
+        private Vector3 m_Direction;
+        public Vector3 origin;
+
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; m_Direction = direction.normalized; }
+
+        public Vector3 direction { get { return m_Direction; } set { m_Direction = value.normalized; } }
+
+        public Vector3 GetPoint(float distance) { return origin + m_Direction * distance; }
+    }
+}
