@@ -1,5 +1,5 @@
 // The scenes that the game loads by name, built as Unity would load them: the objects that the code finds by
-// name, with their components.
+// name, with their components; and the prefabs it loads from Resources.
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -7,14 +7,12 @@ public static class Scenes
 {
     public static void Register()
     {
-        SceneManager.RegisterScene("SALTMasterRoom", MasterRoom);
+        ChatPrefabs.Register();
+        SceneManager.RegisterScene("SALTMasterRoom", MasterRoomScene.Build);
         SceneManager.RegisterScene("Server", Server);
         SceneManager.RegisterScene("LobbyServer", LobbyServer);
-    }
-
-    static void MasterRoom()
-    {
-        new GameObject("Settings").AddComponent<MasterSettings>();
+        SceneManager.RegisterScene("Battle", BattleScene.Build);
+        BattlePrefabs.Register();
     }
 
     // The matchmaking and chat servers.

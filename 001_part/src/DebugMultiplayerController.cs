@@ -209,6 +209,8 @@ public class DebugMultiplayerController : MonoBehaviour, IBattleComponent {
         speedNumber = GameObject.Find("DebugMultiplayer/Canvas/DebugMultiplayerDisplay/gameSpeed").GetComponent<InputField>();
         drainNumber = GameObject.Find("DebugMultiplayer/Canvas/DebugMultiplayerDisplay/drain").GetComponent<InputField>();
         fogToggle = GameObject.Find("DebugMultiplayer/Canvas/DebugMultiplayerDisplay/fog").GetComponent<Toggle>();
+        // The toggle starts from the game's fog setting, which Update then reads back from it every frame.
+        fogToggle.isOn = !masterSettings.gameSettings.fogOfWar;
         // The argument is ignored; the handler reads fogToggle.isOn directly.
         fogToggle.onValueChanged.AddListener((bool _) => FogToggleValueChanged(fogToggle));
         SetFogToggleColor();

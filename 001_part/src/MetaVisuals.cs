@@ -7,10 +7,14 @@ using UnityEngine;
 /// <c>AbilityMeta.Get</c> ("modelPath", "particlePath", "particleDissipatePath"), effects by the
 /// field "adjustmentParticlePath", tooltips by <see cref="TooltipMeta.iconPath"/>, and unit looks by
 /// the fields "maleModelPath", "femaleModelPath", "maleSpritesPath", "femaleSpritesPath" (prefabs
-/// carrying a SpritesHolder). A meta without the path, or a path with nothing behind it, gives null. Loads are cached.
+/// carrying a SpritesHolder). A meta without the path, or a path with nothing behind it, gives null, except for
+/// unit looks, which every unit needs: those fall back to <see cref="DEFAULT_MODEL"/> and <see cref="DEFAULT_SPRITES"/>. Loads are cached.
 /// </summary>
 public static class MetaVisuals
 {
+    public const string DEFAULT_MODEL = "Prefab/Models/Unit";
+    public const string DEFAULT_SPRITES = "Prefab/Sprites/Unit";
+
     private static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
     private static readonly Dictionary<string, Sprite> sprites = new Dictionary<string, Sprite>();
 
@@ -62,22 +66,22 @@ public static class MetaVisuals
 
     public static GameObject MaleModel(UnitMeta unitMeta)
     {
-        return Prefab(PathField(unitMeta, "maleModelPath"));
+        return Prefab(PathField(unitMeta, "maleModelPath")) ?? Prefab(DEFAULT_MODEL);
     }
 
     public static GameObject FemaleModel(UnitMeta unitMeta)
     {
-        return Prefab(PathField(unitMeta, "femaleModelPath"));
+        return Prefab(PathField(unitMeta, "femaleModelPath")) ?? Prefab(DEFAULT_MODEL);
     }
 
     public static SpritesHolder MaleSprites(UnitMeta unitMeta)
     {
-        return Sheet(PathField(unitMeta, "maleSpritesPath"));
+        return Sheet(PathField(unitMeta, "maleSpritesPath")) ?? Sheet(DEFAULT_SPRITES);
     }
 
     public static SpritesHolder FemaleSprites(UnitMeta unitMeta)
     {
-        return Sheet(PathField(unitMeta, "femaleSpritesPath"));
+        return Sheet(PathField(unitMeta, "femaleSpritesPath")) ?? Sheet(DEFAULT_SPRITES);
     }
 
     private static Sprite LoadSprite(string path)

@@ -1055,7 +1055,7 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
 
         // The red screen is hidden every frame and re-shown below only while this player's unit is
         // first in the execution turn order.
-        var redScreen = GameObject.Find("UIManager/UICanvas/RedScreen");
+        var redScreen = GameObject.Find("UIManager/UICanvas").transform.Find("RedScreen").gameObject;
         redScreen.SetActive(false);
 
         // The enum import is problematic in this file so we address it directly.

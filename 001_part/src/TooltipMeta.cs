@@ -12,5 +12,13 @@ public class TooltipMeta
     public string iconPath;
     /// <summary>Property name to display value, e.g. "Cooldown" to "2".</summary>
     [XmlIgnore]
-    public Dictionary<string, string> tooltipProperties = new Dictionary<string, string>();
+    public SerializableDictionary<string, string> tooltipProperties = new SerializableDictionary<string, string>();
+
+    /// <summary>The properties as the meta files carry them: &lt;tooltipProperties&gt;&lt;property&gt;&lt;key&gt;Cooldown&lt;/key&gt;&lt;value&gt;2&lt;/value&gt;...</summary>
+    [XmlArray("tooltipProperties"), XmlArrayItem("property")]
+    public SerializableEntry<string, string>[] tooltipPropertyEntries
+    {
+        get { return tooltipProperties.Entries(); }
+        set { tooltipProperties.SetEntries(value); }
+    }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Scene: the name of the loaded scene.
+// Stand-in for Unity's Scene: the name of the loaded scene and its root objects.
 namespace UnityEngine.SceneManagement
 {
     public struct Scene
@@ -12,5 +12,8 @@ namespace UnityEngine.SceneManagement
         public bool isLoaded { get { return !string.IsNullOrEmpty(m_Name); } }
 
         public bool IsValid() { return isLoaded; }
+
+        // The scene's root objects, kept ones (DontDestroyOnLoad) included.
+        public GameObject[] GetRootGameObjects() { return PlayerLoop.Roots().ToArray(); }
     }
 }
