@@ -62,6 +62,31 @@ public class AbilityInstance : TyrantSerializable
 		}
 	}
 
+	/// <summary>A unit's ability of the abilities table: its ranges from the ability's meta.</summary>
+	public static AbilityInstance Create(AbilityUtility.AbilityEnum id)
+	{
+		var ability = new AbilityInstance();
+		ability.id = id;
+		if (ability.am != null)
+		{
+			ability.maxRange = ability.am.maxCastRange;
+		}
+		return ability;
+	}
+
+	/// <summary>
+	/// The hook through which the simulation carries out a premove with this ability: the owner
+	/// (parent) makes move (its action is this ability's slot, END_CHANNEL to let go of the channel,
+	/// or, when the owner has no premove and channels this ability, the channelled move). It changes
+	/// sim.battleData through BattleRules and returns the mini events that show it, in order (empty
+	/// for none). The simulation has already counted the owner's cooldowns down for the turn; the
+	/// ability sets its own cooldown, channel and cast flags, and may add sim.AddNotice texts.
+	/// </summary>
+	public virtual List<MiniEvent> Execute(BattleSimulation sim, Move move)
+	{
+		throw new NotImplementedException("issue 6: the effect of the ability " + id);
+	}
+
 	/// <summary>True when the channel may be cast again this turn.</summary>
 	public bool CanRecast()
 	{

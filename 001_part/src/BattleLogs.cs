@@ -27,4 +27,16 @@ public class BattleLogs
         logs.networkingLog = new EventLog(networkingLogEnabled ? Path.Combine(logs.gameDir, "networking.log") : null);
         return logs;
     }
+
+    /// <summary>Writes the state of the turn's start to states/&lt;turn&gt;.xml, or, when that turn was
+    /// written before (a replay after a rollback), to the next free "&lt;turn&gt; rollback &lt;n&gt;.xml".</summary>
+    public void SaveState(BattleSerializable state, int turn)
+    {
+        string path = Path.Combine(statesDir, turn + ".xml");
+        for (int n = 1; File.Exists(path); n++)
+        {
+            path = Path.Combine(statesDir, turn + " rollback " + n + ".xml");
+        }
+        state.Save(path);
+    }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Xml.Serialization;
 
 /// <summary>
@@ -48,6 +49,10 @@ public class BattleSerializable : TyrantSerializable
 	/// <summary>Deployed units by turn: [0] acts next.</summary>
 	public List<int> unitTurnOrder = new List<int>();
 	public Scoreboard scoreboard = new Scoreboard();
+	/// <summary>True once the simulation has built what the lobby leaves out (abilities, health, deploy areas, score).</summary>
+	public bool prepared;
+	/// <summary>The highest entity id given out; map objects take the ids after it.</summary>
+	public int lastEntityId;
 
 	/// <summary>The units of battleTeams by unit id.</summary>
 	[XmlIgnore]
@@ -218,15 +223,49 @@ public class BattleSerializable : TyrantSerializable
 		return found;
 	}
 
-	/// <summary>True for a dead unit that still acts, as a ghost.</summary>
+	/// <summary>
+	/// True for a dead unit that still acts, as a ghost: it was deployed and its team still has
+	/// living units.
+	/// </summary>
 	public bool IsGhost(BattleUnitSerializable unit)
 	{
-		throw new NotImplementedException("issue 5: the ghost rule");
+		if (unit == null || unit.health > 0f || !unitTurnOrder.Contains(unit.unitId))
+		{
+			return false;
+		}
+		foreach (BattleTeamSerializable team in battleTeams)
+		{
+			if (team.teamType == GetTeamFromUnit(unit))
+			{
+				return !team.teamDead();
+			}
+		}
+		return false;
 	}
 
-	/// <summary>True when step is a ghost step the rules allow from the tile.</summary>
+	/// <summary>True when step is a ghost step the rules allow from the tile: one tile, any side.</summary>
 	public bool IsGhostStep(HexCoordinates from, Move step)
 	{
-		throw new NotImplementedException("issue 5: the legal ghost steps");
+		return from != null && Move.IsGhostMove(step) && step.moveDirection != null
+			&& HexCoordinates.DistanceBetweenTwoCoordinates(from, step.GhostStepFrom(from)) == 1;
+	}
+
+	/// <summary>A fresh entity id, above every unit's and map object's.</summary>
+	public int NewEntityId()
+	{
+		foreach (int unitId in battleUnits.Keys)
+		{
+			lastEntityId = Math.Max(lastEntityId, unitId);
+		}
+		return ++lastEntityId;
+	}
+
+	/// <summary>Takes over every field of other, so this instance becomes that state (other is used up).</summary>
+	public void Restore(BattleSerializable other)
+	{
+		foreach (FieldInfo field in typeof(BattleSerializable).GetFields(BindingFlags.Public | BindingFlags.Instance))
+		{
+			field.SetValue(this, field.GetValue(other));
+		}
 	}
 }

@@ -56,6 +56,8 @@ public class BattleUnitSerializable : EntitySerializable
 	public JobUtility.JobEnum job;
 	public GenderUtility.GenderEnum gender;
 	public float health;
+	/// <summary>The job's maximum health, set when the battle is built.</summary>
+	public float maxHealth;
 	public bool isStunned;
 	public int visionCircleOffset;
 	public int visionCircleRadius;

@@ -10,6 +10,8 @@ public static class JobUtility
     {
         None = 0,
         Random = 1,
+        Brawler = 2,
+        Spatulamancer = 3,
     }
 
     public enum ArchetypeEnum

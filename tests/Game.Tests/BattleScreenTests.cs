@@ -8,11 +8,13 @@ public class BattleScreenTests : IDisposable
 {
     public void Dispose() { PlayerLoop.Reset(); }
 
-    // The Battle scene with the map, after the client's BattleInit (the simulation's start may not be there yet).
+    // The Battle scene with the map, after the client's BattleInit; the player has a unit of the shipped jobs.
     static TyrantGameAndLobbyClient Loaded()
     {
+        MasterSettings.LoadContent(ContentSource.Base.folder);
         var gs = new GameSettings();
         var offline = new OfflineLobby(gs, BattleStage.Map(), "You");
+        offline.lobby.AddUnitIfAllowed(offline.playerId, JobUtility.JobEnum.Brawler, GenderUtility.GenderEnum.MALE, gs);
         return BattleStage.Load(BattleStage.Map(), offline.lobby.BuildBattle(gs), offline.playerId, offline);
     }
 
@@ -114,6 +116,7 @@ public class BattleScreenTests : IDisposable
         bm.battleData = TwoUnits();
         bm.HardInitUnits();
         BattleUnitSerializable target = bm.battleData.battleUnits[2];
+        bm.sim = null; // no battle clock (the start countdown) holds the numbers
         GameObject container = bm.abilityCombatNumberContainer;
         bm.InstantiateCombatNumber(5, target, 1, container, Color.white, 300, -20, true);
         bm.InstantiateCombatNumber(7, target, 1, container, Color.white, 300, -20, true);
