@@ -30,6 +30,7 @@ public static class BattlePrefabs
         Resources.Register("Prefab/Hex Cell Ghost", Root("Hex Cell Ghost", typeof(HexCell)));
         Resources.Register("Prefab/Hex Cell Label", Root("Hex Cell Label", typeof(Text)));
         Resources.Register("Prefab/Particles/Fog", Root("Fog", typeof(ParticleSystem)));
+        Resources.Register("Prefab/Particles/Meteor", Root("Meteor", typeof(ParticleSystem), typeof(MeteorHelper))); // a meteor object's particle (warp_stone.lua)
         // The look of a unit whose job names none: an animator over a skinned mesh, and 8 rows of one frame.
         Resources.Register(MetaVisuals.DEFAULT_MODEL, UnitModel());
         Resources.Register(MetaVisuals.DEFAULT_SPRITES, UnitSprites());

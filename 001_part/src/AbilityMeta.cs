@@ -29,6 +29,10 @@ public class AbilityMeta : TooltipMeta
 	public bool hardLineDirection;
 	/// <summary>Targets a tile rather than a path of tiles.</summary>
 	public bool targetsTile;
+	/// <summary>The caster's animation for a cast.</summary>
+	public AnimationType animationType;
+	/// <summary>The module of the Lua script that carries the ability out; empty for an ability of the game's code.</summary>
+	public string script;
 	public string modelPath;
 	public string particlePath;
 	public string particleDissipatePath;

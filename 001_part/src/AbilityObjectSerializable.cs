@@ -14,9 +14,9 @@ public class AbilityObjectSerializable : EntitySerializable
 	/// <summary>Turns the object has left.</summary>
 	public int timer;
 
-	/// <summary>True for an object that only its owner's team may see.</summary>
-	public bool SecretFromOtherTeams()
+	/// <summary>True for an object that only its owner's team may see: a scripted one whose script says so.</summary>
+	public virtual bool SecretFromOtherTeams()
 	{
-		throw new System.NotImplementedException("issue 6: which ability objects are secret");
+		return false;
 	}
 }

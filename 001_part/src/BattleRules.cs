@@ -152,10 +152,10 @@ public static class BattleRules
 		}
 	}
 
-	/// <summary>A new map object of the owner's ability on the tile, shown as it appears with the owner's adjustment.</summary>
-	public static AbilityObjectSerializable AddObject(BattleSerializable bs, BattleUnitSerializable owner, AbilityUtility.AbilityEnum abilityType, HexCoordinates tile, MiniEvent miniEvent)
+	/// <summary>A new map object of the owner's ability on the tile (made, or a plain one), shown as it appears with the owner's adjustment.</summary>
+	public static AbilityObjectSerializable AddObject(BattleSerializable bs, BattleUnitSerializable owner, AbilityUtility.AbilityEnum abilityType, HexCoordinates tile, MiniEvent miniEvent, AbilityObjectSerializable made = null)
 	{
-		var aos = new AbilityObjectSerializable();
+		var aos = made ?? new AbilityObjectSerializable();
 		aos.entityId = bs.NewEntityId();
 		aos.abilityType = abilityType;
 		aos.parent = owner;

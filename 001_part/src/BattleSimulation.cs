@@ -647,6 +647,7 @@ public class BattleSimulation
 					ability.remainingCooldown--;
 				}
 			}
+			EffectUtility.CountDown(unit);
 		}
 		if (activation.stunned)
 		{

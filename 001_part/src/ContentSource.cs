@@ -13,14 +13,16 @@ public class ContentSource
 
     static ContentSource baseSource;
 
-    /// <summary>The base content: the Content folder in the settings folder.</summary>
+    /// <summary>The base content: the Content folder in the settings folder (taken again when the
+    /// settings folder changes, as between the tests' games).</summary>
     public static ContentSource Base
     {
         get
         {
-            if (baseSource == null)
+            string folder = DirectoryConstants.PUBLIC_SETTINGS_FULL_PATH + BASE_FOLDER_NAME;
+            if (baseSource == null || baseSource.folder != folder)
             {
-                baseSource = new ContentSource(DirectoryConstants.PUBLIC_SETTINGS_FULL_PATH + BASE_FOLDER_NAME);
+                baseSource = new ContentSource(folder);
             }
             return baseSource;
         }

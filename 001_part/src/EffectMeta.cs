@@ -5,6 +5,8 @@ using System;
 public class EffectMeta : TooltipMeta
 {
 	public EffectUtility.EffectEnum effectType;
+	/// <summary>A buff; else the effect is a debuff.</summary>
+	public bool buff;
 	/// <summary>Resources path of the particle played where the effect lands.</summary>
 	public string adjustmentParticlePath;
 }

@@ -11,6 +11,9 @@ public class GameTypePackage : TyrantSerializable
     public string name;
     public string author;
     public string description;
+    /// <summary>Lua scripts by module name (e.g. "abilities/luacasting_etherwarp"): they run in place of
+    /// the base content's scripts of the same module.</summary>
+    public List<SerializableEntry<string, string>> scripts = new List<SerializableEntry<string, string>>();
 
     /// <summary>The problems that keep the rules from loading; empty when they load.</summary>
     public List<string> Validate()

@@ -20,6 +20,15 @@ public static class LuaApi
         return hexes;
     }
 
+    // The hexes as a Lua array of hex userdata.
+    public static Table HexTable(Script script, IEnumerable<HexCoordinates> hexes)
+    {
+        Table t = new Table(script);
+        foreach (HexCoordinates hex in hexes)
+            t.Append(UserData.Create(new HexCoordinates(hex.X, hex.Z, hex.Height)));
+        return t;
+    }
+
     // The object inside a userdata when it is a T; else null.
     public static T Unwrap<T>(DynValue v) where T : class
     {

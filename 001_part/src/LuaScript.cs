@@ -14,10 +14,7 @@ public class LuaScript
     {
         Lua = lua;
         Name = name;
-        table = new Table(lua.Script);
-        Table meta = new Table(lua.Script);
-        meta["__index"] = lua.Script.Globals;
-        table.MetaTable = meta;
+        table = lua.NewEnvironment();
         using (lua.Contain())
         {
             lua.Script.DoString(code, table, name);
@@ -36,7 +33,8 @@ public class LuaScript
     }
 
     // Calls the script's function and answers its first result. A script error (a budget fault
-    // too) is logged and answers Nil, so view code calling every frame goes on.
+    // too, or a failure of a game method it called) is logged and answers Nil, so view code
+    // calling every frame goes on.
     public DynValue Call(string functionName, params DynValue[] args)
     {
         DynValue function = table.Get(functionName);
@@ -48,10 +46,11 @@ public class LuaScript
         DynValue[] arguments = new DynValue[args.Length];
         for (int i = 0; i < args.Length; i++)
             arguments[i] = args[i] ?? DynValue.Nil;
-        // Shares the run of an enclosing Contain, or starts one.
-        Lua.Budget.Enter(Name + "." + functionName, false);
         try
         {
+            // Shares the run of an enclosing Contain, or starts one. Inside the try: a run already
+            // spent faults here, with the scope open for the finally.
+            Lua.Budget.Enter(Name + "." + functionName, false);
             DynValue result = Lua.Script.Call(function, arguments);
             if (result.Type == DataType.Tuple)
                 result = result.Tuple.Length > 0 ? result.Tuple[0] : DynValue.Nil;
@@ -60,6 +59,12 @@ public class LuaScript
         catch (InterpreterException e)
         {
             Lua.Log.Error(string.Format("[Lua] {0}.{1}: {2}", Name, functionName, e.DecoratedMessage ?? e.Message));
+            return DynValue.Nil;
+        }
+        catch (Exception e)
+        {
+            // A game method the script called failed on the script's arguments; the script stays usable.
+            Lua.Log.Error(string.Format("[Lua] {0}.{1}: {2}", Name, functionName, e.Message));
             return DynValue.Nil;
         }
         finally
