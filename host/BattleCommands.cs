@@ -1,5 +1,7 @@
 // The host's battle commands: `tile X Z [right]` points the mouse at a hex tile through the main camera and
 // clicks there (the right button with `right`); `hover PATH` sends a pointer enter to the object at PATH.
+// The camera may still be gliding (to a unit just selected): in the frame of the click, Pointer points the mouse
+// again through the camera as that frame's fixed steps left it, before the cursor managers read it.
 using System;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -24,9 +26,23 @@ public static class BattleCommands
     {
         string[] words = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length < 2 || Camera.main == null) return false;
-        Input.mousePosition = ScreenPoint(int.Parse(words[0]), int.Parse(words[1]));
+        pointed = new HexCoordinates(int.Parse(words[0]), int.Parse(words[1]));
+        Input.mousePosition = ScreenPoint(pointed.X, pointed.Z);
         Input.TapMouseButton(words.Length > 2 && words[2] == "right" ? 1 : 0);
         return true;
+    }
+
+    // The tile of the click to come.
+    static HexCoordinates pointed;
+
+    // On the main camera: made with the scene, it is updated before the battle components that read the mouse.
+    public class Pointer : MonoBehaviour
+    {
+        void Update()
+        {
+            if (pointed != null) Input.mousePosition = ScreenPoint(pointed.X, pointed.Z);
+            pointed = null;
+        }
     }
 
     public static bool Hover(string path)

@@ -94,6 +94,8 @@ public static class BattlePrefabs
     {
         var go = Root("CursorManager", typeof(BattleCursorManager));
         go.GetComponent<BattleCursorManager>().cursorHeight = 0.05f;
+        // Unity's serializer gives the prefab a tile (0, 0) there: the cursor has one before the mouse meets the map.
+        go.GetComponent<BattleCursorManager>().hexCoordinatePosition = new HexCoordinates();
         return go;
     }
 
@@ -118,13 +120,17 @@ public static class BattlePrefabs
 
     static GameObject DebugMultiplayer()
     {
-        var root = Root("DebugMultiplayer", typeof(DebugMultiplayerController));
+        var root = Root("DebugMultiplayer", typeof(DebugMultiplayerController), typeof(DebugActionSaver));
         var display = Child(Child(root, "Canvas", typeof(Canvas)), "DebugMultiplayerDisplay", typeof(RectTransform));
         foreach (string panel in new[] { "MTL", "Phase", "Turn", "ServerMessage", "MiniEvent" })
             Label(Child(display, panel + "-Panel", typeof(RectTransform)), panel);
         foreach (string field in new[] { "TurnToResetTo", "gameSpeed", "drain" })
             Child(display, field, typeof(InputField));
         Child(display, "fog", typeof(Image), typeof(Toggle));
+        var debug = root.GetComponent<DebugMultiplayerController>();
+        SceneUI.Button(display.transform, "Rollback", "Roll back to turn", debug.RollbackButton);
+        SceneUI.Button(display.transform, "FreezeMTL", "Freeze timer", debug.FreezeMTLButton);
+        SceneUI.Button(display.transform, "SaveServerMessages", "Save server messages", debug.SaveServerMessagesButton);
         return root;
     }
 

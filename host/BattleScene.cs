@@ -44,6 +44,7 @@ public static class BattleScene
         go.tag = "MainCamera";
         go.transform.rotation = Quaternion.Euler(50f, 0f, 0f);
         LevelCameraManager orbit = go.AddComponent<LevelCameraManager>();
+        go.AddComponent<BattleCommands.Pointer>();
         orbit.distance = 22f;
         orbit.distanceMin = 6f;
         orbit.distanceMax = 40f;

@@ -2,7 +2,9 @@
 // A PATH is an object's path ("popup holder/popup canvas/popup panel/name input field"); it may be quoted.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -61,6 +63,9 @@ public class Commands
             case "click":
                 Click(rest);
                 break;
+            case "pick":
+                Pick(rest);
+                break;
             case "key":
                 Input.TapKey(Key(rest));
                 framesLeft = 1;
@@ -88,25 +93,43 @@ public class Commands
     void TypeInto(string rest)
     {
         string path, text;
-        if (rest.StartsWith("\""))
-        {
-            int end = rest.IndexOf('"', 1);
-            path = rest.Substring(1, end - 1);
-            text = rest.Substring(end + 1).TrimStart();
-        }
-        else
-        {
-            // The longest leading words that name a field; the rest is the text.
-            path = rest;
-            while (Find(path)?.GetComponent<InputField>() == null && path.LastIndexOf(' ') > 0)
-                path = path.Substring(0, path.LastIndexOf(' '));
-            text = rest.Substring(path.Length).TrimStart();
-        }
+        PathAndText(rest, typeof(InputField), out path, out text);
         GameObject go = Target(path);
         if (go == null) return;
         InputField field = go.GetComponent<InputField>();
         if (field == null) Console.WriteLine("no input field at " + path);
         else if (!field.SubmitText(text)) Console.WriteLine("the input field at " + path + " can't be edited");
+    }
+
+    // PATH TEXT: a quoted path, or the longest leading words that name an object with the component; the rest
+    // is the text.
+    static void PathAndText(string rest, Type component, out string path, out string text)
+    {
+        if (rest.StartsWith("\""))
+        {
+            int end = rest.IndexOf('"', 1);
+            path = rest.Substring(1, end - 1);
+            text = rest.Substring(end + 1).TrimStart();
+            return;
+        }
+        path = rest;
+        while (Find(path)?.GetComponent(component) == null && path.LastIndexOf(' ') > 0)
+            path = path.Substring(0, path.LastIndexOf(' '));
+        text = rest.Substring(path.Length).TrimStart();
+    }
+
+    // A dropdown's option, by its text (as show prints the options) or its number from 0.
+    void Pick(string rest)
+    {
+        string path, option;
+        PathAndText(rest, typeof(Dropdown), out path, out option);
+        GameObject go = Target(path);
+        if (go == null) return;
+        Dropdown dropdown = go.GetComponent<Dropdown>();
+        int index = dropdown == null ? -1 : dropdown.options.FindIndex(o => string.Equals(o.text, option, StringComparison.OrdinalIgnoreCase));
+        if (dropdown == null) Console.WriteLine("no dropdown at " + path);
+        else if (index < 0 && !int.TryParse(option, out index)) Console.WriteLine("no option " + option + " at " + path);
+        else dropdown.value = index;
     }
 
     // A button, or a toggle.
@@ -136,7 +159,7 @@ public class Commands
         if (path.Trim().Length == 0)
         {
             foreach (GameObject root in SceneManager.GetActiveScene().GetRootGameObjects())
-                Show(root.transform, root.name);
+                Show(root.transform, Name(root.transform));
             return;
         }
         GameObject go = Target(path);
@@ -148,15 +171,49 @@ public class Commands
         if (!t.gameObject.activeInHierarchy || Mathf.Abs(t.localScale.x) < 0.01f || Mathf.Abs(t.localScale.y) < 0.01f) return;
         InputField field = t.GetComponent<InputField>();
         Text text = t.GetComponent<Text>();
+        Toggle toggle = t.GetComponent<Toggle>();
+        Dropdown dropdown = t.GetComponent<Dropdown>();
         InputField owner = t.parent != null ? t.parent.GetComponent<InputField>() : null;
         if (field != null) Console.WriteLine("  " + path + ": [" + field.text + "]");
         else if (text != null && (owner == null || owner.textComponent != text)) Console.WriteLine("  " + path + ": " + text.text);
-        foreach (Transform child in t) Show(child, path + "/" + child.name);
+        if (toggle != null) Console.WriteLine("  " + path + ": " + (toggle.isOn ? "(on)" : "(off)"));
+        if (dropdown != null) Console.WriteLine("  " + path + ": {" + string.Join(" | ", dropdown.options.Select(o => o.text)) + "}");
+        foreach (Transform child in t) Show(child, path + "/" + Name(child));
     }
 
-    static GameObject Find(string path)
+    // An object's name in a path: "name#2" for the second of the active siblings so named, and so on.
+    static string Name(Transform t)
     {
-        return path.Length == 0 ? null : GameObject.Find(path);
+        IEnumerable<Transform> siblings = Siblings(t.parent);
+        int n = siblings.TakeWhile(s => s != t).Count(s => s.gameObject.activeSelf && s.name == t.name) + 1;
+        return n > 1 ? t.name + "#" + n : t.name;
+    }
+
+    static IEnumerable<Transform> Siblings(Transform parent)
+    {
+        return parent != null ? parent.Cast<Transform>()
+            : SceneManager.GetActiveScene().GetRootGameObjects().Select(go => go.transform);
+    }
+
+    // The active object at the path; a "name#n" part (as show prints them) makes it a path from a root.
+    public static GameObject Find(string path)
+    {
+        if (path.Length == 0) return null;
+        if (path.IndexOf('#') < 0) return GameObject.Find(path);
+        Transform t = null;
+        foreach (string part in path.Split('/'))
+        {
+            string name = part;
+            int n = 1, hash = part.LastIndexOf('#');
+            if (hash > 0 && int.TryParse(part.Substring(hash + 1), out int k))
+            {
+                name = part.Substring(0, hash);
+                n = k;
+            }
+            t = Siblings(t).Where(s => s.gameObject.activeSelf && s.name == name).Skip(n - 1).FirstOrDefault();
+            if (t == null) return null;
+        }
+        return t.gameObject.activeInHierarchy ? t.gameObject : null;
     }
 
     // The active object at the path, or null with a word why.

@@ -45,6 +45,28 @@ public static class SceneUI
         return button;
     }
 
+    // A toggle with its label.
+    public static Toggle Toggle(Transform parent, string name, string label)
+    {
+        Toggle toggle = Node(parent, name).AddComponent<Toggle>();
+        Text(toggle.transform, "Label", label);
+        return toggle;
+    }
+
+    // A dropdown with its caption ("Label"), which shows the chosen option.
+    public static Dropdown Dropdown(Transform parent, string name)
+    {
+        Dropdown dropdown = Node(parent, name).AddComponent<Dropdown>();
+        dropdown.captionText = Text(dropdown.transform, "Label", "");
+        return dropdown;
+    }
+
+    // A scroll view's content, where a list's rows go: "Scroll View/Viewport/Content" under parent.
+    public static GameObject ScrollContent(Transform parent)
+    {
+        return Node(Node(Node(parent, "Scroll View").transform, "Viewport").transform, "Content");
+    }
+
     // A menu panel (MenuUIThing) in its own canvas, as the lobby's show and hide calls expect.
     public static GameObject Menu(Transform parent, string canvasName, string panelName, bool showMe = false)
     {

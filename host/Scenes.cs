@@ -8,10 +8,13 @@ public static class Scenes
     public static void Register()
     {
         ChatPrefabs.Register();
+        LobbyPrefabs.Register();
         SceneManager.RegisterScene("SALTMasterRoom", MasterRoomScene.Build);
         SceneManager.RegisterScene("Server", Server);
         SceneManager.RegisterScene("LobbyServer", LobbyServer);
         SceneManager.RegisterScene("Battle", BattleScene.Build);
+        SceneManager.RegisterScene("GameRunner", GameRunnerScene.Build);
+        SceneManager.RegisterScene("ExampleBattle", ExampleBattleScene.Build);
         BattlePrefabs.Register();
     }
 

@@ -361,6 +361,7 @@ public class BattleManager : MonoBehaviour, IBattleComponent {
 		if (PlayerController._instance != null) {
 			PlayerController._instance.RefreshVisibleTiles();
 			PlayerController._instance.divination.Forget();
+			if (PlayerController._instance.bum != null) PlayerController._instance.ForcePrepareMove(); // the wipe took the aim's range tiles: aim again as the fight starts
 		}
 		stopAnimating = false;
 	}
@@ -988,7 +989,8 @@ public class BattleManager : MonoBehaviour, IBattleComponent {
 			}
 
 			// we add this complexity because the units can move, so we have to first check if the forcemove reverts the unit to the current position, because this took way way way to long to discover otherwise
-			if (miniEventPos == 0 && battleUnits.ContainsKey(adjPair.Key) && previous != null) {
+			// (a unit not yet deployed in that state, as in the first turn's, taken before the deployment, has no position to revert to)
+			if (miniEventPos == 0 && battleUnits.ContainsKey(adjPair.Key) && previous != null && previous.unitTurnOrder.Contains(adjPair.Key)) {
 				BattleUnitSerializable bus = previous.battleUnits[adjPair.Key];
 				HexCoordinates gridPos = new HexCoordinates(bus.gridX, bus.gridZ);
 				em.ForcePosition(gridPos);

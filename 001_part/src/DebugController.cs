@@ -1,3 +1,4 @@
+using System.IO;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -25,7 +26,7 @@ public class DebugController : MonoBehaviour {
 	}
 
 	public void SaveBattleButton () {
-		BattleManager._instance.battleData.Save(savedBattlePath.text);
+		BattleManager._instance.battleData.Save(Path.Combine(masterSettings.internalSettings.gameEventLoaderDir, savedBattlePath.text));
 	}
 
 	public static void LoadBattle (string path) {
@@ -41,8 +42,8 @@ public class DebugController : MonoBehaviour {
 		BattleManager._instance.sim.LoadState(_levelInfo);
 	}
 	public void LoadBattleButton(){
-		// The path is relative to the game_event_loader folder and uses a Windows separator.
-		LoadBattle("game_event_loader\\" +  savedBattlePath.text);
+		// Save and Load take the path in the game event loader folder (or a full path).
+		LoadBattle(Path.Combine(masterSettings.internalSettings.gameEventLoaderDir, savedBattlePath.text));
 	}
 
 	private void HandleInput(){

@@ -92,13 +92,14 @@ public class DebugMultiplayerController : MonoBehaviour, IBattleComponent {
 	public  void SendGameLogs(bool sendMapData){
 
 		// The name defaults to "server", becomes "testrunner" in the GameRunner scene, and becomes
-		// the local player's lowercased name whenever a PlayerController exists.
+		// the local player's lowercased name whenever a PlayerController has a player (not a spectator).
 		string playerName = "server";
 		if(SceneManager.GetActiveScene().name=="GameRunner"){
  			playerName = "testrunner";
         }
-        if(PlayerController._instance!=null){
-        	playerName = BattleManager._instance.battlePlayers[PlayerController._instance.playerId].playerName.ToLower();
+        BattlePlayerSerializable player;
+        if(PlayerController._instance!=null&&BattleManager._instance.battlePlayers.TryGetValue(PlayerController._instance.playerId, out player)){
+        	playerName = player.playerName.ToLower();
         }
 
         HexCellDataList mapData = null;

@@ -49,6 +49,7 @@ public static class GameLogShipper
 		var zipName = gameDir + Path.DirectorySeparatorChar + gameName + "." + playerName + ".zip";
 		var playerLog = Application.consoleLogPath;
 
+		Directory.CreateDirectory(gameDir);
 		gameSettings.Save(gameDir + Path.DirectorySeparatorChar + "gameSettings.xml");
 		if (map != null)
 		{
@@ -73,9 +74,9 @@ public static class GameLogShipper
 		}
 		using (var zip = new ZipFile())
 		{
-			// The whole folder is zipped with its files at the archive root, so zips left there by
-			// earlier calls are packed in too.
-			zip.AddDirectory(gameDir, "");
+			// The whole folder is zipped with its files at the archive root, without the zips left
+			// there by earlier calls.
+			zip.AddSelectedFiles("name != *.zip", gameDir, "", true);
 			zip.Save(zipName);
 		}
 

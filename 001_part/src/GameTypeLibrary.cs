@@ -73,6 +73,23 @@ public static class GameTypeLibrary
         return null;
     }
 
+    /// <summary>Every package of the library, by name: those in memory and, with UseDisk, every package
+    /// file in the Download folder, whatever its file name.</summary>
+    public static List<GameTypePackage> All()
+    {
+        if (UseDisk && Directory.Exists(DownloadFolder))
+        {
+            foreach (string file in Directory.GetFiles(DownloadFolder, "*.xml"))
+            {
+                GameTypePackage package = new GameTypePackage().Load(file);
+                packages[package.Hash()] = package;
+            }
+        }
+        var all = new List<GameTypePackage>(packages.Values);
+        all.Sort((a, b) => string.CompareOrdinal(a.name, b.name));
+        return all;
+    }
+
     static bool IsHex(string text)
     {
         foreach (char c in text)

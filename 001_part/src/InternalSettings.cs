@@ -12,7 +12,8 @@ public class InternalSettings : TyrantSerializable
 
     /// <summary>Relative folder the game runner downloads logs into.</summary>
     public string gameEventLoaderDir = "game_event_loader";
-    /// <summary>Path on the log host of the log listing, ending in "/".</summary>
+    /// <summary>What follows the matchmaking host in the URL of the log listing: an optional ":port",
+    /// then the path, ending in "/".</summary>
     public string hostLogLocation = "/logs/";
     /// <summary>UI things hide while the camera turns for more than this many frames.</summary>
     public float turnOffUIFrames = 3;

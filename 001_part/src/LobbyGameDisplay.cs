@@ -16,6 +16,12 @@ public class LobbyGameDisplay : MonoBehaviour
     public GameObject selectedHighlight;
     public bool selected;
 
+    /// <summary>A new row is drawn once its game is set.</summary>
+    void Start()
+    {
+        Refresh();
+    }
+
     /// <summary>Draws the row from lobbyGame. The list masks a set password as "true".</summary>
     public void Refresh()
     {

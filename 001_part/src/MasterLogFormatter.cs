@@ -37,12 +37,14 @@ public class MasterLogFormatter
 	private void Init()
 	{
 		var settings = MasterSettings.instance.internalSettings;
-		this.outputDirPath = "./" + settings.gameEventLoaderDir;
+		this.outputDirPath = Path.Combine(".", settings.gameEventLoaderDir);
 		this.hostLogLocation = "https://" + MasterSettings.instance.clientSettings.matchMakingClient.ip + settings.hostLogLocation;
 
-		this.outputGameDir = outputDirPath + Path.DirectorySeparatorChar + gameName;
+		// The folders are named in lower case, as the zips' player folders are and as TestRunner
+		// reads them.
+		this.outputGameDir = outputDirPath + Path.DirectorySeparatorChar + gameName.ToLower();
 
-		this.outputGameDirPlayer = this.outputGameDir + Path.DirectorySeparatorChar + playerName;
+		this.outputGameDirPlayer = this.outputGameDir + Path.DirectorySeparatorChar + (playerName ?? "").ToLower();
 	}
 
 	private void DownloadFiles()
@@ -167,11 +169,11 @@ public class MasterLogFormatter
 		{
 			var fileName = Path.GetFileName(file);
 			
-			// The first state is copied out as init.xml; the copy throws if the target exists or
-			// the player folder is missing.
+			// The first state is copied out as init.xml; the copy throws if the player folder is
+			// missing (a typed name that is only part of the zip's player name).
 			if(fileName == "1.xml")
 			{
-				System.IO.File.Copy(file, this.outputGameDirPlayer + Path.DirectorySeparatorChar + "init.xml");
+				System.IO.File.Copy(file, this.outputGameDirPlayer + Path.DirectorySeparatorChar + "init.xml", true);
 			}
 			
 			var xml = File.ReadAllText (file);
@@ -181,9 +183,11 @@ public class MasterLogFormatter
 			// Attributes are removed so the formatted states show only the element structure.
 			RemoveAllAttributes(document);
 			
-			var w = new XmlTextWriter(directoryOut + Path.DirectorySeparatorChar + fileName, null);
-			w.Formatting = Formatting.Indented;
-			document.Save(w);
+			using (var w = new XmlTextWriter(directoryOut + Path.DirectorySeparatorChar + fileName, null))
+			{
+				w.Formatting = Formatting.Indented;
+				document.Save(w);
+			}
 		}
 	}
 

@@ -189,7 +189,7 @@ public class TestRunner : MonoBehaviour
         }
       case BattleConstants.BATTLE_EVENTS.QUEUE_ABILITY_REJECTED:
         {
-          // A logged rejection is reproduced by cancelling the premove.
+          // A logged cancel (CANCEL_PREMOVE, the same value) is replayed as a cancel.
           clientHelper.RequestCancelPremove(gm.id);
           break;
         }

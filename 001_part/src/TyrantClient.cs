@@ -274,6 +274,7 @@ public abstract class TyrantClient<I, O> : MonoBehaviour
         reader.Close();
         socket.Close();
         socketReady = false;
+        streamBeingReadFrom = false;
     }
 
     void OnApplicationQuit()

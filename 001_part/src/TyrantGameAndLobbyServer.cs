@@ -208,6 +208,7 @@ public class TyrantGameAndLobbyServer : TyrantServer<GeneralNetworkingMessage, G
         catch (LobbyException e)
         {
             LobbyMessage m = new LobbyMessage();
+            m.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.ERROR;
             m.message = e.Message;
             Broadcast(new GeneralNetworkingMessage(m), c);
         }
@@ -609,6 +610,7 @@ public class TyrantGameAndLobbyServer : TyrantServer<GeneralNetworkingMessage, G
                 // Countdown length in milliseconds. CountDown subtracts deltaTime × 1000 each
                 // tick, so this is 4 seconds.
                 gameStartTimer = 4000;
+                GetComponent<TyrantMatchMakingLobbyClient>().SendGameStartedMessageToServer();
             }
             else
             {
@@ -648,17 +650,18 @@ public class TyrantGameAndLobbyServer : TyrantServer<GeneralNetworkingMessage, G
                 return;
             }
         }
-        SetClientName(c, input);
-        AddClientToLobby(c);
-
         LobbyMessage lm = new LobbyMessage();
 
-        // send the game settings to the client
+        // send the game settings to the client, before the lobby state that its lobby view reads
+        // them for
         StampBaseContent();
         lm.contents = gameSettings;
         lm.contents2 = hexGridData;
         lm.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.SEND_GAME_SETTINGS;
         Broadcast(new GeneralNetworkingMessage(lm), c);
+
+        SetClientName(c, input);
+        AddClientToLobby(c);
     }
 
     private void ReceiveReadyRequest(TyrantServerClient c, LobbyMessage input)
@@ -720,7 +723,6 @@ public class TyrantGameAndLobbyServer : TyrantServer<GeneralNetworkingMessage, G
                 SendFreshLobbyState();
 
                 GetComponent<TyrantMatchMakingLobbyClient>().SendGameSettingsToMatchmakingServer(gameSettings);
-                GetComponent<TyrantMatchMakingLobbyClient>().SendGameStartedMessageToServer();
 
                 MasterSettings.instance.gameSettings = tempSettings;
             }

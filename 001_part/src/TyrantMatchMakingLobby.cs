@@ -315,10 +315,9 @@ public class GameLobbyXML : TyrantSerializable
 		List<LobbyTeam> lt = new List<LobbyTeam>();
 	
 		// Draws one team at random each pass and moves it to the new list until the source is
-		// empty. Next's upper bound is exclusive, so with Count-1 the last remaining team is never
-		// drawn before it is the only one left (Next(0,0) returns 0).
+		// empty. Next's upper bound is exclusive, so every remaining team can be drawn.
 		for (int i = this.inactivePlayableTeams.Count - 1; i >= 0 ; i--) {
-			int ri = Utility.random.Next(0,inactivePlayableTeams.Count-1);
+			int ri = Utility.random.Next(0,inactivePlayableTeams.Count);
 			lt.Add(this.inactivePlayableTeams[ri]);
 			this.inactivePlayableTeams.RemoveAt(ri);								
 		}

@@ -295,6 +295,9 @@ public abstract class TyrantServer<I,O>: MonoBehaviour
                 break;
             }
 
+            // A message still being read is left to its read: peeking at the socket now races that read
+            // for the bytes and can block the loop until the client sends again.
+            if (c.streamBeingReadFrom) continue;
             if (!IsConnected(c.tcp))
             {
                 disconnectList.Add(c);

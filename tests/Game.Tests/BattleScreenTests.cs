@@ -8,25 +8,213 @@ public class BattleScreenTests : IDisposable
 {
     public void Dispose() { PlayerLoop.Reset(); }
 
-    // The Battle scene with the map, after the client's BattleInit; the player has a unit of the shipped jobs.
-    static TyrantGameAndLobbyClient Loaded()
+    static string[] Faults(int count = -1)
     {
-        MasterSettings.LoadContent(ContentSource.Base.folder);
-        var gs = new GameSettings();
-        var offline = new OfflineLobby(gs, BattleStage.Map(), "You");
-        offline.lobby.AddUnitIfAllowed(offline.playerId, JobUtility.JobEnum.Brawler, GenderUtility.GenderEnum.MALE, gs);
-        return BattleStage.Load(BattleStage.Map(), offline.lobby.BuildBattle(gs), offline.playerId, offline);
+        return BattleStage.exceptions.Take(count < 0 ? BattleStage.exceptions.Count : count).Where(e => !e.Contains("NotImplementedException")).ToArray();
     }
 
-    static string[] Faults()
+    // The Battle scene after the client's BattleInit: a battle on the test map between the player's units (in the
+    // first team) and one Brawler of another player (no bots), through the first countdown to the deployment.
+    static BattleManager Deployment(bool fog, params JobUtility.JobEnum[] jobs)
     {
-        return BattleStage.exceptions.Take(BattleStage.loggedByInit).Where(e => !e.Contains("NotImplementedException")).ToArray();
+        MasterSettings.LoadContent(ContentSource.Base.folder);
+        var gs = new GameSettings { fogOfWar = fog };
+        var offline = new OfflineLobby(gs, BattleStage.Map(), "You");
+        foreach (var job in jobs) offline.lobby.AddUnitIfAllowed(offline.playerId, job, GenderUtility.GenderEnum.MALE, gs);
+        int other = offline.lobby.AddPlayerToLobby(new TyrantServerClient(null));
+        offline.lobby.ForceMovePlayer(other, offline.lobby.activePlayableTeams[1].teamType);
+        offline.lobby.AddUnitIfAllowed(other, JobUtility.JobEnum.Brawler, GenderUtility.GenderEnum.MALE, gs);
+        BattleStage.Load(BattleStage.Map(), offline.lobby.BuildBattle(gs), offline.playerId, offline);
+        EndCountdown();
+        return BattleManager._instance;
+    }
+
+    // Ends the running countdown (as the debug tools do) and runs a step.
+    static void EndCountdown()
+    {
+        BattleManager._instance.sim.minimumMoveTimer = 1;
+        PlayerLoop.Frame(0.02f);
+    }
+
+    static BattleUnitSerializable Mine(int index = 0) => BattleManager._instance.battlePlayers[PlayerController._instance.playerId].units[index];
+    static BattleUnitSerializable Theirs() => BattleManager._instance.battleData.battleUnits.Values.Last();
+
+    // The player's units are deployed by clicks on free tiles of their area, the other's by the simulation;
+    // then the fight begins with the player's first unit to act.
+    static void Fight()
+    {
+        var sim = BattleManager._instance.sim;
+        foreach (var unit in BattleManager._instance.battlePlayers[PlayerController._instance.playerId].units)
+            BattleStage.ClickTile(sim.FreeDeployTiles(unit.unitId)[0].X, sim.FreeDeployTiles(unit.unitId)[0].Z);
+        Assert.True(sim.DeployUnit(Theirs().unitId, sim.FreeDeployTiles(Theirs().unitId)[0], DirectionUtility.sideHexagonDirections.west));
+        EndCountdown();
+        EndCountdown();
+    }
+
+    static void Until(Func<bool> done)
+    {
+        for (int i = 0; !done(); i++)
+        {
+            Assert.True(i < 500, "stuck in " + BattleManager._instance.battleData.levelPhase);
+            PlayerLoop.Frame(0.02f);
+        }
+    }
+
+    static void Key(KeyCode key)
+    {
+        Input.TapKey(key);
+        PlayerLoop.Frame(0.02f);
+    }
+
+    [Fact]
+    public void ClicksDeployTheUnitsAndQueueTheOrdersTheCourierSends()
+    {
+        BattleManager bm = Deployment(false, JobUtility.JobEnum.Brawler, JobUtility.JobEnum.Spatulamancer);
+        HexCoordinates tile = bm.sim.FreeDeployTiles(Mine().unitId)[0];
+        Input.mousePosition = BattleCommands.ScreenPoint(tile.X, tile.Z);
+        PlayerLoop.Frame(0.02f);
+        // The unit to deploy follows the cursor as a ghost in the plan look.
+        Assert.Equal(HexCoordinates.ToWorldPosition(HexGrid._instance.GetHighestTile(tile)), PlayerController._instance.deployGhost.transform.position);
+        Assert.NotNull(PlayerController._instance.deployGhost.transform.Find("Model"));
+        Fight();
+        Assert.Equal(new[] { tile.X, tile.Z }, new[] { Mine().gridX, Mine().gridZ });
+        Assert.Equal(DirectionUtility.sideHexagonDirections.east, Mine().hexDirection);
+        Assert.Equal(new[] { Mine().unitId, Theirs().unitId, Mine(1).unitId }, bm.battleData.unitTurnOrder);
+        // The first unit is selected and aims its first ability: its range is drawn.
+        Assert.Equal(Mine().unitId, PlayerController._instance.currentUnitId);
+        Assert.NotNull(GameObject.Find("TileVisuals/RangeTiles/range tiles"));
+        Assert.True(BattleCommands.Hover("UIManager/UICanvas/PlayerUI/Tooltips/abilityOne"));
+        Assert.Equal("Slam", GameObject.Find("UIManager/UICanvas/Tooltip Panel/Tooltip/Name").GetComponent<UnityEngine.UI.Text>().text);
+
+        // Space skips the turn: the order goes at once, and the unit acts.
+        Key(KeyCode.Space);
+        PlayerLoop.Frame(0.02f);
+        Assert.Equal(BattleUnitSerializable.UnitAction.skip, Mine().lastAction.action);
+        Assert.Equal(Mine().unitId, bm.battleData.unitTurnOrder.Last());
+        // A click on the selected unit's own tile queues a turn toward the side clicked (east); X cancels it.
+        Key(KeyCode.Alpha2);
+        Assert.Equal(Mine(1).unitId, PlayerController._instance.currentUnitId);
+        BattleStage.ClickTile(Mine(1).gridX, Mine(1).gridZ);
+        Assert.Equal(BattleUnitSerializable.UnitAction.FACE, Mine(1).premove.action);
+        Assert.Equal(DirectionUtility.sideHexagonDirections.east, Mine(1).premove.moveDirection.endTileFacing);
+        Key(KeyCode.X);
+        Assert.Null(Mine(1).premove);
+        // Bled to death on its turn while the first unit stands, it is a ghost: a click on a neighbouring tile queues its step.
+        Mine(1).health = 0.1f;
+        Assert.True(bm.sim.AddToMoveQueue(Theirs().unitId, new Move(BattleUnitSerializable.UnitAction.skip, new MoveDirection(DirectionUtility.sideHexagonDirections.west)), false));
+        Until(() => bm.battleData.IsGhost(Mine(1)) && bm.sim.minimumMoveTimer <= 0);
+        Key(KeyCode.Alpha2);
+        BattleStage.ClickTile(Mine(1).gridX, Mine(1).gridZ + 1);
+        Assert.Equal(BattleUnitSerializable.UnitAction.move, Mine(1).premove.action);
+        Assert.Equal(new HexCoordinates(Mine(1).gridX, Mine(1).gridZ + 1), Mine(1).premove.GhostStepFrom(Mine(1).BodyTile()));
+        Assert.NotNull(GameObject.Find("TileVisuals/Premove/ghost step " + Mine(1).unitId));
+    }
+
+    // An ability that steps its unit along the move, then hits every other unit for 12 and heals its own for 5.
+    public class StepAndStrike : AbilityInstance
+    {
+        public override System.Collections.Generic.List<MiniEvent> Execute(BattleSimulation sim, Move move)
+        {
+            MiniEvent step = new MiniEvent(), hit = new MiniEvent();
+            BattleRules.MoveEntity(sim.battleData, parent, move.moveDirection.newHexCoordinates(BattleRules.Tile(parent)), MoveType.LINEAR, step);
+            foreach (var unit in sim.battleData.battleUnits.Values.Where(unit => unit != parent)) BattleRules.Damage(sim.battleData, unit, 12, parent.unitId, hit);
+            BattleRules.Damage(sim.battleData, parent, -5, parent.unitId, hit);
+            return new System.Collections.Generic.List<MiniEvent> { step, hit };
+        }
+    }
+
+    // The text of the number named "<unit id> <turn> <kind>" (this turn's) in the container; null when there is none.
+    static string Number(GameObject container, BattleUnitSerializable unit, string kind = "leader")
+    {
+        Transform canvas = container.transform.Find(unit.unitId + " " + BattleManager._instance.battleData.turnCounter + " " + kind);
+        return canvas == null ? null : canvas.GetComponentInChildren<CombatNumber>().damageText.text;
+    }
+
+    [Fact]
+    public void ATurnsMiniEventsReachTheViewsInOrderOverItsWindow()
+    {
+        BattleManager bm = Deployment(false, JobUtility.JobEnum.Brawler);
+        Fight();
+        BattleUnitSerializable mine = Mine(), theirs = Theirs();
+        Key(KeyCode.Space);
+        // The other player's order, as the courier brings it: a step east, a hit and a heal.
+        theirs.abilityOne = new StepAndStrike { id = AbilityUtility.AbilityEnum.Slam, abilityPos = 1, parent = theirs };
+        theirs.health = 90;
+        Assert.True(bm.sim.AddToMoveQueue(theirs.unitId, new Move(BattleUnitSerializable.UnitAction.abilityOne, new MoveDirection(1, 0, DirectionUtility.sideHexagonDirections.east)), false));
+        Transform body = GameObject.Find("Units/" + theirs.unitId).transform;
+        float from = body.position.x, to = HexCoordinates.ToWorldPosition(new HexCoordinates(theirs.gridX + 1, theirs.gridZ)).x;
+        Until(() => bm.sim.lastActingTurn == 2 && bm.sim.moveTimer > bm.sim.minimumMoveTimerMax / 4);
+        // The step glides over the first half of the window; the numbers come when the window is over.
+        Assert.InRange(body.position.x, from + 0.1f, to - 0.1f);
+        Assert.Null(Number(bm.abilityCombatNumberContainer, mine));
+        Until(() => bm.sim.minimumMoveTimer <= 0);
+        Assert.Equal(to, body.position.x, 3);
+        Assert.Equal("12", Number(bm.abilityCombatNumberContainer, mine));
+        Assert.Equal("5", Number(bm.abilityCombatNumberContainer, theirs, "healing"));
+        // The scoreboard shows while its key is held.
+        Input.SetKey(KeyCode.BackQuote, true);
+        PlayerLoop.Frame(0.02f);
+        Input.SetKey(KeyCode.BackQuote, false);
+        Assert.True(bm.scoreboardManager.showMe);
+        Assert.Equal("12.0", GameObject.Find("UIManager/UICanvas/Scoreboard/score view/Viewport/scoreEntries/" + theirs.unitId + "/Damage").GetComponent<UnityEngine.UI.Text>().text);
+        // The turn list has the player's unit, the one waiting now, first, and its timer bar is full; it bleeds time, shown in red.
+        Until(() => Number(bm.timeDamageCombatNumberContainer, mine) != null);
+        Assert.Equal(1f, ((RectTransform)GameObject.Find("UIManager/UICanvas/TurnTimer/Bar/Fill").transform).anchorMax.x, 2);
+        Assert.Equal("You", GameObject.Find("UIManager/UICanvas/TurnListPanel").transform.Cast<Transform>()
+            .OrderBy(row => -((RectTransform)row).anchoredPosition.y).First().GetComponentInChildren<UnityEngine.UI.Text>().text);
+        // Bled to death: after its window the body lies on its tile without its panels, and the battle is won.
+        mine.health = 0.1f;
+        Until(() => GameObject.Find("UIManager/UICanvas/AboveUnitPanels/" + mine.unitId) == null);
+        Assert.Equal(BattleSerializable.LevelPhaseType.VICTORY_FINAL, bm.battleData.levelPhase);
+        Assert.True(bm.sim.moveTimer >= bm.sim.minimumMoveTimerMax);
+        Assert.Equal(AnimationType.DEATH, bm.getBattleUnitManager(mine.unitId).currentAnimation);
+        Assert.Equal(HexCoordinates.ToWorldPosition(HexGrid._instance.GetHighestTile(mine.BodyTile())), GameObject.Find("Units/" + mine.unitId).transform.position);
+        Assert.Empty(Faults());
+    }
+
+    [Fact]
+    public void FogHidesAnEnemyOutOfSightAndItsNumbersAndTheSpatulamancerDivinesWhatItPlans()
+    {
+        BattleManager bm = Deployment(true, JobUtility.JobEnum.Spatulamancer);
+        Fight();
+        BattleUnitSerializable theirs = Theirs();
+        BattleUnitManager body = bm.getBattleUnitManager(theirs.unitId);
+        HexCoordinates tile = new HexCoordinates(theirs.gridX, theirs.gridZ);
+        Assert.True(body.visible);
+        // Short-sighted, the player's unit sees only its neighbours: the enemy, three tiles away, is hidden.
+        Mine().visionCircleRadius = 1;
+        Key(KeyCode.Space);
+        PlayerLoop.Frame(0.02f);
+        Assert.DoesNotContain(tile, PlayerController._instance.visibleTiles);
+        Assert.False(body.visible);
+        Assert.All(body.gameObject.GetAllComponentsInChildren<SkinnedMeshRenderer>(), r => Assert.False(r.enabled));
+        Assert.True(PlayerController._instance.fogObjects[tile].activeSelf);
+        Assert.Contains(tile, PlayerController._instance.fogVeil.hidden);
+        Assert.NotEmpty(PlayerController._instance.fogVeil.GetComponent<MeshFilter>().sharedMesh.triangles);
+        Assert.True(bm.getBattleUnitManager(Mine().unitId).visible);
+        // Its time damage is shown where it is not seen: not at all.
+        Until(() => Number(bm.timeDamageCombatNumberContainer, theirs) != null);
+        Assert.All(bm.timeDamageCombatNumberContainer.transform.Find(theirs.unitId + " " + bm.battleData.turnCounter + " leader").gameObject
+            .GetAllComponentsInChildren<CanvasRenderer>(), r => Assert.Equal(0f, r.GetAlpha()));
+
+        // In sight again after its turn, it plans its next while the player's unit waits; dwelling on it, the
+        // Spatulamancer divines that plan.
+        Mine().visionCircleRadius = 4;
+        Move skip = new Move(BattleUnitSerializable.UnitAction.skip, new MoveDirection(DirectionUtility.sideHexagonDirections.east));
+        Assert.True(bm.sim.AddToMoveQueue(theirs.unitId, skip, false));
+        Until(() => bm.battleData.unitTurnOrder[0] == Mine().unitId);
+        Assert.True(bm.sim.AddToMoveQueue(theirs.unitId, skip, false));
+        Input.mousePosition = BattleCommands.ScreenPoint(tile.X, tile.Z);
+        PlayerLoop.Advance(0.5f);
+        Assert.True(body.visible);
+        Assert.True(PlayerController._instance.divination.TurnEnded(theirs.unitId));
+        Assert.Empty(Faults());
     }
 
     [Fact]
     public void TheMapIsBuiltFromTheMapDataWithItsHeights()
     {
-        Loaded();
+        Deployment(false, JobUtility.JobEnum.Brawler);
         HexGrid grid = HexGrid._instance;
         Assert.Equal(37, grid.cells.Count);
         Assert.Equal(3, grid.GetHighestTile(new HexCoordinates(1, 0)).Height);
@@ -39,9 +227,9 @@ public class BattleScreenTests : IDisposable
     [Fact]
     public void TheScenesLookupsAreSatisfied()
     {
-        Loaded();
+        Deployment(false, JobUtility.JobEnum.Brawler);
         Assert.True(BattleStage.initFault == null || BattleStage.initFault is NotImplementedException, "" + BattleStage.initFault);
-        Assert.True(Faults().Length == 0, string.Join("\n\n", Faults()));
+        Assert.True(Faults(BattleStage.loggedByInit).Length == 0, string.Join("\n\n", Faults(BattleStage.loggedByInit)));
         Assert.Equal(37, PlayerController._instance.fogObjects.Count);
         Assert.NotNull(GameObject.Find("UIManager/UICanvas/PlayerUI/Tooltips/abilityOne"));
         Assert.NotNull(GameObject.Find("UIManager/UICanvas").GetComponent<TurnTimerView>());
@@ -50,7 +238,7 @@ public class BattleScreenTests : IDisposable
     [Fact]
     public void AClickOnATileThroughTheCameraReachesThatTile()
     {
-        Loaded();
+        Deployment(false, JobUtility.JobEnum.Brawler);
         PlayerLoop.Advance(1f);
         BattleStage.ClickTile(1, 0);
         Assert.Equal(new HexCoordinates(1, 0), CursorManager._instance.hexCoordinatePosition);
@@ -90,7 +278,7 @@ public class BattleScreenTests : IDisposable
     [Fact]
     public void UnitsStandOnTheirTilesWithFacingIndicatorHealthAndBadges()
     {
-        Loaded();
+        Deployment(false, JobUtility.JobEnum.Brawler);
         BattleManager bm = BattleManager._instance;
         bm.battleData = TwoUnits();
         bm.HardInitUnits();
@@ -111,7 +299,7 @@ public class BattleScreenTests : IDisposable
     [Fact]
     public void CombatNumbersOfOneKindAddUpOverTheUnitAndGoWhenTheirTimeIsUp()
     {
-        Loaded();
+        Deployment(false, JobUtility.JobEnum.Brawler);
         BattleManager bm = BattleManager._instance;
         bm.battleData = TwoUnits();
         bm.HardInitUnits();
@@ -127,22 +315,9 @@ public class BattleScreenTests : IDisposable
     }
 
     [Fact]
-    public void TheFogVeilCoversEveryTileOutOfSight()
-    {
-        Loaded();
-        var visible = new System.Collections.Generic.HashSet<HexCoordinates> { new HexCoordinates(0, 0), new HexCoordinates(1, 0) };
-        FogVeil veil = PlayerController._instance.fogVeil;
-        veil.Show(HexGrid._instance.terrain, HexGrid._instance.cells.Keys, visible);
-        Assert.Equal(35, veil.hidden.Count);
-        Assert.DoesNotContain(new HexCoordinates(1, 0), veil.hidden);
-        Assert.True(veil.GetComponent<MeshRenderer>().enabled);
-        Assert.NotEmpty(veil.GetComponent<MeshFilter>().sharedMesh.triangles);
-    }
-
-    [Fact]
     public void TheEscapeMenuLeavesTheBattleForTheMasterRoom()
     {
-        Loaded();
+        Deployment(false, JobUtility.JobEnum.Brawler);
         BattleManager._instance.battleData = TwoUnits();
         BattleManager._instance.HardInitUnits();
         PlayerController._instance.playerId = PlayerController._instance.currentUnitId = 1;
@@ -158,7 +333,7 @@ public class BattleScreenTests : IDisposable
     [Fact]
     public void TheCameraZoomsPansAndTurnsToTheNextSide()
     {
-        Loaded();
+        Deployment(false, JobUtility.JobEnum.Brawler);
         PlayerLoop.Advance(0.5f);
         LevelCameraManager cam = LevelCameraManager._instance;
         float distance = cam.distance;
@@ -180,24 +355,5 @@ public class BattleScreenTests : IDisposable
         PlayerLoop.Advance(1f);
         float yaw = cam.transform.eulerAngles.y;
         Assert.True(yaw > 30f && Math.Abs(yaw - Math.Round(yaw / 60f) * 60f) < 1f, "yaw " + yaw);
-    }
-
-    [Fact]
-    public void ADeployGhostInThePlanLookStandsOnTheTileItIsGiven()
-    {
-        Loaded();
-        BattleManager._instance.battleData = TwoUnits();
-        int before = BattleStage.exceptions.Count;
-        GameObject deployGhost = UnityEngine.Object.Instantiate(BattleManager._instance.ghostPrefab, Vector3.zero, Quaternion.identity);
-        var ghost = deployGhost.GetComponent<GhostManager>();
-        ghost.battleUnit = BattleManager._instance.battleData.battleUnits[1];
-        ghost.look = GhostManager.Look.Plan;
-        ghost.color = Color.red;
-        ghost.Start();
-        ghost.gridPosition = HexGrid._instance.GetHighestTile(new HexCoordinates(1, 0));
-        PlayerLoop.Frame(0.02f);
-        Assert.Equal(HexCoordinates.ToWorldPosition(new HexCoordinates(1, 0, 3)), deployGhost.transform.position);
-        Assert.NotNull(deployGhost.transform.Find("Model"));
-        Assert.DoesNotContain(BattleStage.exceptions.Skip(before), e => e.Contains("Ghost") || e.Contains("UnitLooks"));
     }
 }

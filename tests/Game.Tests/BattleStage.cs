@@ -48,7 +48,7 @@ public static class BattleStage
         var clients = new GameObject("Clients", typeof(PersistentData));
         var tlc = clients.AddComponent<TyrantGameAndLobbyClient>();
         tlc.enabled = false;
-        tlc.gameSettings = settings.GetComponent<MasterSettings>().gameSettings;
+        tlc.gameSettings = offline.gameSettings;
         tlc.hexGridData = map;
         tlc.battleData = battle;
         tlc.playerId = playerId;
@@ -85,14 +85,15 @@ public static class BattleStage
                 initFault = e.InnerException;
             }
             loggedByInit = exceptions.Count;
+            // These battles have no bots: LocalBots.Play waits for offline play (issue 8).
+            BattleManager._instance.bots = null;
         }
     }
 
     /// <summary>Points the mouse at the tile through the main camera and clicks there (the host's `tile X Z`), then runs the frame.</summary>
     public static void ClickTile(int x, int z)
     {
-        Input.mousePosition = BattleCommands.ScreenPoint(x, z);
-        Input.TapMouseButton(0);
+        BattleCommands.Tile(x + " " + z);
         PlayerLoop.Frame(1f / 60f);
     }
 

@@ -20,17 +20,22 @@ public sealed class TestGame : IDisposable
 
     public readonly string root = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
     public readonly int chatPort = FreePort();
-    public readonly int matchMakingPort = FreePort();
+    /// <summary>Free, and so are the game servers' ports that follow it.</summary>
+    public readonly int matchMakingPort = FreePort(3);
     public readonly Commands commands = new Commands(new System.Collections.Concurrent.BlockingCollection<string>());
 
-    /// <summary>The settings folder of a program named name: the shipped files with this test's ports; a
-    /// playerName makes it a player who has chosen a name.</summary>
+    /// <summary>The settings folder of a program named name: the shipped files (and content) with this test's
+    /// ports; a playerName makes it a player who has chosen a name.</summary>
     public string Settings(string name, string playerName = null)
     {
         string dir = Path.Combine(root, name, "Settings");
-        Directory.CreateDirectory(dir);
-        foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Settings")))
-            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+        string shipped = Path.Combine(AppContext.BaseDirectory, "Settings");
+        foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+        {
+            string copy = Path.Combine(dir, Path.GetRelativePath(shipped, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(file, copy);
+        }
         var client = new ClientSettings().Load(Path.Combine(dir, ClientSettings.FILE_NAME));
         client.chatClient.port = chatPort;
         client.matchMakingClient.port = matchMakingPort;
@@ -109,13 +114,19 @@ public sealed class TestGame : IDisposable
         }
     }
 
-    static int FreePort()
+    // A free port, followed by `following` free ports.
+    static int FreePort(int following = 0)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        while (true)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            bool free = port + following <= IPEndPoint.MaxPort;
+            for (int next = port + 1; free && next <= port + following; next++) free = !Listening(next);
+            if (free) return port;
+        }
     }
 
     public void Dispose()
