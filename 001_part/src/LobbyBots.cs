@@ -179,7 +179,7 @@ public class LobbyBots
                     continue;
                 }
                 // Picks the enemy team with the most room; on a tie the first listed one stays.
-                if (best == null || this.RoomFor(team, settings) > this.RoomFor(best, settings))
+                if (best == null || this.lobby.GetTotalUnitsForTeam(team.teamType) < this.lobby.GetTotalUnitsForTeam(best.teamType))
                 {
                     best = team;
                 }
