@@ -99,6 +99,12 @@ public class BattleScreenTests : IDisposable
         Assert.Equal(DirectionUtility.sideHexagonDirections.east, Mine(1).premove.moveDirection.endTileFacing);
         Key(KeyCode.X);
         Assert.Null(Mine(1).premove);
+        // Q aims the first unit's first ability (Slam); a click on a tile in its range queues it, with its preview.
+        Key(KeyCode.Alpha1);
+        Key(KeyCode.Q);
+        BattleStage.ClickTile(Mine().gridX + 1, Mine().gridZ);
+        Assert.Equal(BattleUnitSerializable.UnitAction.abilityOne, Mine().premove.action);
+        Assert.Empty(Faults());
         // Bled to death on its turn while the first unit stands, it is a ghost: a click on a neighbouring tile queues its step.
         Mine(1).health = 0.1f;
         Assert.True(bm.sim.AddToMoveQueue(Theirs().unitId, new Move(BattleUnitSerializable.UnitAction.skip, new MoveDirection(DirectionUtility.sideHexagonDirections.west)), false));
