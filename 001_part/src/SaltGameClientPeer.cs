@@ -244,6 +244,7 @@ public class SaltGameClientPeer : IBattleNetPeer
         var bus = sim.battleData.battleUnits[unitId];
         var pending = LatestUnusedRequest(unitId);
         bus.clientPremove = pending != null ? Move.CopyOf(pending.move) : Move.CopyOf(bus.confirmedPremove);
+        bus.premove = Move.CopyOf(bus.clientPremove);   //the board shows premove, so a rejected request goes back to the server's
 
         if (sim.fastForwarding)
             return;
