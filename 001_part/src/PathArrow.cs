@@ -81,13 +81,20 @@ public class PathArrow : MonoBehaviour
 
     private void Awake()
     {
-        mesh = new Mesh();
-        mesh.name = "Path Arrow";
-        GetComponent<MeshFilter>().sharedMesh = mesh;
-        MeshRenderer meshRenderer = GetComponent<MeshRenderer>();
+        mesh = OverlayMesh(gameObject, "Path Arrow");
+    }
+
+    /// <summary>A fresh mesh on the object's filter, drawn as an overlay that casts and takes no shadows.</summary>
+    public static Mesh OverlayMesh(GameObject go, string name)
+    {
+        Mesh mesh = new Mesh();
+        mesh.name = name;
+        go.GetComponent<MeshFilter>().sharedMesh = mesh;
+        MeshRenderer meshRenderer = go.GetComponent<MeshRenderer>();
         meshRenderer.sharedMaterial = TileHighlights.OverlayMaterial();
         meshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         meshRenderer.receiveShadows = false;
+        return mesh;
     }
 
     private void OnDestroy()

@@ -31,13 +31,7 @@ public class PathDots : MonoBehaviour
 
     private void Awake()
     {
-        mesh = new Mesh();
-        mesh.name = "Path Dots";
-        GetComponent<MeshFilter>().sharedMesh = mesh;
-        MeshRenderer meshRenderer = GetComponent<MeshRenderer>();
-        meshRenderer.sharedMaterial = TileHighlights.OverlayMaterial();
-        meshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-        meshRenderer.receiveShadows = false;
+        mesh = PathArrow.OverlayMesh(gameObject, "Path Dots");
     }
 
     private void OnDestroy()
