@@ -105,6 +105,11 @@ public class BattleScreenTests : IDisposable
         BattleStage.ClickTile(Mine().gridX + 1, Mine().gridZ);
         Assert.Equal(BattleUnitSerializable.UnitAction.abilityOne, Mine().premove.action);
         Assert.Empty(Faults());
+        // The selection has moved on to the next unit (autoSwitchUnits): back on the first, X cancels its order.
+        Assert.Equal(Mine(1).unitId, PlayerController._instance.currentUnitId);
+        Key(KeyCode.Alpha1);
+        Key(KeyCode.X);
+        Assert.Null(Mine().premove);
         // Bled to death on its turn while the first unit stands, it is a ghost: a click on a neighbouring tile queues its step.
         Mine(1).health = 0.1f;
         Assert.True(bm.sim.AddToMoveQueue(Theirs().unitId, new Move(BattleUnitSerializable.UnitAction.skip, new MoveDirection(DirectionUtility.sideHexagonDirections.west)), false));
