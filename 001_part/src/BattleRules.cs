@@ -15,6 +15,18 @@ public static class BattleRules
 		return new HexCoordinates(entity.gridX, entity.gridZ);
 	}
 
+	/// <summary>Adds a tier-two adjustment to the mini event, under its entity's id.</summary>
+	public static void TierTwo(MiniEvent miniEvent, TierTwoAdjustment adjustment)
+	{
+		List<TierTwoAdjustment> list;
+		if (!miniEvent.tierTwoAdjustments.TryGetValue(adjustment.parent.entityId, out list))
+		{
+			list = new List<TierTwoAdjustment>();
+			miniEvent.tierTwoAdjustments.Add(adjustment.parent.entityId, list);
+		}
+		list.Add(adjustment);
+	}
+
 	/// <summary>The entity's tier-one adjustment in the mini event, made when it has none yet.</summary>
 	public static TierOneAdjustment TierOne(MiniEvent miniEvent, EntitySerializable entity)
 	{
@@ -106,13 +118,7 @@ public static class BattleRules
 		adjustment.parent = target;
 		adjustment.damage = damage;
 		adjustment.attackerId = attackerId;
-		List<TierTwoAdjustment> list;
-		if (!miniEvent.tierTwoAdjustments.TryGetValue(target.entityId, out list))
-		{
-			list = new List<TierTwoAdjustment>();
-			miniEvent.tierTwoAdjustments.Add(target.entityId, list);
-		}
-		list.Add(adjustment);
+		TierTwo(miniEvent, adjustment);
 		ScoreEntry attacker;
 		if (damage > 0f && bs.scoreboard.unitData.TryGetValue(attackerId, out attacker) && attacker != null)
 		{

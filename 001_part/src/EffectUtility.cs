@@ -37,13 +37,7 @@ public static class EffectUtility
 		var adjustment = new EffectAdjustment();
 		adjustment.parent = target;
 		adjustment.effect = effect;
-		List<TierTwoAdjustment> adjustments;
-		if (!miniEvent.tierTwoAdjustments.TryGetValue(target.entityId, out adjustments))
-		{
-			adjustments = new List<TierTwoAdjustment>();
-			miniEvent.tierTwoAdjustments.Add(target.entityId, adjustments);
-		}
-		adjustments.Add(adjustment);
+		BattleRules.TierTwo(miniEvent, adjustment);
 		return effect;
 	}
 
