@@ -245,7 +245,7 @@ public class AbilityPresenter {
 			state.ghostUnit.transform.localScale = new Vector3(0, 0, 0);
 
 		// Runs after the ghost is built and frozen, so a subclass can override its pose.
-		RefreshAttackPreviewInternal(ai, move.moveDirection, whatWillHappen, future, body);
+		RefreshAttackPreviewInternal(ai, move == null ? null : move.moveDirection, whatWillHappen, future, body);
 	}
 
 	// What the aimed preview would show, as text: each tile's targeted on, and the

@@ -44,7 +44,7 @@ public class BattleCursorManager : CursorManager {
 		// The triangle is used outside the unit's turn in the attack phase, when the cursor is on
 		// the unit's own tile, or when the current ability has no facing. Each of these returns
 		// early, so no half-hex or hex logic runs.
-		if (!BattleManager._instance.battleData.unitTurnOrder.Contains(pc.bum.battleUnit.unitId) && BattleManager._instance.battleData.levelPhase == BattleSerializable.LevelPhaseType.ATTACK
+		if (pc.bum != null && !BattleManager._instance.battleData.unitTurnOrder.Contains(pc.bum.battleUnit.unitId) && BattleManager._instance.battleData.levelPhase == BattleSerializable.LevelPhaseType.ATTACK
 		    || origin.Equals(HexGrid._instance.GetHighestTile(hexCoordinatePosition))
 		    || (pc.GetCurrentAbility() != null && pc.GetCurrentAbility().am.faceType==AbilityMeta.abilityFacingType.NONE)){
 			TurnTriangle();

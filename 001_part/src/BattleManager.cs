@@ -546,9 +546,8 @@ public class BattleManager : MonoBehaviour, IBattleComponent {
 			skinned.enabled = false;
 		}
 		foreach (Transform child in GameObject.Find("UIManager/UICanvas/CombatNumbers/TimeDamage").transform) {
-			// Time-damage numbers are matched by name prefix. The prefix also matches other ids
-			// that begin with the same digits, for example "1" and "12".
-			if (child.gameObject.name.StartsWith(unitId.ToString())) {
+			// Time-damage numbers are matched by name prefix: the unit id and the space after it.
+			if (child.gameObject.name.StartsWith(unitId + " ")) {
 				foreach (var cr in child.gameObject.GetAllComponentsInChildren<CanvasRenderer>()) {
 					cr.SetAlpha(0.0f);
 				}
@@ -573,7 +572,7 @@ public class BattleManager : MonoBehaviour, IBattleComponent {
 			skinned.enabled = true;
 		}
 		foreach (Transform child in GameObject.Find("UIManager/UICanvas/CombatNumbers/TimeDamage").transform) {
-			if (child.gameObject.name.StartsWith(unitId.ToString())) {
+			if (child.gameObject.name.StartsWith(unitId + " ")) {
 				CombatNumber combatNum = child.GetComponentInChildren<CombatNumber>();
 				foreach (var cr in child.gameObject.GetAllComponentsInChildren<CanvasRenderer>()) {
 					cr.SetAlpha(combatNum.ShownAlpha());
@@ -1327,6 +1326,7 @@ public class BattleManager : MonoBehaviour, IBattleComponent {
 			// This records the first step at which a running move timer hits zero. The numbers
 			// created between that snapshot and this step belong to the animation that just ended.
 			if (running && sim.minimumMoveTimer <= 0) {
+				running = false;
 				animationEndedAt = time;
 				endNumbersFrom = numbersBefore;
 				endNumbersTo = combatNumbers.Count;

@@ -87,7 +87,7 @@ public class BattleUnitManager : UnitAnimationManager
         }
 
         // update forward
-        EntityDisplay3D ed = (EntityDisplay3D)this.entityDisplay;
+        EntityDisplay ed = this.entityDisplay;
         ed.hexDirection = this.hexDirection;
         ed.faceHexDirection();
 

@@ -139,6 +139,7 @@ public class CursorManager : MonoBehaviour {
         if (currentAbilityInstance != null) {
             currentAbilityInstance.DetachFromCursorManager();
         }
+        currentAbilityInstance = null;
         currentMove = null;
     }
 

@@ -164,12 +164,14 @@ public class DebugMultiplayerController : MonoBehaviour, IBattleComponent {
 		if(x<0){
 			x=0;
 		}
-		// One value drives all three drain multipliers. The current drain rate is reset to 0 so
-		// the change applies from scratch.
+		// One value drives all three drain multipliers. When it changes, the current drain rate is
+		// reset to 0 so the change applies from scratch.
+		if(bm.ms.gameSettings.healthDrainPerSecondMultiplier != (float)x){
+			bm.sim.currentHealthDrainPerSecond=0;
+		}
 		bm.ms.gameSettings.healthDrainPerSecondMultiplier = (float)x;
 		bm.ms.gameSettings.initialHealthDrainHitMultiplier = (float)x;
 		bm.ms.gameSettings.healthDrainPerSecondIncreaseMultiplier = (float)x;
-		bm.sim.currentHealthDrainPerSecond=0;
 	}
 
 	public void SetFogToggleColor(){

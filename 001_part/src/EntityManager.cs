@@ -72,8 +72,8 @@ public class EntityManager : MonoBehaviour
                     material.SetFloat("_DstBlend", 0);
                     material.SetFloat("_ZWrite", 1);
                     material.renderQueue = 2000;
-                    material.EnableKeyword("_ALPHATEST_ON");
-                    material.EnableKeyword("_ALPHABLEND_ON");
+                    material.DisableKeyword("_ALPHATEST_ON");
+                    material.DisableKeyword("_ALPHABLEND_ON");
                     material.DisableKeyword("_ALPHAPREMULTIPLY_ON");
                     
                 }
@@ -157,7 +157,7 @@ public class EntityManager : MonoBehaviour
 
     private void Animation2D()
     {
-        EntityDisplaySpriteRotatable thing = (EntityDisplaySpriteRotatable)this.entityDisplay;
+        EntityDisplaySpriteRotatable thing = this.entityDisplay as EntityDisplaySpriteRotatable;
 
     }
 

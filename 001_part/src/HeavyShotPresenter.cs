@@ -25,6 +25,6 @@ public class HeavyShotPresenter : AbilityPresenter {
 		// On release or fizzle the ghost keeps the END pose set by the base preview instead of the
 		// readied frame.
 		if (!ai.releasingChannelThisCast && !ai.fizzlingChannelThisCast)
-			ghost.FreezeAnimation(animation.ToString(), 1f);
+			ghost.FreezeAnimation(animation.ToString(), 0.5f);
 	}
 }

@@ -480,9 +480,8 @@ public class HexGrid : MonoBehaviour
 				int heightDiff = neighborCoordHighest.Height - currentCoordHighest.Height;
 				bool goodHeightDiff = (heightDiff <= jump) && !(heightDiff < (-1 * fall));
 
-				// Cells closer than minRange are neither recorded nor expanded, so a minRange
-				// above 1 also blocks everything beyond it.
-				if ((nextRange <= maxRange) && (nextRange >= minRange) && (!(bfsRange.ContainsKey(neighborCoord)) || (bfsRange[neighborCoord] > nextRange)) && cells.ContainsKey(neighborCoord)
+				// Cells closer than minRange are expanded like the rest and left out at the end.
+				if ((nextRange <= maxRange) && (!(bfsRange.ContainsKey(neighborCoord)) || (bfsRange[neighborCoord] > nextRange)) && cells.ContainsKey(neighborCoord)
 				    && goodHeightDiff)
                 {
 					visitQueue.Enqueue(neighborCoord);
@@ -493,6 +492,13 @@ public class HexGrid : MonoBehaviour
 
         bfsRange.Remove(startPos);
         bfsRange.Remove(cell);
+        foreach (var near in new List<HexCoordinates>(bfsRange.Keys))
+        {
+            if (bfsRange[near] < minRange)
+            {
+                bfsRange.Remove(near);
+            }
+        }
 
         return bfsRange;
     }
@@ -649,7 +655,7 @@ public class HexGrid : MonoBehaviour
         // key.
         if (cells.ContainsKey(cell.hexCellData.coordinates))
         {
-            DestroyImmediate(cells[cell.hexCellData.coordinates]);
+            DestroyImmediate(cells[cell.hexCellData.coordinates].gameObject);
             cells.Remove(cell.hexCellData.coordinates);
         }
         cells.Add(cell.hexCellData.coordinates, cell);
@@ -707,7 +713,7 @@ public class HexGrid : MonoBehaviour
         {
             if (cells.ContainsKey(coord))
             {
-                DestroyImmediate(cells[coord]);
+                DestroyImmediate(cells[coord].gameObject);
                 cells.Remove(coord);
             }
             return null;
@@ -724,7 +730,7 @@ public class HexGrid : MonoBehaviour
 
         if (cells.ContainsKey(cell.hexCellData.coordinates))
         {
-            DestroyImmediate(cells[cell.coordinates]);
+            DestroyImmediate(cells[cell.coordinates].gameObject);
             cells.Remove(cell.coordinates);
         }
 

@@ -147,12 +147,12 @@ public class LevelCameraManager : MonoBehaviour {
 	private void RotateLeft() {
 		desiredX = RotationUtility.RoundAngle( xRotation, cameraLockOnRotation) - cameraLockOnRotation;
 	}
-	private void FixedUpdate() {
+	private void Update() {
 		isEdgeScrolling=false;
 		
 		// Snap Wheel to yOffsetRange
 		var wheel = Input.GetAxis("Mouse ScrollWheel");
-		// A zero axis value means no wheel movement this step.
+		// A zero axis value means no wheel movement this frame.
 		if ( wheel != 0 && _instance != null ){
   			_instance.Zoom( wheel );
 		}
@@ -234,7 +234,7 @@ public class LevelCameraManager : MonoBehaviour {
 		y     = ClampAngle(y, yMinLimit, yMaxLimit);
 		var rotation    = Quaternion.Euler( y, xRotation, 0 );
 		var negDistance = new Vector3( 0.0f, 0.0f, -distance );
-		// The camera eases toward the target by cameraSmooth each fixed step.
+		// The camera eases toward the target by cameraSmooth each frame.
 		targetLerp = Vector3.Lerp(targetLerp, target, cameraSmooth);
 		var position    = rotation * negDistance + targetLerp;
 		nextPosition = position;

@@ -23,7 +23,7 @@ public class LinearTimerMoverIgnoreY : MonoBehaviour {
 			destination = transform.localPosition;
 		}
 
-		MoveToTimer(destination, 0, time);
+		MoveToTimer(destination, delay, time);
 	}
 	
 	// Update is called once per frame

@@ -437,11 +437,7 @@ public class LobbyBots
     private void Remove(LobbyPlayer bot)
     {
         this.bots.Remove(bot);
-        // The bot's unit ids go back to the free pool before the player is removed from the lobby.
-        foreach (var unit in bot.lobbyUnits)
-        {
-            this.lobby.availableUnitIds.Add(unit.unitId);
-        }
+        // The bot's unit ids go back to the free pool as the player is removed from the lobby.
         this.lobby.RemovePlayerFromLobby(bot.tsc);
     }
 

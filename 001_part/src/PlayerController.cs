@@ -620,7 +620,7 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
             // the cursor's hex side. Floating-facing abilities are excluded from this and cast
             // normally.
             if (HexGrid._instance.GetHighestTile(this.cursorManager.hexCoordinatePosition).Equals(HexGrid._instance.GetHighestTile(this.bum.gridPosition))
-                && bai.am.faceType != AbilityMeta.abilityFacingType.floating)
+                && bai != null && bai.am.faceType != AbilityMeta.abilityFacingType.floating)
             { // QOL for spin spot
                 this.plc.RequestFaceDirection(this.currentUnitId, this.cursorManager.hexSideFacing);
                 return;
@@ -1156,8 +1156,8 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
         
         if (this.bum.battleUnit.passives.Count > 0) {
             passive.passiveInstance = this.bum.battleUnit.passives[0];
-            if (this.bum.battleUnit.passives.Count > 2) {
-                passiveTwo.passiveInstance = this.bum.battleUnit.passives[2];
+            if (this.bum.battleUnit.passives.Count > 1) {
+                passiveTwo.passiveInstance = this.bum.battleUnit.passives[1];
             }
         }
 

@@ -150,12 +150,12 @@ public class SaltGameServerHelper
 	{
 		UnityEngine.Debug.Log("deploying unit " + gm.id);
 		BattleUnitSerializable deployer = GetOwnedUnit(c, gm.id);
-		if(deployer == null) return;
+		if(deployer == null) { RejectRequest(c, gm); return; }
 
 		// The facing arrives inside the Move in contents2; the tile is in contents.
 		HexCoordinates tile = (HexCoordinates)gm.contents;
 		DirectionUtility.sideHexagonDirections facing = ((Move)gm.contents2).moveDirection.endTileFacing;
-		if(tile == null || !sim.DeployUnit(gm.id, tile, facing)) return;
+		if(tile == null || !sim.DeployUnit(gm.id, tile, facing)) { RejectRequest(c, gm); return; }
 
 		gm.floatField = deployer.health;
 		gm.turnCounter = sim.battleData.turnCounter;

@@ -93,8 +93,10 @@ public class TileHighlights : MonoBehaviour {
 
     private void LateUpdate() {
         if (dirty) Rebuild();
-        // Re-tint here, after every Update but before this frame's render.
+        // Re-tint here, after every Update but before this frame's render; with flashing switched
+        // off, the last tint goes back to plain.
         if (flashes) Flash();
+        else if (opacity != 1f || flashMix != 0f) ShowFlash(0f);
     }
 
     /// <summary>The overlay's opacity last applied by <see cref="ShowFlash"/>.</summary>

@@ -22,6 +22,7 @@ public class TileMarker : MonoBehaviour
     private void OnDisable()
     {
         if (highlights != null) highlights.gameObject.SetActive(false);
+        spriteRenderer.forceRenderingOff = false;
         Tile = null;
     }
 

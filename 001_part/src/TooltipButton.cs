@@ -95,7 +95,9 @@ public class TooltipButton : Button, IPointerEnterHandler, IPointerExitHandler {
                 if (abilityInstance.remainingCooldown > 0) {
                     interactable = false;
                     // Ultimates are disabled, but their remaining count is not shown.
-                    numberDisplay.text = (abilityInstance is UltimateInstance) ? "" : abilityInstance.remainingCooldown + "";
+                    if (numberDisplay != null) {
+                        numberDisplay.text = (abilityInstance is UltimateInstance) ? "" : abilityInstance.remainingCooldown + "";
+                    }
                 }
 
             }

@@ -57,6 +57,9 @@ public class Translator : MonoBehaviour {
 					//go in a straight line towards the destination
 					LinearMove();
 				break;
+				case MoveType.Instant:
+					InstantMove();
+				break;
 			}
 		}
 	}

@@ -283,8 +283,9 @@ public class TurnListView : MonoBehaviour
                 offset = fromTop;
                 alpha = 1f - progress;
 
-                // Out of the order so it need not stay in the layout.
-                if (progress >= 1f)
+                // Out of the order so it need not stay in the layout, unless the held next order
+                // brings it back.
+                if (progress >= 1f && (nextOrder == null || !nextOrder.Contains(unitId)))
                     gone.Add(unitId);
             }
 

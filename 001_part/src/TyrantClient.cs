@@ -117,6 +117,11 @@ public abstract class TyrantClient<I, O> : MonoBehaviour
                 byteArrayQueue.Enqueue(fullPacketBytes);
                 streamBeingReadFrom = false;
             }
+            else if (bytesRead == 0)
+            {
+                // The server closed the connection partway through the packet: the read ends here.
+                streamBeingReadFrom = false;
+            }
             else
             {
                 int dataLeftValue = stateObject.fullPacketLength - stateObject.receivedBytes.Count;
@@ -145,6 +150,8 @@ public abstract class TyrantClient<I, O> : MonoBehaviour
 
     void BeginRead()
     {
+        // The length prefix is read at once, so it waits until all four bytes are there.
+        if (socket.Available < 4) return;
         streamBeingReadFrom = true;
         byte[] intBytes = reader.ReadBytes(4);
         int toRead = BitConverter.ToInt32(intBytes, 0);
@@ -174,7 +181,16 @@ public abstract class TyrantClient<I, O> : MonoBehaviour
         {
             if (stream.DataAvailable && !streamBeingReadFrom)
             {
-                BeginRead();
+                // A string message carries its own length, as BinaryWriter writes it, and is read
+                // whole.
+                if (masterSettings.clientSettings.stringMessages)
+                {
+                    messagesToProcess.Add(ReadString());
+                }
+                else
+                {
+                    BeginRead();
+                }
             }
 
             while (byteArrayQueue.TryDequeue(out byte[] queueByteResult))

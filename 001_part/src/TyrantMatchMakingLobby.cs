@@ -411,7 +411,7 @@ public class GameLobbyXML : TyrantSerializable
 		{
 			LobbyUnit lu = FindUnit(playerId, unitId);
 			lp.lobbyUnits.Remove(lu);
-			// The id goes back to the pool only here; other removals leave it out.
+			// The id goes back to the pool, as it does when the player leaves a team.
 			availableUnitIds.Add(lu.unitId);			
 		}
 		
@@ -461,9 +461,10 @@ public class GameLobbyXML : TyrantSerializable
 			{
 				foreach (LobbyPlayer lobbyPlayer in lt.teamPlayers)
 				{
-					// Only units of players already marked ready count against uniqueness, so two
-					// players not yet ready can both hold the same job or archetype.
-					if(!lobbyPlayer.isReady)
+					// Only units of players already marked ready, and the adding player's own, count
+					// against uniqueness, so two players not yet ready can both hold the same job or
+					// archetype.
+					if(!lobbyPlayer.isReady && lobbyPlayer.playerId != playerId)
 					{
 						continue;
 					}
@@ -721,7 +722,7 @@ public class GameLobbyXML : TyrantSerializable
 	public void RemovePlayerFromAllTeams(TyrantServerClient tsc)
 	{
 		// Matches by client connection rather than id. A moved player loses ready state and all
-		// units; their unit ids are not returned to availableUnitIds.
+		// units; their unit ids are returned to availableUnitIds.
 		foreach (LobbyTeam lobbyTeam in allTeams) {
 			for (int i = lobbyTeam.teamPlayers.Count - 1; i >= 0; i--) {
 				LobbyPlayer lobbyPlayer = lobbyTeam.teamPlayers[i];
@@ -729,6 +730,9 @@ public class GameLobbyXML : TyrantSerializable
 				{
 					lobbyTeam.teamPlayers.RemoveAt(i);
 					lobbyPlayer.isReady = false;
+					foreach (LobbyUnit lobbyUnit in lobbyPlayer.lobbyUnits) {
+						availableUnitIds.Add(lobbyUnit.unitId);
+					}
 					lobbyPlayer.lobbyUnits = new List<LobbyUnit>();
 				}
 			}

@@ -216,12 +216,12 @@ public class TyrantMatchMakingServer : TyrantServer<LobbyMessage,LobbyMessage>
     {
        int key = Convert.ToInt32(data.name);
        LobbyGame lgv = this.usedPorts[key];
-       c.clientName = key.ToString() ?? "";
-       c.isLobby = true;
        if (!(data.secret.Equals(lgv.secret)))
        {
            return;
        }
+       c.clientName = key.ToString() ?? "";
+       c.isLobby = true;
        lgv.lobbyServer =  c;
        lgv.pending = false;
        this.SendGameSettingsToLobby(c, data);
@@ -313,7 +313,7 @@ public class TyrantMatchMakingServer : TyrantServer<LobbyMessage,LobbyMessage>
         LobbyGame cgv = new LobbyGame(portToUse, gs, hcdl, c);
         this.usedPorts.Add(portToUse, cgv);
 
-        System.Diagnostics.Process proc = new System.Diagnostics.Process();
+        using System.Diagnostics.Process proc = new System.Diagnostics.Process();
         proc.StartInfo.Arguments =  "--port " + portToUse.ToString()+ " --secret "+cgv.secret+" --hostId "+cgv.hostId;
         proc.StartInfo.Arguments += " -settingsDir \"" + DirectoryConstants.PUBLIC_SETTINGS_FULL_PATH.TrimEnd('/','\\') + "\"";
 

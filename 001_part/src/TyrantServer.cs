@@ -164,7 +164,10 @@ public abstract class TyrantServer<I,O>: MonoBehaviour
     {
         TyrantServerClient client = new TyrantServerClient(((TcpListener)ar.AsyncState).EndAcceptTcpClient(ar));
         Debug.Log("adding tsc to clientsToConnect "+client.tcp);
-        clientsToConnect.Add(client);
+        lock (clientsToConnect)
+        {
+            clientsToConnect.Add(client);
+        }
         this.StartListening();
     }
     private I ReadBytes(BinaryReader reader)
@@ -181,6 +184,8 @@ public abstract class TyrantServer<I,O>: MonoBehaviour
 
     private void BeginRead(TyrantServerClient tsc)
     {
+        // The length prefix is read at once, so it waits until all four bytes are there.
+        if (tsc.tcp.Available < 4) return;
         tsc.streamBeingReadFrom = true;
         int packetLength = BitConverter.ToInt32(new BinaryReader(tsc.tcp.GetStream()).ReadBytes(4), 0);
         if (packetLength <= 0)
@@ -232,6 +237,12 @@ public abstract class TyrantServer<I,O>: MonoBehaviour
               Debug.Log("added to byte array queue count: "+byteArrayQueue.Count.ToString()+" on frame "+frame.ToString());
               this.countQueued = byteArrayQueue.Count;
           }
+          else if (bytesRead == 0)
+          {
+              // The client closed the connection partway through the packet: the read ends here,
+              // and FixedUpdate sees the closed connection.
+              state.tsc.streamBeingReadFrom = false;
+          }
           else
           {
               int remainingBytes = state.fullPacketLength - state.receivedBytes.Count;
@@ -272,17 +283,20 @@ public abstract class TyrantServer<I,O>: MonoBehaviour
         }
 
         //CONNECT CLIENTS:
-        for (var i = clientsToConnect.Count-1; i >=0 ; i--)
+        lock (clientsToConnect)
         {
-            var c = clientsToConnect[i];
-            if(c == null)
+            for (var i = clientsToConnect.Count-1; i >=0 ; i--)
             {
-                Debug.Log("c is null 1");
-                break;
-            }  
-            this.OnClientConnect(c);
-            clients.Add(c);
-            clientsToConnect.RemoveAt(i);
+                var c = clientsToConnect[i];
+                if(c == null)
+                {
+                    Debug.Log("c is null 1");
+                    break;
+                }  
+                this.OnClientConnect(c);
+                clients.Add(c);
+                clientsToConnect.RemoveAt(i);
+            }
         }
         //try to read from network
         for (var i = clients.Count - 1; i >= 0; i--)
@@ -304,7 +318,18 @@ public abstract class TyrantServer<I,O>: MonoBehaviour
             }
             else if (c.tcp.GetStream().DataAvailable && !c.streamBeingReadFrom)
             {
-                this.BeginRead(c);
+                if (this.serverSettings.stringMessages)
+                {
+                    // A string message carries its own length, as BinaryWriter writes it, and is
+                    // read whole.
+                    I message = this.ReadString(new BinaryReader(c.tcp.GetStream()));
+                    LogNetworking("<process>", message, "</process>");
+                    OnIncomingMessage(c, message);
+                }
+                else
+                {
+                    this.BeginRead(c);
+                }
             }
         }
         //try to process messages

@@ -149,9 +149,9 @@ public static class UnitLooks
             }
             renderer.sharedMaterials = mine;
             Shell(renderer, rims, owned);
-            // Only the first shell holds the material list, so the shared materials are listed for
-            // one owner and not repeated.
-            owned = null;
+            // Only the first shell holds the shared depth material; each later shell owns just its
+            // own rims.
+            owned = new List<Material>();
         }
     }
 
