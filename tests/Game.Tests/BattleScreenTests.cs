@@ -14,16 +14,22 @@ public class BattleScreenTests : IDisposable
     }
 
     // The Battle scene after the client's BattleInit: a battle on the test map between the player's units (in the
-    // first team) and one Brawler of another player (no bots), through the first countdown to the deployment.
-    static BattleManager Deployment(bool fog, params JobUtility.JobEnum[] jobs)
+    // first team) and one Brawler of another player on each other team (no bots), through the first countdown to
+    // the deployment.
+    static BattleManager Deployment(bool fog, params JobUtility.JobEnum[] jobs) { return Deployment(fog, 2, jobs); }
+
+    static BattleManager Deployment(bool fog, int teams, params JobUtility.JobEnum[] jobs)
     {
         MasterSettings.LoadContent(ContentSource.Base.folder);
-        var gs = new GameSettings { fogOfWar = fog };
+        var gs = new GameSettings { fogOfWar = fog, teams = teams };
         var offline = new OfflineLobby(gs, BattleStage.Map(), "You");
         foreach (var job in jobs) offline.lobby.AddUnitIfAllowed(offline.playerId, job, GenderUtility.GenderEnum.MALE, gs);
-        int other = offline.lobby.AddPlayerToLobby(new TyrantServerClient(null));
-        offline.lobby.ForceMovePlayer(other, offline.lobby.activePlayableTeams[1].teamType);
-        offline.lobby.AddUnitIfAllowed(other, JobUtility.JobEnum.Brawler, GenderUtility.GenderEnum.MALE, gs);
+        for (int team = 1; team < teams; team++)
+        {
+            int other = offline.lobby.AddPlayerToLobby(new TyrantServerClient(null));
+            offline.lobby.ForceMovePlayer(other, offline.lobby.activePlayableTeams[team].teamType);
+            offline.lobby.AddUnitIfAllowed(other, JobUtility.JobEnum.Brawler, GenderUtility.GenderEnum.MALE, gs);
+        }
         BattleStage.Load(BattleStage.Map(), offline.lobby.BuildBattle(gs), offline.playerId, offline);
         EndCountdown();
         return BattleManager._instance;
@@ -39,14 +45,16 @@ public class BattleScreenTests : IDisposable
     static BattleUnitSerializable Mine(int index = 0) => BattleManager._instance.battlePlayers[PlayerController._instance.playerId].units[index];
     static BattleUnitSerializable Theirs() => BattleManager._instance.battleData.battleUnits.Values.Last();
 
-    // The player's units are deployed by clicks on free tiles of their area, the other's by the simulation;
+    // The player's units are deployed by clicks on free tiles of their area, the others' by the simulation;
     // then the fight begins with the player's first unit to act.
     static void Fight()
     {
         var sim = BattleManager._instance.sim;
-        foreach (var unit in BattleManager._instance.battlePlayers[PlayerController._instance.playerId].units)
+        var mine = BattleManager._instance.battlePlayers[PlayerController._instance.playerId].units;
+        foreach (var unit in mine)
             BattleStage.ClickTile(sim.FreeDeployTiles(unit.unitId)[0].X, sim.FreeDeployTiles(unit.unitId)[0].Z);
-        Assert.True(sim.DeployUnit(Theirs().unitId, sim.FreeDeployTiles(Theirs().unitId)[0], DirectionUtility.sideHexagonDirections.west));
+        foreach (var unit in BattleManager._instance.battleData.battleUnits.Values.Except(mine).ToList())
+            Assert.True(sim.DeployUnit(unit.unitId, sim.FreeDeployTiles(unit.unitId)[0], DirectionUtility.sideHexagonDirections.west));
         EndCountdown();
         EndCountdown();
     }
@@ -119,6 +127,23 @@ public class BattleScreenTests : IDisposable
         Assert.Equal(BattleUnitSerializable.UnitAction.move, Mine(1).premove.action);
         Assert.Equal(new HexCoordinates(Mine(1).gridX, Mine(1).gridZ + 1), Mine(1).premove.GhostStepFrom(Mine(1).BodyTile()));
         Assert.NotNull(GameObject.Find("TileVisuals/Premove/ghost step " + Mine(1).unitId));
+    }
+
+    // Three teams: the player's only unit bleeds to death and the other two fight on. Still selected, it has no
+    // order to aim: a click on its tile sends nothing.
+    [Fact]
+    public void APlayerWhoseTeamIsDownWatchesTheOthersFightOn()
+    {
+        BattleManager bm = Deployment(false, 3, JobUtility.JobEnum.Brawler);
+        Fight();
+        Mine().health = 0.1f;
+        Until(() => GameObject.Find("UIManager/UICanvas/AboveUnitPanels/" + Mine().unitId) == null);
+        Assert.NotEqual(BattleSerializable.LevelPhaseType.VICTORY_FINAL, bm.battleData.levelPhase);
+        Assert.False(bm.battleData.IsGhost(Mine()));
+        Key(KeyCode.Alpha1);
+        BattleStage.ClickTile(Mine().gridX, Mine().gridZ);
+        Assert.Null(Mine().premove);
+        Assert.Empty(Faults());
     }
 
     // An ability that steps its unit along the move, then hits every other unit for 12 and heals its own for 5.
@@ -233,6 +258,16 @@ public class BattleScreenTests : IDisposable
         Assert.Equal(0.5f, grid.cells[new HexCoordinates(-2, 1)].transform.localPosition.y, 3);
         Assert.Equal(1.5f, grid.GroundY(HexCoordinates.ToWorldPosition(new HexCoordinates(1, 0)), 0), 3);
         Assert.NotEmpty(GameObject.Find("Hex Grid/Hex Mesh").GetComponent<MeshCollider>().sharedMesh.triangles);
+        // A spell range with a minimum reaches the tiles from the minimum to the maximum.
+        Assert.Equal(new[] { 2, 3 }, grid.GetSpellRange(new HexCoordinates(0, 0), 2, 3, 9, 9).Values.Distinct().OrderBy(range => range));
+        // A tile placed again replaces the old one, object and all; a negative height takes the tile away.
+        int objects = grid.transform.childCount;
+        grid.CreateCellFromHexCoordAndAddToCellList(new HexCoordinates(2, 0, 2), Color.red);
+        grid.CreateCellAndAddToCellList(0, 0, 1, Color.red);
+        Assert.Equal(objects, grid.transform.childCount);
+        grid.CreateCellFromHexCoordAndAddToCellList(new HexCoordinates(2, 0, -1), Color.red);
+        Assert.Equal(objects - 1, grid.transform.childCount);
+        Assert.False(grid.cells.ContainsKey(new HexCoordinates(2, 0)));
     }
 
     [Fact]
@@ -257,6 +292,56 @@ public class BattleScreenTests : IDisposable
         BattleStage.ClickTile(-2, 1);
         Assert.Equal(new HexCoordinates(-2, 1), CursorManager._instance.hexCoordinatePosition);
         Assert.Equal(1, CursorManager._instance.hexCoordinatePosition.Height);
+    }
+
+    // The view's pieces take every kind their callers give them: a unit drawn by a turning sprite, an entity by a
+    // plain one, an instant move, a ghost of a model of two meshes, a highlight whose flashing stops, a cooldown on a
+    // button without a number, and a premove preview with no move.
+    [Fact]
+    public void TheViewsPiecesTakeEveryKindTheyAreGiven()
+    {
+        BattleManager bm = Deployment(false, JobUtility.JobEnum.Brawler);
+        Fight();
+        BattleUnitManager body = bm.getBattleUnitManager(Mine().unitId);
+        var sprite = body.gameObject.AddComponent<EntityDisplaySpriteRotatable>();
+        sprite.sprites = new Sprite[64];
+        body.entityDisplay = sprite;
+        body.is3D = false;
+        PlayerLoop.Frame(0.02f);
+        var plain = new GameObject("plain", typeof(EntityDisplaySprite)).AddComponent<EntityManager>();
+        plain.Update();
+        GameObject.DestroyImmediate(plain.gameObject);
+
+        var mover = new GameObject("mover").AddComponent<Translator>();
+        mover.SetUpInstantMove(new Vector3(3, 0, 4), 0);
+        mover.Tick(20);
+        Assert.Equal(new Vector3(3, 0, 4), mover.transform.localPosition);
+
+        BattleUnitManager other = bm.getBattleUnitManager(Theirs().unitId);
+        GameObject second = new GameObject("Second", typeof(MeshFilter), typeof(MeshRenderer));
+        second.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+        second.transform.SetParent(other.transform.Find("Model"), false);
+        UnitLooks.Ghost(other, Color.white, 0f);
+        Assert.NotNull(second.transform.Find("Second (shell)"));
+
+        TileHighlights tiles = TileHighlights.Create(null, "flashing");
+        tiles.flashes = true;
+        tiles.Add(new HexCoordinates(0, 0), Color.red);
+        Assert.True(TestGame.FramesUntil(() => tiles.FlashMix > 0f, 2f));
+        tiles.flashes = false;
+        PlayerLoop.Frame(0.02f);
+        Assert.Equal(0f, tiles.FlashMix);
+
+        var button = new GameObject("button").AddComponent<TooltipButton>();
+        button.tooltipType = Tooltip.typeOfTooltip.ABILITY;
+        button.abilityInstance = Mine().abilityOne;
+        Mine().abilityOne.remainingCooldown = 2;
+        button.Update();
+        Assert.False(button.interactable);
+
+        Mine().abilityOne.RefreshAttackOrPremovePreview(null, true, bm.battleData);
+        Assert.NotNull(GameObject.Find("TileVisuals/Premove/premove ghost"));
+        Assert.True(Faults().Length == 0, string.Join("\n\n", Faults().Take(2)));
     }
 
     // Two teams of one unit each, placed and faced, the first with a Blind debuff; their looks in the meta tables.
@@ -357,6 +442,11 @@ public class BattleScreenTests : IDisposable
         Assert.True(cam.target.x > target.x);
         Input.mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
         Input.SetMouseButton(1, true);
+        // A frame too short for a fixed step turns it too.
+        float turned = cam.xRotation;
+        Input.SetAxis("Mouse X", 3);
+        PlayerLoop.Frame((Time.fixedTime + Time.fixedDeltaTime - Time.time) / 2);
+        Assert.NotEqual(turned, cam.xRotation);
         for (int i = 0; i < 5; i++)
         {
             Input.SetAxis("Mouse X", 3);

@@ -205,6 +205,37 @@ public class BattleSimulationTests : IDisposable
 		Assert.False(sim.DeployUnit(b.unitId, tile, facing));
 	}
 
+	/// <summary>What a server sends, as "event to whom".</summary>
+	class Outbox : IGameMessageSender
+	{
+		public readonly List<string> sent = new List<string>();
+		public void BroadcastToEveryone(GeneralNetworkingMessage message) { sent.Add(((GameMessage)message.contents).battleEvent + " to all"); }
+		public void SendTo(GeneralNetworkingMessage message, TyrantServerClient client) { sent.Add(((GameMessage)message.contents).battleEvent + " to " + client.playerId); }
+	}
+
+	// The server answers each deploy request: another player's unit and a tile outside the area are refused to the
+	// player who asked, a good one goes to everybody.
+	[Fact]
+	public void TheServerRefusesABadDeployToThePlayerWhoAsked()
+	{
+		NewBattle();
+		var outbox = new Outbox();
+		var server = new SaltGameServerHelper(outbox, sim);
+		BattleSerializable bs = sim.battleData;
+		TickUntil(() => bs.levelPhase == BattleSerializable.LevelPhaseType.BattleDeployment);
+		BattlePlayerSerializable player = bs.battleTeams[0].battlePlayers[0];
+		BattleUnitSerializable mine = player.units[0], theirs = bs.battleTeams[1].battlePlayers[0].units[0];
+		var seat = new TyrantServerClient(null) { playerId = player.playerId };
+		foreach (var request in new[] { Tuple.Create(theirs, sim.FreeDeployTiles(theirs.unitId)[0]), Tuple.Create(mine, bs.battleTeams[1].deployArea[0]),
+			Tuple.Create(mine, sim.FreeDeployTiles(mine.unitId)[0]) })
+		{
+			var deploy = new GameMessage { battleEvent = BattleConstants.BATTLE_EVENTS.DEPLOY, id = (byte)request.Item1.unitId, contents = request.Item2, contents2 = Skip(DirectionUtility.sideHexagonDirections.east) };
+			server.HandleGameMessage(seat, deploy);
+		}
+		string refused = BattleConstants.BATTLE_EVENTS.REQUEST_INVALID + " to " + player.playerId;
+		Assert.Equal(new[] { refused, refused, BattleConstants.BATTLE_EVENTS.DEPLOY + " to all" }, outbox.sent);
+	}
+
 	[Fact]
 	public void PremovesAreCheckedReplacedAndCancelled()
 	{

@@ -226,7 +226,13 @@ public class GameLogTests : IDisposable
         PlayerLoop.Advance(0.5f);
         Assert.Equal(1000f, bm.sim.minimumMoveTimer);
         game.commands.Run("click " + DISPLAY + "FreezeMTL");
-        PlayerLoop.Advance(3f);
+        // The drain typed in the overlay holds, and the drain rate grows under it.
+        game.commands.Run("type " + DISPLAY + "drain 2");
+        PlayerLoop.Advance(1.5f);
+        float drain = bm.sim.currentHealthDrainPerSecond;
+        PlayerLoop.Advance(0.5f);
+        Assert.True(bm.sim.currentHealthDrainPerSecond > drain, "the drain rate doesn't grow");
+        PlayerLoop.Advance(1f);
         Assert.NotEqual(saved, Summary(bm.battleData));
 
         game.commands.Run("click DebugController/Canvas/Load");

@@ -54,6 +54,7 @@ public class LobbyRulesTests
         int ann = Player("Ann", Team(0)), ben = Player("Ben", Team(0)), cid = Player("Cid", Team(1));
         settings.classUnique = true;
         Assert.True(Add(ann, BRAWLER));
+        Assert.False(Add(ann, BRAWLER));
         Assert.True(Add(ben, BRAWLER));
         lobby.RemoveUnit(ben, lobby.playerMap[ben].lobbyUnits[0].unitId);
         lobby.SetReadyPlayer(ann, true);
@@ -88,6 +89,20 @@ public class LobbyRulesTests
         Assert.Equal(BRAWLER, lobby.playerMap[ann].lobbyUnits.Single().job);
         lobby.SetReadyPlayer(ann, false);
         Assert.True(lobby.MovePlayer(ann, Team(0)));
+    }
+
+    [Fact]
+    public void UnitIdsGoBackWhenAPlayerChangesTeamsOrLeaves()
+    {
+        int free = lobby.availableUnitIds.Count;
+        int ann = Player("Ann", Team(0));
+        Add(ann, BRAWLER);
+        Add(ann, BRAWLER);
+        Assert.True(lobby.MovePlayer(ann, Team(1)));
+        Assert.Equal(free, lobby.availableUnitIds.Count);
+        Add(ann, BRAWLER);
+        lobby.RemovePlayerFromLobby(lobby.playerMap[ann].tsc);
+        Assert.Equal(free, lobby.availableUnitIds.Distinct().Count());
     }
 
     [Fact]
