@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -27,6 +30,8 @@ public class ChatRulesTests : IDisposable
         public override void SetPortAndIP() { }
 
         public override void OnIncomingData(ChatMessages input) { received.Add(input.serverMessageCounter); }
+
+        public bool Reading { get { return streamBeingReadFrom; } }
     }
 
     static ChatMessages Counted(int counter)
@@ -55,5 +60,40 @@ public class ChatRulesTests : IDisposable
         client.messagesToProcess.Add(Counted(0));
         client.FixedUpdate();
         Assert.Equal(new[] { 5, 6, 7, 8, 9, 0, 1 }, client.received);
+    }
+
+    // A read of a message that the server leaves partway through ends with the connection.
+    [Fact]
+    public void AReadEndsWhenTheServerGoesPartwayThroughAMessage()
+    {
+        new GameObject("Settings").AddComponent<MasterSettings>();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var client = new RecordingClient { ip = "127.0.0.1", port = ((IPEndPoint)listener.LocalEndpoint).Port };
+        Func<bool, bool> reading = wanted =>
+        {
+            for (int i = 0; i < 500 && client.Reading != wanted; i++)
+            {
+                Thread.Sleep(10);
+                client.FixedUpdate();
+            }
+            return client.Reading == wanted;
+        };
+        try
+        {
+            Assert.True(client.ConnectToServer());
+            using (TcpClient server = listener.AcceptTcpClient())
+            {
+                server.GetStream().Write(BitConverter.GetBytes(100), 0, 4);
+                server.GetStream().Write(new byte[10], 0, 10);
+                Assert.True(reading(true));
+            }
+            Assert.True(reading(false), "the read goes on");
+        }
+        finally
+        {
+            client.CloseSocket();
+            listener.Stop();
+        }
     }
 }

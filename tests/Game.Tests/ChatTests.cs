@@ -2,8 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -66,6 +69,64 @@ public class ChatTests : IDisposable
             server.WaitForExit();
             if (!customExisted && Directory.Exists(Path.Combine(AppContext.BaseDirectory, "Custom")))
                 Directory.Delete(Path.Combine(AppContext.BaseDirectory, "Custom"), true);
+        }
+    }
+
+    // With string messages set for the server and the client, a line goes round as well.
+    [Fact]
+    public void StringMessagesCarryALineToo()
+    {
+        string serverDir = game.Settings("server"), aliceDir = game.Settings("alice", "Alice");
+        var serverSettings = new ServerSettings().Load(Path.Combine(serverDir, ServerSettings.FILE_NAME));
+        serverSettings.stringMessages = true;
+        serverSettings.Save(Path.Combine(serverDir, ServerSettings.FILE_NAME));
+        var clientSettings = new ClientSettings().Load(Path.Combine(aliceDir, ClientSettings.FILE_NAME));
+        clientSettings.stringMessages = true;
+        clientSettings.Save(Path.Combine(aliceDir, ClientSettings.FILE_NAME));
+        var serverOut = new StringBuilder();
+        Process server = TestGame.Host(serverOut, "server", "-settingsDir", serverDir);
+        try
+        {
+            Assert.True(TestGame.FramesUntil(() => TestGame.Listening(game.chatPort)), "the chat server doesn't listen");
+            game.MasterRoom("alice");
+            game.commands.Run("type " + TestGame.CHAT + "chat input field hello");
+            game.commands.Run("key Return");
+            Assert.True(TestGame.FramesUntil(() => Shows("<color=\"white\">hello</color>")), string.Join("\n", Lines()) + "\n" + serverOut);
+        }
+        finally
+        {
+            server.Kill();
+            server.WaitForExit();
+        }
+    }
+
+    // The chat server in this process: a client that has sent part of a message's length holds the server up no
+    // more than one that has sent nothing, and one that goes partway through a message is let go.
+    [Fact]
+    public void AClientPartwayThroughAMessageHoldsNothingUp()
+    {
+        game.Settings("server");
+        Application.dataPath = Path.Combine(game.root, "server", "host_Data");
+        Scenes.Register();
+        SceneManager.LoadScene("Server");
+        PlayerLoop.Frame(0.02f);
+        var chat = GameObject.Find("Servers").GetComponent<TyrantChatServer>();
+        using (var slow = new TcpClient("127.0.0.1", game.chatPort))
+        {
+            slow.GetStream().Write(new byte[] { 100, 0 }, 0, 2);
+            Task rest = Task.Delay(2000).ContinueWith(_ => slow.GetStream().Write(new byte[] { 0, 0 }, 0, 2));
+            var clock = Stopwatch.StartNew();
+            Assert.True(TestGame.FramesUntil(() => chat.clients.Count == 1));
+            PlayerLoop.Frame(0.02f);
+            Assert.True(clock.ElapsedMilliseconds < 1000, "the server waits for the rest of a length");
+            rest.Wait();
+            using (var gone = new TcpClient("127.0.0.1", game.chatPort))
+            {
+                gone.GetStream().Write(BitConverter.GetBytes(100), 0, 4);
+                gone.GetStream().Write(new byte[10], 0, 10);
+                Assert.True(TestGame.FramesUntil(() => chat.clients.Count == 2));
+            }
+            Assert.True(TestGame.FramesUntil(() => chat.clients.Count == 1), "the client that went is kept");
         }
     }
 }

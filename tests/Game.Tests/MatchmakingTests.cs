@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -89,6 +91,20 @@ public class MatchmakingTests
             Func<string, Func<bool>> listed = players => () => OnlineGame.Listed(row + "players text") == players;
             Assert.True(TestGame.FramesUntil(listed("1/8"), 30f));
             Assert.Equal("Life", OnlineGame.TextAt(row + "name text"));
+            // A stranger that claims the game's port with a wrong secret, then goes, takes nothing with it: the game
+            // is counted on below.
+            using (var stranger = new TcpClient("127.0.0.1", online.game.matchMakingPort))
+            {
+                var claim = new LobbyMessage();
+                claim.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.LOBBY_CREATED;
+                claim.name = online.LobbyPort.ToString();
+                claim.secret = "wrong";
+                byte[] bytes = claim.ToByteArray();
+                stranger.GetStream().Write(BitConverter.GetBytes(bytes.Length), 0, 4);
+                stranger.GetStream().Write(bytes, 0, bytes.Length);
+                Thread.Sleep(200);
+            }
+            Thread.Sleep(200);
 
             online.Run("type main canvas/main panel/left panel/chat panel/chat input field /bot");
             online.Until("click main canvas/main panel/left panel/chat panel/send button", listed("2/8"), "no bot counted");
