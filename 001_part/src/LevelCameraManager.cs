@@ -189,7 +189,7 @@ public class LevelCameraManager : MonoBehaviour {
 				// Standard Camera Behavior
 				if(Mathf.Abs(RotationUtility.AngleDifference(xRotation, desiredX)) < cameraLockOnRotation/4) {
 					// The flick ends within a quarter step. Until then, desiredX keeps being
-					// approached each step.
+					// approached each frame.
 					hasCompletedFlickTurn=true;
 				}
 			} else {
