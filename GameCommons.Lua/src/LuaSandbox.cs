@@ -89,8 +89,8 @@ namespace GameCommons.Lua
         /// Lowercase letters, digits, underscore, slash and hyphen only, 1 to 96 characters. No
         /// dots are allowed, so ".." can't appear.
         /// </summary>
-        static readonly System.Text.RegularExpressions.Regex ModuleName = new System.Text.RegularExpressions.Regex(
-            "^[a-z0-9_/-]{1,96}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        static readonly Regex ModuleName = new Regex(
+            "^[a-z0-9_/-]{1,96}$", RegexOptions.CultureInvariant);
 
         /// <summary>The guest's module name as the host resolves it, by the sandbox's rules;
         /// null when one won't be.</summary>
@@ -295,12 +295,9 @@ namespace GameCommons.Lua
             // long text or a long pattern can backtrack for a long time: both are capped.
             foreach (var name in new[] { "find", "match", "gmatch" })
             {
-                // A fresh variable per iteration, so each wrapper's error messages name its own
-                // function.
-                var fn = name;
-                Wrap(str, fn, (c, a, original) =>
+                Wrap(str, name, (c, a, original) =>
                 {
-                    CheckPattern(a, fn);
+                    CheckPattern(a, name);
                     return original(c, a);
                 });
             }
@@ -401,10 +398,9 @@ namespace GameCommons.Lua
             var coroutine = globals.Get("coroutine").Table;
             foreach (var name in new[] { "create", "wrap" })
             {
-                var fn = name;
-                Wrap(coroutine, fn, (c, a, original) =>
+                Wrap(coroutine, name, (c, a, original) =>
                 {
-                    budget.CountCoroutine("coroutine." + fn);
+                    budget.CountCoroutine("coroutine." + name);
                     return original(c, a);
                 });
             }
@@ -412,7 +408,7 @@ namespace GameCommons.Lua
             // Without a host resolver, require is still defined but throws, so a script gets a Lua
             // error rather than an undefined global.
             globals["require"] = require != null
-                ? (DynValue)DynValue.NewCallback(require, "require")
+                ? DynValue.NewCallback(require, "require")
                 : DynValue.NewCallback((c, a) =>
                     { throw new ScriptRuntimeException("require: scripts here have no modules"); }, "require");
         }
@@ -474,11 +470,11 @@ namespace GameCommons.Lua
             {
                 // At most one match per character and one at the end, each inserting the
                 // replacement.
-                var y = StringArg(a, 2, "gsub");
+                var replacementText = StringArg(a, 2, "gsub");
                 // Worst case: an empty match at every position, including the end, each inserting
                 // the replacement. With a 10-character text and a 3-character replacement, that's
                 // 10 + 11*3 = 43. Computed in double so it can't overflow.
-                if (text.Length + (text.Length + 1.0) * y.Length > MaxStringChars)
+                if (text.Length + (text.Length + 1.0) * replacementText.Length > MaxStringChars)
                     throw new ScriptRuntimeException(string.Format(
                         "string.gsub: the result could be longer than {0} characters", MaxStringChars));
                 return original(c, a);
@@ -495,7 +491,6 @@ namespace GameCommons.Lua
             // The table and the function are captured once, outside the callback, so each match
             // does its own lookup or call against them.
             var table = replacement.Type == DataType.Table ? replacement.Table : null;
-            var function = replacement;
             var counted = DynValue.NewCallback((cc, ca) =>
             {
                 DynValue result;
@@ -513,7 +508,7 @@ namespace GameCommons.Lua
                     try
                     {
                         budget.Enter("string.gsub", false);
-                        result = cc.Call(function, ca.GetArray(0));
+                        result = cc.Call(replacement, ca.GetArray(0));
                     }
                     finally
                     {
