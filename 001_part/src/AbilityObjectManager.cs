@@ -49,12 +49,12 @@ public class AbilityObjectManager : EntityManager
     {
       return;
     }
-    var tmp = HexCoordinates.ToWorldPosition(highest);
+    var highestPosition = HexCoordinates.ToWorldPosition(highest);
     var smoothXPosition = transform.localPosition.x;
     var smoothZPosition = transform.localPosition.z;
     // Only the height is snapped to the ground under the highest tile; x and z stay as the
     // translator placed them.
-    transform.localPosition = new Vector3(smoothXPosition, HexGrid._instance.GroundY(transform.localPosition, tmp.y), smoothZPosition); 
+    transform.localPosition = new Vector3(smoothXPosition, HexGrid._instance.GroundY(transform.localPosition, highestPosition.y), smoothZPosition); 
     if (PlayerController._instance != null)
     {
       visible = PlayerController._instance.SeesObject(battleObject, hexCoordinates);
@@ -80,7 +80,7 @@ public class AbilityObjectManager : EntityManager
 [RequireComponent(typeof(Translator))]
 public class MeteorHelper : MonoBehaviour
 {
-  Translator tv;
+  Translator translator;
   AbilityObjectSerializable mo;  // map object
   AbilityObjectManager aom;
   float height;
@@ -93,7 +93,7 @@ public class MeteorHelper : MonoBehaviour
   {
     if(!initialized)
     {
-      tv = GetComponent<Translator>();
+      translator = GetComponent<Translator>();
       height = originalHeight = transform.localPosition.y;
       aom = transform.parent.GetComponent<AbilityObjectManager>();
       mo = (AbilityObjectSerializable)aom.battleEntity;
@@ -113,6 +113,6 @@ public class MeteorHelper : MonoBehaviour
     Start();
     height -= heightDeltaPerTurn;
     var destination = new Vector3(transform.localPosition.x, height, transform.localPosition.z);
-    tv.SetUpLinearMoveWithY(destination, 0f, timeLimit);
+    translator.SetUpLinearMoveWithY(destination, 0f, timeLimit);
   }
 }

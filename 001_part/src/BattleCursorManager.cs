@@ -72,8 +72,6 @@ public class BattleCursorManager : CursorManager {
 			// same side the sprite shows.
 			hexSideFacing = DirectionUtility.GetHexagonDirectionFromRotation((int)overlayingHex + rotation - 135);
 
-			var breadcrumb = HexCoordinates.ToWorldPositionOffset(hexCoordinatePosition, hexSideFacing);
-			var breadcrumb2 = HexCoordinates.ToWorldPosition(hexCoordinatePosition);
 
 			// Recomputed against the chosen side's offset point, so a diagonal target resolves to
 			// one concrete direction from the unit.

@@ -288,7 +288,7 @@ public class BattleManager : MonoBehaviour, IBattleComponent {
         // This only runs while the move timer is still above zero and the turn produced events.
         // The Count check also keeps the division by Count from ever seeing zero.
         if (miniEvents != null && miniEvents.Count > 0 && sim.minimumMoveTimer > 0) {
-			miniEventTiming = (float) sim.minimumMoveTimerMax / miniEvents.Count;
+			miniEventTiming = sim.minimumMoveTimerMax / miniEvents.Count;
 			// Worked example: with minimumMoveTimerMax 900 and 3 mini events, each event gets 300
 			// ms, so a moveTimer of 650 reaches event 2. The Math.Min clamp keeps the index at
 			// Count - 1 even when moveTimer reaches or passes the maximum.
@@ -531,8 +531,8 @@ public class BattleManager : MonoBehaviour, IBattleComponent {
 			return;
 		}
 		if (bum.battleUnit.currentlyChanneledAbility() != null) {
-			var chanceAbilityTuple = bum.battleUnit.currentlyChanneledAbility();
-			bum.currentAnimation = chanceAbilityTuple.Item2.animationType;
+			var channeledAbilityTuple = bum.battleUnit.currentlyChanneledAbility();
+			bum.currentAnimation = channeledAbilityTuple.Item2.animationType;
 		}
 	}
 	// Hides a unit that is off screen (fog of war: not detected by the player)
@@ -900,7 +900,6 @@ public class BattleManager : MonoBehaviour, IBattleComponent {
 			foreach (var pair in miniEvent.tierThreeAdjustments) {
 				TierThreeAdjustment adjustment = pair.Value;
 				if (adjustment is DeathAdjustment) {
-					DeathAdjustment die = (DeathAdjustment)adjustment;
 					BattleUnitManager bum = battleUnits[pair.Key].GetComponent<BattleUnitManager>();
 					bum.battleUnit.lastAnimation = AnimationType.DEATH;
 					bum.currentAnimation = AnimationType.DEATH;
@@ -1026,7 +1025,6 @@ public class BattleManager : MonoBehaviour, IBattleComponent {
 			if (miniEventPos == 0) {
 				var ebs = em.battleEntity;
 				if (adjustment is AbilityAdjustment) {
-					var abetr = (AbilityAdjustment)adjustment;
 					em.currentAnimation = ebs.lastAnimation;
 					em.StartAnimation(ebs.lastAnimation.ToString(), 0, 1, speedFactor);
 					if (ebs is BattleUnitSerializable) {
@@ -1064,9 +1062,9 @@ public class BattleManager : MonoBehaviour, IBattleComponent {
 			if (battleObjects.ContainsKey(adjPair.Key) && battleObjects[adjPair.Key] != null) {
 				AbilityObjectManager aom = battleObjects[adjPair.Key].GetComponent<AbilityObjectManager>();
 				GameObject obj = battleObjects[adjPair.Key];
-				var aomTyped = (AbilityObjectManager)aom;
-				if (adjustment is ObjectUpdateAdjustment && aomTyped.updateParticleSystem != null) {
-					aomTyped.updateParticleSystem.Pause();
+				if (adjustment is ObjectUpdateAdjustment && aom.updateParticleSystem != null) {
+					aom.updateParticleSystem.Pause();
+
 				}
 				if (adjustment is DissipateAdjustment) {
 					adjustment.AddTileHighlights(CastTiles(), true);
