@@ -63,8 +63,8 @@ public class CursorManager : MonoBehaviour {
 		cursorSmooth = cursor.GetComponent<SmoothPosition>();
 		debugPrefab = Resources.Load("Prefab/DebugObj") as GameObject;
 
-		GameObject findGO = GameObject.Find("UIManager/UICanvas/CursorCoordinates/Text");
-        cursorCoordDisplay = findGO.GetComponent<Text>();
+        cursorCoordDisplay = GameObject.Find("UIManager/UICanvas/CursorCoordinates/Text").GetComponent<Text>();
+
 	}
 	
 	// Update is called once per frame
@@ -122,14 +122,14 @@ public class CursorManager : MonoBehaviour {
 	}
 
 	protected void TurnHex() {
-		cursor.GetComponent<EntityDisplaySprite>().currentFrame.x = 0;
+		cursor.GetComponent<EntityDisplaySprite>().currentFrame.x = TileCursor.WHOLE;
 	}
 	protected void TurnHalfHex() {
-		cursor.GetComponent<EntityDisplaySprite>().currentFrame.x = 1;
+		cursor.GetComponent<EntityDisplaySprite>().currentFrame.x = TileCursor.HALF;
 	}
 	/// <summary> The cursor is used to show the direction the unit is facing, this is my ugly hack to kind of make a cone </summary>
 	protected void TurnTriangle() {
-		cursor.GetComponent<EntityDisplaySprite>().currentFrame.x = 2;
+		cursor.GetComponent<EntityDisplaySprite>().currentFrame.x = TileCursor.SIDE;
 		// Frame index 2 is the triangle. Its rotation follows facing with a -90 degree base offset
 		// for the sprite orientation.
 		cursor.transform.localEulerAngles = new Vector3(90, 0, (int)hexSideFacing * -1 - 90);

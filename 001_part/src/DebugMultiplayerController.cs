@@ -35,9 +35,9 @@ public class DebugMultiplayerController : MonoBehaviour, IBattleComponent {
 	public void Init(){
 		bm = GameObject.Find("LevelManager").GetComponent<BattleManager>();
 		scoreboardManager=GameObject.Find("UIManager/UICanvas/Scoreboard").GetComponent<ScoreboardManager>();
-		GameObject tC = GameObject.Find("Clients");
-		if(tC != null) {
-			tglc = tC.GetComponent<TyrantGameAndLobbyClient>();
+		GameObject clients = GameObject.Find("Clients");
+		if(clients != null) {
+			tglc = clients.GetComponent<TyrantGameAndLobbyClient>();
 		}
 	}
 
@@ -134,44 +134,44 @@ public class DebugMultiplayerController : MonoBehaviour, IBattleComponent {
 
 	public void RollbackButton(){
 		// int.Parse throws on text that is empty or not a number.
-		var t = int.Parse(turnNumber.text);
-		bm.sim.Rollback(t, false);
+		bm.sim.Rollback(int.Parse(turnNumber.text), false);
+
 	}
 
 	public void SpeedButton(){
-		double x = 0;
-		if(double.TryParse(speedNumber.text, out x)==false){
+		double speed = 0;
+		if(double.TryParse(speedNumber.text, out speed)==false){
 			return;
 		}
 
 		// Speed is clamped to 0–10. For example, 25 becomes 10 and -3 becomes 0.
-		if(x<0){
-			x=0;
+		if(speed<0){
+			speed=0;
 		}
 
-		if(x>10){
-			x=10;
+		if(speed>10){
+			speed=10;
 		}
-		masterSettings.gameSettings.gameSpeed =(float)x;
+		masterSettings.gameSettings.gameSpeed =(float)speed;
 		
 	}
 
 	public void DrainButton(){
-		double x = 0;
-		if(double.TryParse(drainNumber.text, out x)==false){
+		double drain = 0;
+		if(double.TryParse(drainNumber.text, out drain)==false){
 			return;
 		}
-		if(x<0){
-			x=0;
+		if(drain<0){
+			drain=0;
 		}
 		// One value drives all three drain multipliers. When it changes, the current drain rate is
 		// reset to 0 so the change applies from scratch.
-		if(bm.ms.gameSettings.healthDrainPerSecondMultiplier != (float)x){
+		if(bm.ms.gameSettings.healthDrainPerSecondMultiplier != (float)drain){
 			bm.sim.currentHealthDrainPerSecond=0;
 		}
-		bm.ms.gameSettings.healthDrainPerSecondMultiplier = (float)x;
-		bm.ms.gameSettings.initialHealthDrainHitMultiplier = (float)x;
-		bm.ms.gameSettings.healthDrainPerSecondIncreaseMultiplier = (float)x;
+		bm.ms.gameSettings.healthDrainPerSecondMultiplier = (float)drain;
+		bm.ms.gameSettings.initialHealthDrainHitMultiplier = (float)drain;
+		bm.ms.gameSettings.healthDrainPerSecondIncreaseMultiplier = (float)drain;
 	}
 
 	public void SetFogToggleColor(){

@@ -18,8 +18,9 @@ public class EffectManager : TooltipButton
     base.Awake();
     smoothScale = GetComponent<SmoothScale>();
     smoothPosition = GetComponent<SmoothPosition>();
-    var t = MasterSettings.instance.internalSettings.visibleEffectScale;
-    originalScale = new Vector3(t, t, 1);
+    var scale = MasterSettings.instance.internalSettings.visibleEffectScale;
+    originalScale = new Vector3(scale, scale, 1);
+
     transform.localScale = originalScale;
     smoothScale.newScale = originalScale;
     tooltipSpriteRenderer = GetComponent<SpriteRenderer>();

@@ -54,9 +54,10 @@ public class EffectsManager : MonoBehaviour
         }
         if (!effectManagers.ContainsKey(effectInstance))
         {
-          var tmp = Instantiate(effectManagerPrefab, transform).GetComponent<EffectManager>();
-          tmp.effectInstance = effectInstance;
-          effectManagers.Add(effectInstance, tmp);
+          var effectManager = Instantiate(effectManagerPrefab, transform).GetComponent<EffectManager>();
+          effectManager.effectInstance = effectInstance;
+          effectManagers.Add(effectInstance, effectManager);
+
         }
       }
     }

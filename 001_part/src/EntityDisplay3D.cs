@@ -66,8 +66,8 @@ public class EntityDisplay3D : EntityDisplay
 
     public override void faceVector(Vector3 face)
     {
-        Vector3 VectorFace = this.transform.localPosition + face;
-        this.transform.LookAt(VectorFace);
+        this.transform.LookAt(this.transform.localPosition + face);
+
         // The fixed 280° turn after LookAt lines up the model's forward axis.
         this.transform.eulerAngles = new Vector3(this.transform.eulerAngles.x, (int)this.transform.eulerAngles.y + 280, this.transform.eulerAngles.z);
     }

@@ -30,8 +30,6 @@ public class EntityDisplaySpriteRotatable : EntityDisplaySprite
 		float rotationFromMe = RotationUtility.ClampAngle (playerAngle - myDirection);
 		DirectionUtility.directionType dt = DirectionUtility.GetDirectionFromRotation (rotationFromMe);
 
-		// index is computed but not read.
-		int index = (int)rotationFromMe / 45;
 
 		switch (dt) {
 		case DirectionUtility.directionType.NORTH: 

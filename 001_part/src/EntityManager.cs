@@ -33,18 +33,18 @@ public class EntityManager : MonoBehaviour
     {
         if (is3D)
         {
-            EntityDisplay3D thing = (EntityDisplay3D)entityDisplay;
+            EntityDisplay3D display = (EntityDisplay3D)entityDisplay;
 
             // switch to transparent
             if (color.a < 1.0f)
             {
-                thing.skinnedMeshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                display.skinnedMeshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             }
             else {
-                thing.skinnedMeshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
+                display.skinnedMeshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
             }
 
-            foreach (var material in thing.skinnedMeshRenderer.materials)
+            foreach (var material in display.skinnedMeshRenderer.materials)
             {
                 material.color = color;
 
@@ -142,12 +142,12 @@ public class EntityManager : MonoBehaviour
             var lua = battleEntity as LuaObject;
             if ((lua == null) || lua.IsProjectile())
             {
-                AbilityProjectileSerializable eas = (AbilityProjectileSerializable)this.battleEntity;
-                Vector3 vec = eas.lineTraversed.ToVector3() * -1f;
+                AbilityProjectileSerializable projectile = (AbilityProjectileSerializable)this.battleEntity;
+                Vector3 vec = projectile.lineTraversed.ToVector3() * -1f;
 
                 if (vec == Vector3.zero)
                 {
-                    vec = eas.moveDirection.ToVector3() * -1f;
+                    vec = projectile.moveDirection.ToVector3() * -1f;
                 }
 
                 this.entityDisplay.faceVector(vec);
@@ -157,9 +157,8 @@ public class EntityManager : MonoBehaviour
 
     private void Animation2D()
     {
-        EntityDisplaySpriteRotatable thing = this.entityDisplay as EntityDisplaySpriteRotatable;
-
     }
+
 
     /// <summary>
     /// Stops the animator once the normalized time passes the end time. An end time of 0 means no

@@ -78,8 +78,7 @@ public class HexGrid : MonoBehaviour
         cellPrefab = Resources.Load("Prefab/Hex Cell New") as GameObject;
         cellGhostPrefab = Resources.Load("Prefab/Hex Cell Ghost") as GameObject;
         cellLabelPrefab = (Resources.Load("Prefab/Hex Cell Label") as GameObject).GetComponent<Text>();
-        MasterSettings ms = GameObject.Find("Settings").GetComponent<MasterSettings>();
-        gameSettings = ms.gameSettings;
+        gameSettings = GameObject.Find("Settings").GetComponent<MasterSettings>().gameSettings;
 
         // The grid is always square, so the map size setting overrides both dimensions before any
         // map is built.
@@ -180,8 +179,7 @@ public class HexGrid : MonoBehaviour
     public HexCoordinates GetCellCoordinatesAtPosition(Vector3 position)
     {
         position = transform.InverseTransformPoint(position);
-        HexCoordinates coordinates = HexCoordinates.FromPosition(position);
-        return coordinates;
+        return HexCoordinates.FromPosition(position);
     }
 
     /// <summary>
@@ -227,8 +225,7 @@ public class HexGrid : MonoBehaviour
 
     public void CreateDefaultHexagonBase()
     {
-        MasterSettings ms = GameObject.Find("Settings").GetComponent<MasterSettings>();
-        gameSettings = ms.gameSettings;
+        gameSettings = GameObject.Find("Settings").GetComponent<MasterSettings>().gameSettings;
         width = length = gameSettings.mapSize;
         // Base cells sit at height -1 with a half-transparent white colour and the ghost prefab.
         Color baseColor = new Color(1, 1, 1, .5f);
@@ -273,8 +270,7 @@ public class HexGrid : MonoBehaviour
 
     public void CreateDefaultHexagonGrid()
     {
-        MasterSettings ms = GameObject.Find("Settings").GetComponent<MasterSettings>();
-        gameSettings = ms.gameSettings;
+        gameSettings = GameObject.Find("Settings").GetComponent<MasterSettings>().gameSettings;
         width = length = gameSettings.mapSize;
         int end = length;
         int start = 0;
@@ -546,8 +542,7 @@ public class HexGrid : MonoBehaviour
         int r = Utility.random.Next(rMinimum, rMaximum);
         int g = Utility.random.Next(gMinimum, gMaximum);
         int b = Utility.random.Next(bMinimum, bMaximum);
-        Color currentColor = new Color((float)r / 100, (float)g / 100, (float)b / 100);
-        return currentColor;
+        return new Color((float)r / 100, (float)g / 100, (float)b / 100);
     }
 
     private Color generateColor()
@@ -681,7 +676,7 @@ public class HexGrid : MonoBehaviour
         Vector3 position;
         // Offset to world position: columns are √3 apart, odd rows are shifted half a column, and
         // rows are 1.5 apart. A unit of height is 0.5 upward.
-        position.x = (x + z * 0.5f - z / 2) * 1.7320508f;
+        position.x = (x + z * 0.5f - z / 2) * HexCoordinates.SQRT3;
         position.y = height * 0.5f;
         position.z = z * 1.5f;
 

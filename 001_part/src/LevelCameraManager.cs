@@ -70,7 +70,7 @@ public class LevelCameraManager : MonoBehaviour {
 	/// <summary> Y Position of the camera in space. Since this isn't top-down, our y axis in this case is what we will turn the most. </summary>
 	public float xRotation;
 
-	private float y;
+	private float yRotation;
 	private float z;
 
 	/// <summary> How close to the edge of the screen should it be when the camera should be "edge scrolling" e.g. moving when the player is at the side of the screen </summary>
@@ -112,7 +112,7 @@ public class LevelCameraManager : MonoBehaviour {
 		
 		var angles = transform.eulerAngles;
 		xRotation = angles.y;
-		y = angles.x;
+		yRotation = angles.x;
 		z = angles.z;
 		debugObjPrefab = Resources.Load("Prefab/DebugObj") as GameObject;
 
@@ -161,7 +161,7 @@ public class LevelCameraManager : MonoBehaviour {
 		// such as 15 degrees for a 60-degree step. An ongoing drag continues regardless.
 		if ( Input.GetMouseButton(1) && (Mathf.Abs(RotationUtility.AngleDifference(xRotation, desiredX)) < cameraLockOnRotation/4 || isTurning) ) {
 			// Normal Camera Behavior when right click is held
-			y -= Input.GetAxis("Mouse Y") * ySpeed;
+			yRotation -= Input.GetAxis("Mouse Y") * ySpeed;
 			Screen.lockCursor=true;
 			// Drag speed scales with distance, so a zoomed-out camera turns further for the same
 			// mouse motion.
@@ -203,10 +203,10 @@ public class LevelCameraManager : MonoBehaviour {
 			Cursor.visible = true;
 			Screen.lockCursor = false;
 
-			var trans = transform.rotation.eulerAngles;
+			var eulerAngles = transform.rotation.eulerAngles;
 			// Pan axes use only the yaw, so edge scrolling stays horizontal whatever the camera's
 			// pitch.
-			var forward = Quaternion.AngleAxis(trans.y, Vector3.up) * Vector3.forward;
+			var forward = Quaternion.AngleAxis(eulerAngles.y, Vector3.up) * Vector3.forward;
 			var right = Quaternion.AngleAxis(90, Vector3.up) * forward;
 
 			if (Input.mousePosition.x > Screen.width - edgeBoundary) {
@@ -231,13 +231,13 @@ public class LevelCameraManager : MonoBehaviour {
 			}
 		}
 
-		y     = ClampAngle(y, yMinLimit, yMaxLimit);
-		var rotation    = Quaternion.Euler( y, xRotation, 0 );
+		yRotation = ClampAngle(yRotation, yMinLimit, yMaxLimit);
+		var rotation    = Quaternion.Euler( yRotation, xRotation, 0 );
 		var negDistance = new Vector3( 0.0f, 0.0f, -distance );
 		// The camera eases toward the target by cameraSmooth each frame.
 		targetLerp = Vector3.Lerp(targetLerp, target, cameraSmooth);
-		var position    = rotation * negDistance + targetLerp;
-		nextPosition = position;
+		nextPosition = rotation * negDistance + targetLerp;
+
 		
 		transform.rotation = rotation;
 		transform.position = nextPosition;
