@@ -157,8 +157,7 @@ public class SaltGameClientHelper : PlayerLevelCourier
         // A cancel the peer turns down is still recorded above but never sent.
         if(peer.ApplyCancelRequest(gm))
         {
-            GeneralNetworkingMessage msg = new GeneralNetworkingMessage(gm);
-            tlc.Send(msg);
+            tlc.Send(new GeneralNetworkingMessage(gm));
         }
         else
         {
@@ -194,13 +193,14 @@ public class SaltGameClientHelper : PlayerLevelCourier
         GameObject debugRunner = GameObject.Find("DebugMultiplayer");
         if (debugRunner != null)
         {
-            DebugActionSaver dmt = debugRunner.GetComponent<DebugActionSaver>();
+            DebugActionSaver saver = debugRunner.GetComponent<DebugActionSaver>();
 
             DebugAction da = new DebugAction();
             da.gm = gm;
             da.frame = BattleManager._instance.frame;
             da.debugActionType = DebugAction.DebugActionType.CLIENTREQUEST;
-            dmt.AddDebugAction(da.frame, da);
+            saver.AddDebugAction(da.frame, da);
+
             bm.debugLog.Log("client requesting " + gm.ToXML() + " on frame " + bm.frame.ToString());
         }
     }
@@ -218,9 +218,8 @@ public class SaltGameClientHelper : PlayerLevelCourier
         gm.contents = gridPos;
         gm.contents2 = move;
 
-        GeneralNetworkingMessage gnm = new GeneralNetworkingMessage(gm);
         // Deploys are sent without a peer check and without a turn counter, unlike queued moves.
-        tlc.Send(gnm);
+        tlc.Send(new GeneralNetworkingMessage(gm));
 
         AddToDebugRunner(gm);
 

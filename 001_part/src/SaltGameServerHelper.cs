@@ -133,15 +133,16 @@ public class SaltGameServerHelper
 			}
 		}
 
-		foreach (KeyValuePair<int, List<int>> frameUnitKeyValue in deadUnitDictionary) {
-			List<int> frameUnitList = frameUnitKeyValue.Value;
+		foreach (KeyValuePair<int, List<int>> turnUnitKeyValue in deadUnitDictionary) {
+			List<int> turnUnitList = turnUnitKeyValue.Value;
 
-			string unitIds = string.Join(" ", frameUnitList.ConvertAll<string>(i => i.ToString()).ToArray());
+			string unitIds = string.Join(" ", turnUnitList.ConvertAll<string>(i => i.ToString()).ToArray());
 
 			GameMessage broadcastMessage = new GameMessage();
 			broadcastMessage.battleEvent = BattleConstants.BATTLE_EVENTS.UNIT_DIED;
 			broadcastMessage.message = unitIds;
-			broadcastMessage.turnCounter = frameUnitKeyValue.Key;
+			broadcastMessage.turnCounter = turnUnitKeyValue.Key;
+
 			tls.BroadcastToEveryone(new GeneralNetworkingMessage(broadcastMessage));
 		}
 	}
@@ -208,7 +209,7 @@ public class SaltGameServerHelper
 		recordme.debugActionType = DebugAction.DebugActionType.SERVERMESSAGE;
 		receivedMessages.Add(recordme.frame, recordme);
 
-		switch ((BattleConstants.BATTLE_EVENTS)gm.battleEvent) {
+		switch (gm.battleEvent) {
 		case BattleConstants.BATTLE_EVENTS.DEPLOY_UNIT:
 			DeployUnit(c, gm);
 			break;

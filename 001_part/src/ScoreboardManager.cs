@@ -89,7 +89,7 @@ public class ScoreboardManager : OverridableUIThing {
 
         foreach (KeyValuePair<int, ScoreEntry> entryPair in scoreboard.unitData) {
 
-            GameObject scoreEntryObj = (GameObject) Instantiate(scoreEntryPrefab, scoreEntries);
+            GameObject scoreEntryObj = Instantiate(scoreEntryPrefab, scoreEntries);
             // The row is named by entity id so LightRefreshScoreboard and UpdateDamage can find it
             // with Find.
             scoreEntryObj.name = entryPair.Key + "";
@@ -97,7 +97,7 @@ public class ScoreboardManager : OverridableUIThing {
 
             unitScores.Add(entryPair.Key, scoreEntryObj);
 
-            (entryPair.Value as ScoreEntry).damageTakenHistory.Clear();
+            entryPair.Value.damageTakenHistory.Clear();
         }
 
         foreach (KeyValuePair<int, ScoreEntry> entryPair in scoreboard.unitData) {
@@ -165,7 +165,7 @@ public class ScoreboardManager : OverridableUIThing {
             ScoreEntry entry = entryPair.Value;
             UpdateDamageTaken(scoreEntryObj, entryPair);
 
-            GameObject damageTaken = (GameObject) scoreEntryObj.transform.Find("DamageTaken").gameObject;
+            GameObject damageTaken = scoreEntryObj.transform.Find("DamageTaken").gameObject;
             damageTaken.GetComponentInChildren<HoverScoreDamage>().scoreEntryPair = entryPair;
 
         }
@@ -269,7 +269,8 @@ public class ScoreboardManager : OverridableUIThing {
 
                 defenderDamageTakenHistory[damageBreakdownKey].damage += damageBreakdownValue.damage;
                     
-                GameObject defenderScoreEntry = ((Transform)scoreEntries.Find(damageBreakdownKey.defenderId+"")).gameObject;
+                GameObject defenderScoreEntry = scoreEntries.Find(damageBreakdownKey.defenderId+"").gameObject;
+
             }
 
 

@@ -29,18 +29,18 @@ public class TestRunner : MonoBehaviour
     das = DebugActions.Load(frameActionsPath);
     ulong targetIndex = 0;
     int targetTurn = MasterSettings.instance.internalSettings.trTurnStart;
-    int countDelta = 0;
+    int lastTurnCounter = 0;
     int requestCount = 0;
     if (MasterSettings.instance.internalSettings.trTurnStart > 1)
     {
       bool breaker = false;
-      foreach (var key in das.gameSteps)
+      foreach (var step in das.gameSteps)
       {
-        foreach (var item in key.Value)
+        foreach (var item in step.Value)
         {
           // Walks frames in order, remembering the last frame where the turn counter changed below
-          // the start turn; turnCounter != countDelta keeps only the first item of each turn.
-          if (item.gm.turnCounter < MasterSettings.instance.internalSettings.trTurnStart && item.gm.turnCounter != countDelta)
+          // the start turn; turnCounter != lastTurnCounter keeps only the first item of each turn.
+          if (item.gm.turnCounter < MasterSettings.instance.internalSettings.trTurnStart && item.gm.turnCounter != lastTurnCounter)
           {
             if (item.debugActionType == DebugAction.DebugActionType.SERVERMESSAGE && item.gm.battleEvent == BattleConstants.BATTLE_EVENTS.NONE)
             {
@@ -48,9 +48,10 @@ public class TestRunner : MonoBehaviour
               // later so replayed requests keep matching numbers.
               requestCount = item.gm.intField;
             }
-            countDelta = item.gm.turnCounter;
+            lastTurnCounter = item.gm.turnCounter;
             // Replay resumes one frame before the step that changed the turn.
-            targetIndex = key.Key - 1;
+            targetIndex = step.Key - 1;
+
           }
           else if (item.gm.turnCounter >= MasterSettings.instance.internalSettings.trTurnStart)
           {
@@ -62,7 +63,7 @@ public class TestRunner : MonoBehaviour
         if (breaker)
         {
           /*we need to comput the game state*/
-          targetTurn = countDelta;
+          targetTurn = lastTurnCounter;
 
           break;
         }
@@ -86,8 +87,7 @@ public class TestRunner : MonoBehaviour
     hg = GameObject.Find("Hex Grid").GetComponent<HexGrid>();
     hg.LoadMap(mapPath);
     tlc = TyrantGameAndLobbyClient.instance;
-    var lm = GameObject.Find("LevelManager");
-    bm = lm.GetComponent<BattleManager>();
+    bm = GameObject.Find("LevelManager").GetComponent<BattleManager>();
     /*temporarily forcing this off; we need to be very careful how we init things*/
     tlc.dontInitOrUpdate = true;
     clientHelper = GameObject.Find("ClientHelper").GetComponent<SaltGameClientHelper>();
@@ -100,8 +100,7 @@ public class TestRunner : MonoBehaviour
     ch.plc = clientHelper;
     var gameSettings = new GameSettings();
     gameSettings = gameSettings.Load(gameSettingsPath);
-    var ms = GameObject.Find("Settings").GetComponent<MasterSettings>();
-    ms.gameSettings = gameSettings;
+    GameObject.Find("Settings").GetComponent<MasterSettings>().gameSettings = gameSettings;
     gameSettings.Refreshmaps();
     var sim = bm.EnsureSimulation();
     sim.rules = gameSettings;

@@ -173,7 +173,7 @@ public class TileHighlights : MonoBehaviour {
             HexTerrain.Kite kite = terrain.KiteOf(tile.X, tile.Z, height, side);
             // A flat kite needs one quad. A sloped one gets a 6×6 grid so the fill follows the
             // ground.
-            int slices = kite.Flat ? 1 : 6;
+            int slices = kite.Flat ? 1 : HexMesh.slopeSubdivisions;
             int low = builder.VertexCount;
             for (int slice = 0; slice <= slices; slice++) {
                 for (int arm = 0; arm <= slices; arm++) {
@@ -288,8 +288,8 @@ public class TileHighlights : MonoBehaviour {
                     HexCoordinates tile = loop[i].tile;
                     // Heights for the outer edge come from the tile that owns the edge, so the rim
                     // sits on that tile's own surface, not on its neighbour's.
-                    float ground = terrain.TileGroundHeight(tile.X, tile.Z, terrain.TileHeight(tile.X, tile.Z).Value, point - HexTerrain.Centre(tile.X, tile.Z));
-                    return ground;
+                    return terrain.TileGroundHeight(tile.X, tile.Z, terrain.TileHeight(tile.X, tile.Z).Value, point - HexTerrain.Centre(tile.X, tile.Z));
+
                 },
                 point => terrain.GroundHeight(point.x, point.y),
                 outer, inner, builder);

@@ -78,8 +78,9 @@ public class TurnListView : MonoBehaviour
 
         // All of the positioning is here, anchors and all, and layout groups
         // fight it.
-        foreach (var fight in GetComponents<LayoutGroup>())
-            fight.enabled = false;
+        foreach (var layoutGroup in GetComponents<LayoutGroup>())
+            layoutGroup.enabled = false;
+
         var fit = GetComponent<ContentSizeFitter>();
         if (fit != null)
             fit.enabled = false;

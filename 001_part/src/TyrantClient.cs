@@ -199,9 +199,8 @@ public abstract class TyrantClient<I, O> : MonoBehaviour
                 bytereceived = (I)bytereceived.LoadFromByteArray(queueByteResult);
                 if (BattleManager._instance != null && masterSettings.userSettings.networkingLogEnabled)
                 {
-                    string receivedString = bytereceived.ToXML();
+                    BattleManager._instance.networkingLog.Log("<process>" + bytereceived.ToXML() + "</process>");
 
-                    BattleManager._instance.networkingLog.Log("<process>" + receivedString + "</process>");
                 }
                 messagesToProcess.Add(bytereceived);
             }
