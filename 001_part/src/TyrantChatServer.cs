@@ -25,7 +25,7 @@ public class TyrantChatServer : TyrantServer<ChatMessage, ChatMessages>
 		Debug.Log("c.clientName: " + c.clientName);
 		// A name is only taken while the client still has the name "Guest", so a second name code
 		// goes through the chat path as a normal line.
-		if(input.networkingFunction == NetworkingConstants.NETWORK_FUNCTIONS.SEND_NAME_CODE && c.clientName.Equals("Guest")) {
+		if(input.networkingFunction == NetworkingConstants.NETWORK_FUNCTIONS.SEND_NAME_CODE && c.clientName.Equals(NetworkingConstants.DEFAULT_CLIENT_NAME)) {
 			
 			Debug.Log("attempting to set client name...");
 			c.clientName = TextValidator.CleanUpServerText(input.name);

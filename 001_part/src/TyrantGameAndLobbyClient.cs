@@ -350,8 +350,7 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
 		switch (input.messageType)
 		{
 			case NetworkingConstants.MESSAGE_TYPES.ChatMessages:
-				ChatMessages cm = new ChatMessages();
-                cm = (ChatMessages)input.contents;
+				ChatMessages cm = (ChatMessages)input.contents;
                 if (thisScene.name.Equals("SALTMasterRoom"))
 				{
 					HandleChatMessages(cm);
@@ -359,8 +358,7 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
 			break;
 			
 			case NetworkingConstants.MESSAGE_TYPES.LobbyMessage:
-				LobbyMessage lm = new LobbyMessage();
-                lm = (LobbyMessage)input.contents;
+				LobbyMessage lm = (LobbyMessage)input.contents;
 
                 if (thisScene.name.Equals("SALTMasterRoom"))
 				{
@@ -370,8 +368,7 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
 			
 			case NetworkingConstants.MESSAGE_TYPES.GameMessage:
 				Debug.Log("handing game message");
-				GameMessage gm = new GameMessage();
-                gm = (GameMessage)input.contents;
+				GameMessage gm = (GameMessage)input.contents;
                 HandleGameMessage(gm);
 			break;			
 		}
@@ -431,8 +428,7 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
 		lm.message = ((int)job).ToString() + " " + ((int)gender).ToString();
 		lm.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.ADD_UNIT;
 		
-		GeneralNetworkingMessage gm = new GeneralNetworkingMessage(lm);
-		Send(gm);
+		Send(new GeneralNetworkingMessage(lm));
 		
 	}
 	
@@ -440,13 +436,12 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
 	private void RequestEditPlayer(JobUtility.JobEnum job, GenderUtility.GenderEnum gender, int unitId)
 	{
 		LobbyMessage lm = new LobbyMessage();		
-		lm.name = ((int)unitId).ToString();
+		lm.name = unitId.ToString();
 		lm.message = ((int)job).ToString() + " " + ((int)gender).ToString();
 
 		lm.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.EDIT_UNIT;
 		
-		GeneralNetworkingMessage gm = new GeneralNetworkingMessage(lm);
-		Send(gm);
+		Send(new GeneralNetworkingMessage(lm));
 		
 	}
 	
@@ -455,12 +450,11 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
 	private void RequestRemovePlayer(int unitId)
 	{
 		LobbyMessage lm = new LobbyMessage();		
-		lm.name = ((int)unitId).ToString();
+		lm.name = unitId.ToString();
 
 		lm.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.REMOVE_UNIT;
 		
-		GeneralNetworkingMessage gm = new GeneralNetworkingMessage(lm);
-		Send(gm);		
+		Send(new GeneralNetworkingMessage(lm));		
 	}
 	
 
@@ -471,8 +465,7 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
 		lm.message = ((int)team).ToString();
 		lm.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.ADD_TEAM;
 		
-		GeneralNetworkingMessage gm = new GeneralNetworkingMessage(lm);
-		Send(gm);
+		Send(new GeneralNetworkingMessage(lm));
 	}	
 
     // Requests the server to remove a team.
@@ -482,8 +475,7 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
 		lm.message = ((int)team).ToString();
 		lm.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.REMOVE_TEAM;
 		
-		GeneralNetworkingMessage gm = new GeneralNetworkingMessage(lm);
-		Send(gm);
+		Send(new GeneralNetworkingMessage(lm));
 	}
 
 	// Asks the server for a computer player on a team.
@@ -583,8 +575,7 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
 		LobbyMessage lm = new LobbyMessage();		
 		lm.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.START_GAME;
 		
-		GeneralNetworkingMessage gm = new GeneralNetworkingMessage(lm);
-		Send(gm);		
+		Send(new GeneralNetworkingMessage(lm));		
 	}
 	
 	// requests the lobby server to create a new team
@@ -594,9 +585,9 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
 		Dropdown.OptionData selection = dropdown.options[dropdown.value];		
 		
 		// Parse assumes the option text is an enum name, as RefreshLobbyUI writes with ToString().
-		TeamUtility.TeamType randomTeamType = (TeamUtility.TeamType) System.Enum.Parse(typeof(TeamUtility.TeamType), selection.text); 
+		TeamUtility.TeamType selectedTeamType = (TeamUtility.TeamType) System.Enum.Parse(typeof(TeamUtility.TeamType), selection.text); 
 
-		RequestAddTeam(randomTeamType);
+		RequestAddTeam(selectedTeamType);
 		// The dropdown goes back to its first option after the request. The server's refreshed
 		// lobby state rebuilds the list.
 		dropdown.value = 0;
@@ -640,8 +631,7 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
         LobbyMessage lm = new LobbyMessage();
         lm.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.READY;
 
-        GeneralNetworkingMessage gm = new GeneralNetworkingMessage(lm);
-        Send(gm);
+        Send(new GeneralNetworkingMessage(lm));
     }
 
     // requests the lobby to list the player as unready
@@ -650,8 +640,7 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
         LobbyMessage lm = new LobbyMessage();
         lm.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.UNREADY;
 
-        GeneralNetworkingMessage gm = new GeneralNetworkingMessage(lm);
-        Send(gm);
+        Send(new GeneralNetworkingMessage(lm));
     }
 
     void HandleLobbyMessage(LobbyMessage input)
@@ -1015,8 +1004,7 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
 		LobbyMessage lm = new LobbyMessage();		
 		lm.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.LOCK_TEAMS;
 		
-		GeneralNetworkingMessage gm = new GeneralNetworkingMessage(lm);
-		Send(gm);	
+		Send(new GeneralNetworkingMessage(lm));	
 	}
 	
 	private void RequestUnlockTeams()
@@ -1024,8 +1012,7 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
 		LobbyMessage lm = new LobbyMessage();		
 		lm.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.UNLOCK_TEAMS;
 		
-		GeneralNetworkingMessage gm = new GeneralNetworkingMessage(lm);
-		Send(gm);	
+		Send(new GeneralNetworkingMessage(lm));	
 	}
 	
 	public void MovePlayerToTeam(int playerId, TeamUtility.TeamType teamType)
@@ -1034,12 +1021,10 @@ public class TyrantGameAndLobbyClient : TyrantClient<GeneralNetworkingMessage,Ge
 		lm.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.MOVE_PLAYER;
 		lm.message = ((int)teamType).ToString();
 		lm.secret = secret;
-		lm.name = ((int)playerId).ToString();
+		lm.name = playerId.ToString();
 		Debug.Log("client requesting playerid:" + playerId.ToString() + "color:" + teamType.ToString());
 
-		GeneralNetworkingMessage gm = new GeneralNetworkingMessage(lm);
-		
-		Send(gm);	
+		Send(new GeneralNetworkingMessage(lm));	
 	}
 	
 	public void ClickSettingsButton()

@@ -183,18 +183,15 @@ public class TyrantGameAndLobbyServer : TyrantServer<GeneralNetworkingMessage, G
             switch (message.messageType)
             {
                 case NetworkingConstants.MESSAGE_TYPES.ChatMessage:
-                    ChatMessage dataCM = new ChatMessage();
-                    dataCM = (ChatMessage)message.contents;
+                    ChatMessage dataCM = (ChatMessage)message.contents;
                     HandleChatMessage(c, dataCM);
                     break;
                 case NetworkingConstants.MESSAGE_TYPES.LobbyMessage:
-                    LobbyMessage dataLM = new LobbyMessage();
-                    dataLM = (LobbyMessage)message.contents;
+                    LobbyMessage dataLM = (LobbyMessage)message.contents;
                     HandleLobbyMessage(c, dataLM);
                     break;
                 case NetworkingConstants.MESSAGE_TYPES.GameMessage:
-                    GameMessage dataGM = new GameMessage();
-                    dataGM = (GameMessage)message.contents;
+                    GameMessage dataGM = (GameMessage)message.contents;
                     if(saltGameServerHelper != null)
                     {
                         saltGameServerHelper.HandleGameMessage(c, dataGM);                       
@@ -294,10 +291,10 @@ public class TyrantGameAndLobbyServer : TyrantServer<GeneralNetworkingMessage, G
     {
         foreach(TyrantServerClient client in clients)
         {
-            LobbyMessage uotm = new LobbyMessage();
-            uotm.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.UPDATE_LOBBY_STATE;
-            uotm.contents = gameLobbyXML.MaskedGameLobby(client.playerId);
-            Broadcast(new GeneralNetworkingMessage(uotm), client);
+            LobbyMessage stateMessage = new LobbyMessage();
+            stateMessage.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.UPDATE_LOBBY_STATE;
+            stateMessage.contents = gameLobbyXML.MaskedGameLobby(client.playerId);
+            Broadcast(new GeneralNetworkingMessage(stateMessage), client);
         }
     }
 
@@ -883,10 +880,10 @@ public class TyrantGameAndLobbyServer : TyrantServer<GeneralNetworkingMessage, G
         // send all the chat messages
         Broadcast(new GeneralNetworkingMessage(chatMessages), c);
 
-        ChatMessage chadAdd = new ChatMessage();
-        chadAdd.message = c.clientName + " has connected";
-        chatMessages.chatMessageList.Add(chadAdd);
-        BroadcastToEveryone(new GeneralNetworkingMessage(new ChatMessages(chadAdd)));
+        ChatMessage connectedMessage = new ChatMessage();
+        connectedMessage.message = c.clientName + " has connected";
+        chatMessages.chatMessageList.Add(connectedMessage);
+        BroadcastToEveryone(new GeneralNetworkingMessage(new ChatMessages(connectedMessage)));
         GetComponent<TyrantMatchMakingLobbyClient>().SendNumPlayersToMatchmakingServer(gameLobbyXML.playerMap.Count);
     }
 
@@ -913,7 +910,7 @@ public class TyrantGameAndLobbyServer : TyrantServer<GeneralNetworkingMessage, G
         secret = GetComponent<TyrantMatchMakingLobbyClient>().secret;
         hostId = GetComponent<TyrantMatchMakingLobbyClient>().hostId;
 
-        if (c.clientName == null || c.clientName.Equals("Guest"))
+        if (c.clientName == null || c.clientName.Equals(NetworkingConstants.DEFAULT_CLIENT_NAME))
         {
             c.clientName = input.name;
         }
@@ -933,11 +930,11 @@ public class TyrantGameAndLobbyServer : TyrantServer<GeneralNetworkingMessage, G
         }
         else
         {
-            ChatMessage chatmw = new ChatMessage();
-            chatmw.name = tsc.clientName;
-            chatmw.message = input.message;
-            BroadcastToEveryone(new GeneralNetworkingMessage(new ChatMessages(chatmw)));
-            chatMessages.chatMessageList.Add(chatmw);
+            ChatMessage relayedMessage = new ChatMessage();
+            relayedMessage.name = tsc.clientName;
+            relayedMessage.message = input.message;
+            BroadcastToEveryone(new GeneralNetworkingMessage(new ChatMessages(relayedMessage)));
+            chatMessages.chatMessageList.Add(relayedMessage);
         }
     }
 
@@ -957,8 +954,7 @@ public class TyrantGameAndLobbyServer : TyrantServer<GeneralNetworkingMessage, G
         }
         gameLobbyXML.RemovePlayerFromLobby(c);
         GetComponent<TyrantMatchMakingLobbyClient>().SendNumPlayersToMatchmakingServer(gameLobbyXML.playerMap.Count);
-        GeneralNetworkingMessage d = new GeneralNetworkingMessage(new ChatMessages(m));
-        BroadcastToEveryone(d);
+        BroadcastToEveryone(new GeneralNetworkingMessage(new ChatMessages(m)));
         chatMessages.chatMessageList.Add(m);
         SendFreshLobbyState();
     }
@@ -975,8 +971,7 @@ public class TyrantGameAndLobbyServer : TyrantServer<GeneralNetworkingMessage, G
             currentGameStartSecond = newSec;
             ChatMessage m = new ChatMessage();
             m.message = "Game starts in " + newSec + " seconds...";
-            GeneralNetworkingMessage mes = new GeneralNetworkingMessage(new ChatMessages(m));
-            BroadcastToEveryone(mes);
+            BroadcastToEveryone(new GeneralNetworkingMessage(new ChatMessages(m)));
             chatMessages.chatMessageList.Add(m);
         }
         

@@ -161,7 +161,6 @@ public class TyrantMatchMakingClient : TyrantClient<LobbyMessage, LobbyMessage>
         foreach(var keyValuePair in lobbyGamesDict)
         {
             var lobby = keyValuePair.Value;
-            var port = keyValuePair.Key;
 
 
             GameObject display = GameObject.Instantiate(lobbyGameDisplayPrefab, lobbyGameDisplayContainer.transform);
@@ -205,13 +204,13 @@ public class TyrantMatchMakingClient : TyrantClient<LobbyMessage, LobbyMessage>
     {
         // The lobby server's port comes in the name field. Convert.ToInt32 throws on non-numeric
         // text and returns 0 for null.
-        int ogPort = Convert.ToInt32(lm.name);
+        int lobbyPort = Convert.ToInt32(lm.name);
 
         TyrantGameAndLobbyClient gameClient = GameObject.Find("Clients").GetComponent<TyrantGameAndLobbyClient>();
 
-        Debug.Log("matchmaking client attempting to spin up lobby client on port " + ogPort.ToString());
+        Debug.Log("matchmaking client attempting to spin up lobby client on port " + lobbyPort.ToString());
 
-        gameClient.port = ogPort;
+        gameClient.port = lobbyPort;
         // The secret from the matchmaking reply is handed to the lobby client before it connects.
         gameClient.secret = lm.secret;
         gameClient.ConnectToServer();

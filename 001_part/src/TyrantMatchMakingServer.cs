@@ -100,14 +100,14 @@ public class TyrantMatchMakingServer : TyrantServer<LobbyMessage,LobbyMessage>
         {
             if (!lg.hasStarted)
             {
-                LobbyGame lgcTemp = new LobbyGame();
-                lgcTemp = (LobbyGame)lgcTemp.LoadFromByteArray(lg.ToByteArray());
-                lgcTemp.gridData = null;
-                if (!string.IsNullOrEmpty(lgcTemp.gs.gamePassword))
+                LobbyGame listedGame = new LobbyGame();
+                listedGame = (LobbyGame)listedGame.LoadFromByteArray(lg.ToByteArray());
+                listedGame.gridData = null;
+                if (!string.IsNullOrEmpty(listedGame.gs.gamePassword))
                 {
-                    lgcTemp.gs.gamePassword = "true";
+                    listedGame.gs.gamePassword = "true";
                 }
-                lgcList.Add(lgcTemp);
+                lgcList.Add(listedGame);
             }
            
         }
@@ -127,8 +127,8 @@ public class TyrantMatchMakingServer : TyrantServer<LobbyMessage,LobbyMessage>
         {
             return;
         }
-        GameSettings gs = (GameSettings)data.contents;
-        lgv.gs = gs;
+        lgv.gs = (GameSettings)data.contents;
+
         lgv.gridData = (HexCellDataList)data.contents2;
 
     }
@@ -228,12 +228,12 @@ public class TyrantMatchMakingServer : TyrantServer<LobbyMessage,LobbyMessage>
         
 
     }
-     private void SendLobbyToGameCreator(LobbyGame cgv)
+     private void SendLobbyToGameCreator(LobbyGame lobbyGame)
     {
-        TyrantServerClient tsc = cgv.gameCreator;
+        TyrantServerClient tsc = lobbyGame.gameCreator;
         LobbyMessage tm = new LobbyMessage();
         tm.networkingFunction = NetworkingConstants.NETWORK_FUNCTIONS.LOBBY_CREATED;
-        tm.name = cgv.port.ToString() ?? "";
+        tm.name = lobbyGame.port.ToString() ?? "";
         
         Broadcast(tm,tsc);
     }
@@ -310,11 +310,11 @@ public class TyrantMatchMakingServer : TyrantServer<LobbyMessage,LobbyMessage>
         this.availablePortList.Remove(portToUse);
 
 
-        LobbyGame cgv = new LobbyGame(portToUse, gs, hcdl, c);
-        this.usedPorts.Add(portToUse, cgv);
+        LobbyGame lobbyGame = new LobbyGame(portToUse, gs, hcdl, c);
+        this.usedPorts.Add(portToUse, lobbyGame);
 
         using System.Diagnostics.Process proc = new System.Diagnostics.Process();
-        proc.StartInfo.Arguments =  "--port " + portToUse.ToString()+ " --secret "+cgv.secret+" --hostId "+cgv.hostId;
+        proc.StartInfo.Arguments =  "--port " + portToUse.ToString()+ " --secret "+lobbyGame.secret+" --hostId "+lobbyGame.hostId;
         proc.StartInfo.Arguments += " -settingsDir \"" + DirectoryConstants.PUBLIC_SETTINGS_FULL_PATH.TrimEnd('/','\\') + "\"";
 
         string logDirFromConsoleEditor = string.IsNullOrEmpty(Application.consoleLogPath) ? null : Path.GetDirectoryName(Application.consoleLogPath);
@@ -323,7 +323,7 @@ public class TyrantMatchMakingServer : TyrantServer<LobbyMessage,LobbyMessage>
         
         proc.StartInfo.FileName = execName;
 
-        Debug.Log("trying to start app..." + proc.StartInfo.FileName + " on port " + portToUse.ToString() + " and host id "+cgv.hostId);
+        Debug.Log("trying to start app..." + proc.StartInfo.FileName + " on port " + portToUse.ToString() + " and host id "+lobbyGame.hostId);
 
         try
         {

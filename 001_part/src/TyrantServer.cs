@@ -404,7 +404,7 @@ public class TyrantServerClient : TyrantSerializable
     public byte serverMessageCounter;
     public TyrantServerClient(TcpClient clientSocket)
     {
-        clientName = "Guest";
+        clientName = NetworkingConstants.DEFAULT_CLIENT_NAME;
         this.streamBeingReadFrom = false;
         tcp = clientSocket;
     }

@@ -53,14 +53,15 @@ public class UnitAnimationManager : EntityManager
                 switch (this.battleUnit.gender)
                 {
                     case GenderUtility.GenderEnum.MALE:
-                        GameObject ob = Instantiate(MetaVisuals.MaleModel(unitMeta), this.gameObject.transform);
-                        ob.name = "Model";
+                        GameObject maleModel = Instantiate(MetaVisuals.MaleModel(unitMeta), this.gameObject.transform);
+                        maleModel.name = "Model";
                         entityDisplay.Init();
                         break;
 
                     case GenderUtility.GenderEnum.FEMALE:
-                        GameObject ob2 = Instantiate(MetaVisuals.FemaleModel(unitMeta), this.gameObject.transform);
-                        ob2.name = "Model";
+                        GameObject femaleModel = Instantiate(MetaVisuals.FemaleModel(unitMeta), this.gameObject.transform);
+                        femaleModel.name = "Model";
+
                         entityDisplay.Init();
                         break;
                 }
