@@ -395,8 +395,6 @@ public Button createCustomButton, joinCustomButton, rankedMatchButton, quickMatc
 		GameObject canvas = GameObject.Find("popup holder").transform.Find("error canvas").gameObject;
 		Text errorText = canvas.transform.Find("popup panel/error message").GetComponent<Text>();
 		errorText.text = error;
-
-		MenuUIThing thing = canvas.GetComponent<MenuUIThing>();
 	}
 
 

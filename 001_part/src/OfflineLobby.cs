@@ -314,10 +314,10 @@ public class OfflineLobby
 	public LocalBots BattleBots()
 	{
 		LocalBots battleBots = new LocalBots();
-		foreach(LobbyPlayer software in bots.Bots) {
-			LobbyTeam chosenTeam = lobby.GetLobbyTeamFromPlayerId(software.playerId);
+		foreach(LobbyPlayer bot in bots.Bots) {
+			LobbyTeam chosenTeam = lobby.GetLobbyTeamFromPlayerId(bot.playerId);
 			if(chosenTeam != null && lobby.activePlayableTeams.Contains(chosenTeam)) {
-				battleBots.bots.Add(new BattleBot(software.playerId, Environment.TickCount + software.playerId, software.botDifficulty));
+				battleBots.bots.Add(new BattleBot(bot.playerId, Environment.TickCount + bot.playerId, bot.botDifficulty));
 			}
 		}
 		return battleBots;

@@ -7,23 +7,23 @@ public class PathDots : MonoBehaviour
     public const int dotCount = 3;
     public const float dotRadius = 0.09f;
 
-    public HexCoordinates a;
-    public HexCoordinates b;
+    public HexCoordinates start;
+    public HexCoordinates end;
     public Color color = Color.white;
 
     private Mesh mesh;
     private readonly MeshBuilder builder = new MeshBuilder();
 
     /// <summary>Makes a new game object under <paramref name="parent"/> carrying dots between two tiles.</summary>
-    public static PathDots Create(Transform parent, string name, HexCoordinates a, HexCoordinates b, Color color)
+    public static PathDots Create(Transform parent, string name, HexCoordinates start, HexCoordinates end, Color color)
     {
         var node = new GameObject(name);
         node.transform.SetParent(parent, false);
         node.transform.position = Vector3.zero;
         node.transform.rotation = Quaternion.identity;
         PathDots dots = node.AddComponent<PathDots>();
-        dots.a = a;
-        dots.b = b;
+        dots.start = start;
+        dots.end = end;
         dots.color = color;
         dots.Rebuild();
         return dots;
@@ -43,10 +43,10 @@ public class PathDots : MonoBehaviour
     public void Rebuild()
     {
         builder.Clear();
-        if (a != null && b != null)
+        if (start != null && end != null)
         {
-            Vector3 from = HexCoordinates.ToWorldPosition(a);
-            Vector3 to = HexCoordinates.ToWorldPosition(b);
+            Vector3 from = HexCoordinates.ToWorldPosition(start);
+            Vector3 to = HexCoordinates.ToWorldPosition(end);
             for (int dot = 1; dot <= dotCount; dot++)
             {
                 Vector3 centre = PathArrow.OnGround(Vector3.Lerp(from, to, (float)dot / (dotCount + 1)));

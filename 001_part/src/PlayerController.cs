@@ -152,19 +152,19 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
 
         // This flag is true when teamDead() holds for the player's own team. In that case the
         // whole map is revealed instead of computing vision.
-        bool won = false;
+        bool ownTeamDead = false;
         foreach (var team in battleManager.battleData.battleTeams)
         {
             if (team.teamType == this.myTeam)
             {
-                won = team.teamDead();
+                ownTeamDead = team.teamDead();
                 break;
             }
         }
         // Cleared before either branch. ShowEverything then refills the set, and the other branch
         // replaces it.
         visibleTiles = new HashSet<HexCoordinates>();
-        if (won)
+        if (ownTeamDead)
         {
             ShowEverything();
         }
@@ -217,11 +217,11 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
             {
                 foreach (var objectId in kvp.Value)
                 {
-                    AbilityObjectSerializable objectClick;
-                    // TryGetValue leaves objectClick null for an unknown id. SeesObject then
+                    AbilityObjectSerializable battleObject;
+                    // TryGetValue leaves battleObject null for an unknown id. SeesObject then
                     // decides by tile visibility alone.
-                    battleManager.battleData.battleObjects.TryGetValue(objectId, out objectClick);
-                    if (this.SeesObject(objectClick, kvp.Key))
+                    battleManager.battleData.battleObjects.TryGetValue(objectId, out battleObject);
+                    if (this.SeesObject(battleObject, kvp.Key))
                     {
                         battleManager.ShowMapObject(objectId);
                     }
@@ -317,8 +317,8 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
     /// </summary>
     public bool HaveAliveUnits()
     {
-        BattlePlayerSerializable bus = battleManager.battlePlayers[playerId];
-        foreach (BattleUnitSerializable unit in bus.units){
+        BattlePlayerSerializable player = battleManager.battlePlayers[playerId];
+        foreach (BattleUnitSerializable unit in player.units){
             if(unit.health > 0) return true;
         }
 
@@ -331,8 +331,8 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
     /// </summary>
     public void SoftInit()  // called when we know where the player IS; whereas Init() figures out where AM I?
     {
-        BattlePlayerSerializable bus = battleManager.battlePlayers[playerId];
-        this.currentUnitId = bus.units[0].unitId;
+        BattlePlayerSerializable player = battleManager.battlePlayers[playerId];
+        this.currentUnitId = player.units[0].unitId;
 
         var unitGameObj = GameObject.Find("Units").transform.Find(this.currentUnitId.ToString()).gameObject;
         this.bum = unitGameObj.GetComponent<BattleUnitManager>();
@@ -450,17 +450,17 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
     /// </summary>
     public void SwitchNextUnit()
     {
-        BattlePlayerSerializable bus = battleManager.battlePlayers[this.playerId];
-        for (int i = 0; i < bus.units.Count; i++)
+        BattlePlayerSerializable player = battleManager.battlePlayers[this.playerId];
+        for (int i = 0; i < player.units.Count; i++)
         {
-            if (bus.units[i].unitId == this.currentUnitId)
+            if (player.units[i].unitId == this.currentUnitId)
             {
-                int newId = i + 1;
-                if (newId >= bus.units.Count)
+                int nextPosition = i + 1;
+                if (nextPosition >= player.units.Count)
                 {
-                    newId = 0;
+                    nextPosition = 0;
                 }
-                this.SwitchActiveUnit(newId);
+                this.SwitchActiveUnit(nextPosition);
                 break;
             }
         }
@@ -472,24 +472,24 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
     /// </summary>
     public void SwitchNextValidUnit() // so you don't switch to dead units
     {
-        BattlePlayerSerializable bus = battleManager.battlePlayers[this.playerId];
-        for (int i = 0; i < bus.units.Count; i++)
+        BattlePlayerSerializable player = battleManager.battlePlayers[this.playerId];
+        for (int i = 0; i < player.units.Count; i++)
         {
-            if (bus.units[i].unitId == this.currentUnitId)
+            if (player.units[i].unitId == this.currentUnitId)
             {
-                bool flag = true;
-                int newId = i;
-                while (flag == true)
+                bool searching = true;
+                int nextPosition = i;
+                while (searching == true)
                 {
-                    newId++;
-                    if (newId >= bus.units.Count)
+                    nextPosition++;
+                    if (nextPosition >= player.units.Count)
                     {
-                        newId = 0;
+                        nextPosition = 0;
                     }
-                    if (bus.units[newId].health > 0)
+                    if (player.units[nextPosition].health > 0)
                     {
-                        flag = false;
-                        this.SwitchActiveUnit(newId);
+                        searching = false;
+                        this.SwitchActiveUnit(nextPosition);
                         return;
                     }
                 }
@@ -826,9 +826,9 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
 
         {
             // Vision is recomputed once each time turnCounter changes, not every frame.
-            var turnOrder = battleManager.battleData.turnCounter;
-            if (this.turn != turnOrder) {
-                this.turn = turnOrder;
+            var turnCounter = battleManager.battleData.turnCounter;
+            if (this.turn != turnCounter) {
+                this.turn = turnCounter;
                 this.RefreshVisibleTiles();
             }
         }
@@ -945,7 +945,7 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
                 // A single planning ghost follows the cursor for the undeployed unit. It is
                 // created once and destroyed again by RefreshUI or CountdownFlow.
                 if (this.deployGhost == null) {
-                    BattlePlayerSerializable bus = this.battleManager.battlePlayers[this.playerId];
+                    BattlePlayerSerializable player = this.battleManager.battlePlayers[this.playerId];
                     this.deployGhost = Instantiate(BattleManager._instance.ghostPrefab, HexCoordinates.ToWorldPosition(new HexCoordinates(0, 0, 0)), Quaternion.identity);
                 
                     var ghost = this.deployGhost.GetComponent<GhostManager>();
@@ -1113,7 +1113,7 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
         if (this.bum != null && this.bum.unitMeta != null) {
             // Health bar width is health divided by max health. For example, 30 / 120 gives an x
             // scale of 0.25. The cursor hides its sprite while a ghost is selected.
-            float hRat = (float)this.bum.battleUnit.health / (float)this.bum.unitMeta.maxHealth;
+            float hRat = this.bum.battleUnit.health / this.bum.unitMeta.maxHealth;
             this.healthJuice.transform.localScale = new Vector3(hRat, this.healthJuice.transform.localScale.y, this.healthJuice.transform.localScale.z);
             HexCoordinates coord = new HexCoordinates(this.bum.battleUnit.gridX, this.bum.battleUnit.gridZ);
             if (HexGrid._instance.GetHighestTile(coord) != null) {
@@ -1216,14 +1216,14 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
     /// </summary>
     public void SwitchActiveUnit(int unitPosition)
     {
-        BattlePlayerSerializable bus = this.battleManager.battlePlayers[this.playerId];
+        BattlePlayerSerializable player = this.battleManager.battlePlayers[this.playerId];
         //Creates a failsafe in case you try to click on a unit that doesn't exist.
         int actualPosition = unitPosition;
-        if(unitPosition >= bus.units.Count){
-            actualPosition = bus.units.Count - 1;
+        if(unitPosition >= player.units.Count){
+            actualPosition = player.units.Count - 1;
         }
         //get the actual unit at a certain position in the unit arrangement
-        int unitId = bus.units[actualPosition].unitId;
+        int unitId = player.units[actualPosition].unitId;
         //switch active unit is important because it swhich the abstract "my" unit to be the selected unit
         SwitchActiveUnitByUnitId(unitId);
     }
@@ -1285,10 +1285,10 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
     /// </summary>
     public void SwitchToFirstUnitInTurnQueue()
     {
-        BattlePlayerSerializable bus = this.battleManager.battlePlayers[this.playerId];
+        BattlePlayerSerializable player = this.battleManager.battlePlayers[this.playerId];
         foreach (int i in this.battleManager.battleData.unitTurnOrder)
         {
-            foreach (BattleUnitSerializable unit in bus.units)
+            foreach (BattleUnitSerializable unit in player.units)
             {
                 if (unit.unitId == i)
                 {
@@ -1369,9 +1369,9 @@ public class PlayerController : MonoBehaviour, IBattleComponent{
         var stillAtCurrentAbilitySpot = bu.lastAction.action == this.currentAbilitySpot
             && (channelTuple == null || channelTuple.Item1 != this.currentAbilitySpot);
 
-        var pickedExternalterminus = bu.lastAction.action == BattleUnitSerializable.UnitAction.move && channelTuple == null;
+        var movedWithoutChannel = bu.lastAction.action == BattleUnitSerializable.UnitAction.move && channelTuple == null;
 
-        if (stillAtCurrentAbilitySpot || pickedExternalterminus) {
+        if (stillAtCurrentAbilitySpot || movedWithoutChannel) {
             this.ForcePrepareMove(1);
         }
     }

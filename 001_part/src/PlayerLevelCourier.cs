@@ -50,10 +50,6 @@ public abstract class PlayerLevelCourier : MonoBehaviour
     // The third argument is passed as false here; the queue's answer decides the return value.
     if (bm.sim.AddToMoveQueue(unitId, move, false))
     {
-      if (pc != null)
-      {
-        var currentCharacter = pc.currentUnitId;
-      }
       return true;
     }
     else
@@ -155,37 +151,31 @@ public class SinglePlayerLevelCourier : PlayerLevelCourier
 {
   protected override bool RequestAbilityOneInner(int unitId, MoveDirection moveDirection)
   {
-    var m = new Move(BattleUnitSerializable.UnitAction.ONE, moveDirection);
-    return DirectlyAddToMoveQueue(unitId, m);
+    return DirectlyAddToMoveQueue(unitId, new Move(BattleUnitSerializable.UnitAction.ONE, moveDirection));
   }
 
   protected override bool RequestAbilityThreeInner(int unitId, MoveDirection moveDirection)
   {
-    var m = new Move(BattleUnitSerializable.UnitAction.THREE, moveDirection);
-    return DirectlyAddToMoveQueue(unitId, m);
+    return DirectlyAddToMoveQueue(unitId, new Move(BattleUnitSerializable.UnitAction.THREE, moveDirection));
   }
 
   protected override bool RequestAbilityTwoInner(int unitId, MoveDirection moveDirection)
   {
-    var m = new Move(BattleUnitSerializable.UnitAction.TWO, moveDirection);
-    return DirectlyAddToMoveQueue(unitId, m);
+    return DirectlyAddToMoveQueue(unitId, new Move(BattleUnitSerializable.UnitAction.TWO, moveDirection));
   }
 
   protected override bool RequestAbilityFourInner(int unitId, MoveDirection moveDirection)
   {
-    var m = new Move(BattleUnitSerializable.UnitAction.FOUR, moveDirection);
-    return DirectlyAddToMoveQueue(unitId, m);
+    return DirectlyAddToMoveQueue(unitId, new Move(BattleUnitSerializable.UnitAction.FOUR, moveDirection));
   }
 
   protected override bool RequestUltimateInner(int unitId, MoveDirection moveDirection)
   {
-    var m = new Move(BattleUnitSerializable.UnitAction.ULTIMATE, moveDirection);
-    return DirectlyAddToMoveQueue(unitId, m);
+    return DirectlyAddToMoveQueue(unitId, new Move(BattleUnitSerializable.UnitAction.ULTIMATE, moveDirection));
   }
   public override bool RequestFaceDirection(int unitId, DirectionUtility.sideHexagonDirections hexDirection)
   {
-    var m = new Move(BattleUnitSerializable.UnitAction.FACE, new MoveDirection(hexDirection));
-    return DirectlyAddToMoveQueue(unitId, m);
+    return DirectlyAddToMoveQueue(unitId, new Move(BattleUnitSerializable.UnitAction.FACE, new MoveDirection(hexDirection)));
   }
 
   public override bool RequestSkipTurn(int unitId)
@@ -193,8 +183,7 @@ public class SinglePlayerLevelCourier : PlayerLevelCourier
     var bu = bm.battleUnits[unitId].GetComponent<BattleUnitManager>();
     // Skipping is expressed as a FACE order toward the direction the unit already faces, so the
     // unit spends its turn without moving.
-    var m = new Move(BattleUnitSerializable.UnitAction.FACE, new MoveDirection(bu.entityDisplay.hexDirection));
-    return DirectlyAddToMoveQueue(unitId, m);
+    return DirectlyAddToMoveQueue(unitId, new Move(BattleUnitSerializable.UnitAction.FACE, new MoveDirection(bu.entityDisplay.hexDirection)));
   }
 
   public override bool RequestGhostStep(int unitId, HexCoordinates to)
@@ -211,8 +200,7 @@ public class SinglePlayerLevelCourier : PlayerLevelCourier
   {
     var bu = bm.battleUnits[unitId].GetComponent<BattleUnitManager>();
     // Releasing a channel is sent as a FORFEIT order using the current facing.
-    var m = new Move(BattleUnitSerializable.UnitAction.FORFEIT, new MoveDirection(bu.entityDisplay.hexDirection));
-    return DirectlyAddToMoveQueue(unitId, m);
+    return DirectlyAddToMoveQueue(unitId, new Move(BattleUnitSerializable.UnitAction.FORFEIT, new MoveDirection(bu.entityDisplay.hexDirection)));
   }
 
   public override bool RequestDeployUnit(int unitId, HexCoordinates gridPos, DirectionUtility.sideHexagonDirections hexDirection)
