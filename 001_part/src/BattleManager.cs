@@ -1064,7 +1064,6 @@ public class BattleManager : MonoBehaviour, IBattleComponent {
 				GameObject obj = battleObjects[adjPair.Key];
 				if (adjustment is ObjectUpdateAdjustment && aom.updateParticleSystem != null) {
 					aom.updateParticleSystem.Pause();
-
 				}
 				if (adjustment is DissipateAdjustment) {
 					adjustment.AddTileHighlights(CastTiles(), true);

@@ -64,7 +64,6 @@ public class CursorManager : MonoBehaviour {
 		debugPrefab = Resources.Load("Prefab/DebugObj") as GameObject;
 
         cursorCoordDisplay = GameObject.Find("UIManager/UICanvas/CursorCoordinates/Text").GetComponent<Text>();
-
 	}
 	
 	// Update is called once per frame

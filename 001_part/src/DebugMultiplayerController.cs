@@ -135,7 +135,6 @@ public class DebugMultiplayerController : MonoBehaviour, IBattleComponent {
 	public void RollbackButton(){
 		// int.Parse throws on text that is empty or not a number.
 		bm.sim.Rollback(int.Parse(turnNumber.text), false);
-
 	}
 
 	public void SpeedButton(){

@@ -20,7 +20,6 @@ public class EffectManager : TooltipButton
     smoothPosition = GetComponent<SmoothPosition>();
     var scale = MasterSettings.instance.internalSettings.visibleEffectScale;
     originalScale = new Vector3(scale, scale, 1);
-
     transform.localScale = originalScale;
     smoothScale.newScale = originalScale;
     tooltipSpriteRenderer = GetComponent<SpriteRenderer>();

@@ -57,7 +57,6 @@ public class EffectsManager : MonoBehaviour
           var effectManager = Instantiate(effectManagerPrefab, transform).GetComponent<EffectManager>();
           effectManager.effectInstance = effectInstance;
           effectManagers.Add(effectInstance, effectManager);
-
         }
       }
     }

@@ -67,7 +67,6 @@ public class EntityDisplay3D : EntityDisplay
     public override void faceVector(Vector3 face)
     {
         this.transform.LookAt(this.transform.localPosition + face);
-
         // The fixed 280° turn after LookAt lines up the model's forward axis.
         this.transform.eulerAngles = new Vector3(this.transform.eulerAngles.x, (int)this.transform.eulerAngles.y + 280, this.transform.eulerAngles.z);
     }

@@ -159,7 +159,6 @@ public class EntityManager : MonoBehaviour
     {
     }
 
-
     /// <summary>
     /// Stops the animator once the normalized time passes the end time. An end time of 0 means no
     /// stop, so the clip keeps running.

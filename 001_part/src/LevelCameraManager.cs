@@ -237,7 +237,6 @@ public class LevelCameraManager : MonoBehaviour {
 		// The camera eases toward the target by cameraSmooth each frame.
 		targetLerp = Vector3.Lerp(targetLerp, target, cameraSmooth);
 		nextPosition = rotation * negDistance + targetLerp;
-
 		
 		transform.rotation = rotation;
 		transform.position = nextPosition;

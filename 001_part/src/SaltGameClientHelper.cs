@@ -200,7 +200,6 @@ public class SaltGameClientHelper : PlayerLevelCourier
             da.frame = BattleManager._instance.frame;
             da.debugActionType = DebugAction.DebugActionType.CLIENTREQUEST;
             saver.AddDebugAction(da.frame, da);
-
             bm.debugLog.Log("client requesting " + gm.ToXML() + " on frame " + bm.frame.ToString());
         }
     }

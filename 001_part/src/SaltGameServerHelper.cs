@@ -142,7 +142,6 @@ public class SaltGameServerHelper
 			broadcastMessage.battleEvent = BattleConstants.BATTLE_EVENTS.UNIT_DIED;
 			broadcastMessage.message = unitIds;
 			broadcastMessage.turnCounter = turnUnitKeyValue.Key;
-
 			tls.BroadcastToEveryone(new GeneralNetworkingMessage(broadcastMessage));
 		}
 	}

@@ -270,7 +270,6 @@ public class ScoreboardManager : OverridableUIThing {
                 defenderDamageTakenHistory[damageBreakdownKey].damage += damageBreakdownValue.damage;
                     
                 GameObject defenderScoreEntry = scoreEntries.Find(damageBreakdownKey.defenderId+"").gameObject;
-
             }
 
 

@@ -51,7 +51,6 @@ public class TestRunner : MonoBehaviour
             lastTurnCounter = item.gm.turnCounter;
             // Replay resumes one frame before the step that changed the turn.
             targetIndex = step.Key - 1;
-
           }
           else if (item.gm.turnCounter >= MasterSettings.instance.internalSettings.trTurnStart)
           {

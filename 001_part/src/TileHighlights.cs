@@ -289,7 +289,6 @@ public class TileHighlights : MonoBehaviour {
                     // Heights for the outer edge come from the tile that owns the edge, so the rim
                     // sits on that tile's own surface, not on its neighbour's.
                     return terrain.TileGroundHeight(tile.X, tile.Z, terrain.TileHeight(tile.X, tile.Z).Value, point - HexTerrain.Centre(tile.X, tile.Z));
-
                 },
                 point => terrain.GroundHeight(point.x, point.y),
                 outer, inner, builder);

@@ -80,7 +80,6 @@ public class TurnListView : MonoBehaviour
         // fight it.
         foreach (var layoutGroup in GetComponents<LayoutGroup>())
             layoutGroup.enabled = false;
-
         var fit = GetComponent<ContentSizeFitter>();
         if (fit != null)
             fit.enabled = false;

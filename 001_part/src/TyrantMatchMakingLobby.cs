@@ -715,7 +715,6 @@ public class GameLobbyXML : TyrantSerializable
 		List<int> availId = new List<int>();
 		// Four unit ids per possible player: ids 0 to MAX_PLAYERS*4-1.
 		for (int i = 0; i < SettingsConstants.MAX_PLAYERS * SettingsConstants.MAX_UNITS_PER_PLAYER; i++) {
-
 			availId.Add(i);
 		}
 		return availId;

@@ -128,7 +128,6 @@ public class TyrantMatchMakingServer : TyrantServer<LobbyMessage,LobbyMessage>
             return;
         }
         lgv.gs = (GameSettings)data.contents;
-
         lgv.gridData = (HexCellDataList)data.contents2;
 
     }

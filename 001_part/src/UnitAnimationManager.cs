@@ -61,7 +61,6 @@ public class UnitAnimationManager : EntityManager
                     case GenderUtility.GenderEnum.FEMALE:
                         GameObject femaleModel = Instantiate(MetaVisuals.FemaleModel(unitMeta), this.gameObject.transform);
                         femaleModel.name = "Model";
-
                         entityDisplay.Init();
                         break;
                 }
