@@ -41,8 +41,7 @@ public class TyrantChatClient : TyrantClient<ChatMessages, ChatMessage>{
             return;
         foreach (ChatMessage message in input.chatMessageList)
         {
-            GameObject newMessage = GameObject.Instantiate(
-MainLobbyManager._instance.messagePrefab, messageContainer.transform);
+            GameObject newMessage = GameObject.Instantiate(MainLobbyManager._instance.messagePrefab, messageContainer.transform);
             InputField newMessageInput = newMessage.GetComponentInChildren<InputField>();
             message.message = TextValidator.CleanUpText(message.message);
             newMessageInput.text = message.ToUIString();

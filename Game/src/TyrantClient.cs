@@ -200,7 +200,6 @@ public abstract class TyrantClient<I, O> : MonoBehaviour
                 if (BattleManager._instance != null && masterSettings.userSettings.networkingLogEnabled)
                 {
                     BattleManager._instance.networkingLog.Log("<process>" + bytereceived.ToXML() + "</process>");
-
                 }
                 messagesToProcess.Add(bytereceived);
             }
